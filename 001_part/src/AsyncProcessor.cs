@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Asynchronous routine handler.
+/// </summary>
+public class AsyncProcessor : MonoBehaviour
+{
+}

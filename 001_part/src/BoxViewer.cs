@@ -1,0 +1,26 @@
+using UnityEngine;
+
+public class BoxViewer : FreeMovementNodeViewer
+{
+    private int expectedStack;
+
+    public void SetExpectedStack(int expected)
+    {
+        expectedStack = expected;
+    }
+
+    /// <summary>
+    /// The server's crateStack value wins when it is subscribed. Otherwise the locally expected
+    /// value is returned.
+    /// </summary>
+    public int GetStack()
+    {
+        int stack = expectedStack;
+
+        if (subscription != null)
+        {
+            subscription.TryGetStructKey("crateStack", out stack);
+        }
+        return stack;
+    }
+}

@@ -1,0 +1,18 @@
+using UnityEngine;
+
+/// <summary>
+/// Writes another animator float equal to a source float times multiplier on every state update.
+/// </summary>
+public class ValueMultiplier : StateMachineBehaviour
+{
+ 	public string valueName;
+ 	public string outputName;
+ 	public float multiplier;
+ 
+ 	public void OnStateUpdate(Animator animator, int stateMachinePathHash)
+ 	{
+ 		var val = animator.GetFloat(valueName);
+ 
+ 		animator.SetFloat(outputName, multiplier * val);
+ 	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Sensing range for ViewSense.
+/// </summary>
+public class ViewSenseParameters : ScriptableObject
+{
+    public float distance;
+}
