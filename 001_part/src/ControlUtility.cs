@@ -11,7 +11,7 @@ public class ControlUtility
 	{
 		// OpenBuild is in both sets, so it works in game and in menus.
 		Dictionary<ActionSet, List<ControlType>> dictionary = new Dictionary<ActionSet, List<ControlType>>();
-		dictionary.Add(ActionSet.Game, new List<ControlType>
+		dictionary.Add(ActionSet.FPS, new List<ControlType>
 		{
 			ControlType.MoveForward,
 			ControlType.MoveBack,

@@ -275,7 +275,7 @@ public abstract class FreeMovementNode : FreeObject, ITickRequester, IInventoryH
         index = connectionOffset % savedConnections.Count;
 
         InventoryItem item = inventory.PeekItem(true);
-        InputOutputCollider.InputOutput[] wi = this.item.movementNodeOutputs;
+        List<int> wi = this.item.movementNodeOutputs;
 
         //find next connection
         while(loops < savedConnections.Count && item != null)

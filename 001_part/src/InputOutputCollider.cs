@@ -8,7 +8,8 @@ public class InputOutputCollider : MonoBehaviour
 		Input,
 		Output,
 		Both,
-		Stack
+		Stack,
+		NotConnected
 	}
 
 	public int index;

@@ -48,7 +48,7 @@ public interface IDirtyable
 
 public interface IDirtyRequest
 {
-    void AddToDirtyList(ViewSubscription subscription, int key, object val, bool saveSubscription, bool transform);
+    void AddToDirtyList(ViewSubscription subscription, int key, object val, bool saveSubscription, bool forceEvenIfSubscriptionIsNotDirty = false);
 }
 
 public interface IViewObject

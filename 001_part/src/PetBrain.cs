@@ -285,7 +285,7 @@ public class PetBrain : FreeObject, IUpdateRequester, IInteractable
     /// Moves toward the target until it is in range, stuck, timed out or keepMoving returns false;
     /// it also ends when the target is gone.
     /// </summary>
-    public IEnumerator GotoObject(ulong id, float timeout, float speedMultiplier = 1f, float additionalDistance = 0f, bool useStopDistance = true, Func<bool> keepMoving = null)
+    public IEnumerator GotoObject(ulong id, float timeout, float movementSpeedMultiplier = 1f, float additionalDistance = 0f, bool useStopDistance = true, Func<bool> keepMoving = null)
     {
         float startTime = manager.time;
         var other = manager.GetWorldObject(id);
@@ -302,12 +302,12 @@ public class PetBrain : FreeObject, IUpdateRequester, IInteractable
             if (other == null || other.destroyedOrDisconnected)
                 break;
             QueueAnimation(PetViewer.AnimStates.Moving);
-            SetClientMoveSpeed(1 + ((speedMultiplier - 1) * 0.5f));
+            SetClientMoveSpeed(1 + ((movementSpeedMultiplier - 1) * 0.5f));
             var me = GetPos();
             var them = other.GetPos();
             var delta = them - me;
             delta.y = 0;
-            movement.MoveTowards(delta.normalized, speedMultiplier);
+            movement.MoveTowards(delta.normalized, movementSpeedMultiplier);
 
             // Running sum over the last 8 frames; under 0.08 total counts as stuck.
             var moved = (lastPos - me).magnitude;

@@ -53,7 +53,7 @@ public class PetSoundResponse : WorldObjectProperty, IHearingRequester
                             // A property that is not IFearResponse or returns no response is
                             // skipped.
                             if (fearResponse != null && response != null) {
-                                pet.AddAndClearStack(response, priority: fearResponse.GetPriority(), trace: "Fear");
+                                pet.AddAndClearStack(response, false, false, fearResponse.GetPriority(), "Fear");
                             }
                         }
                         break;

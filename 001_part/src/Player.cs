@@ -300,7 +300,7 @@ public class Player : FreeObject, IInventoryHolder, IUpdateRequester
 				// Only picks up an object when the whole stack fits; partial pickups are skipped.
 				if (inventory.AcceptingItem(pickup.pickedUpItem.inventoryItem, pickup.pickupCount) >= pickup.pickupCount)
 				{
-					WorldChange change = manager.DestroyObject(objs[i].GetID(), GetID());
+					manager.DestroyObject(objs[i].GetID(), GetID());
 				}
 			}
 

@@ -513,7 +513,8 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
         // Noise must be seeded from the save's hash before any sector loads. Otherwise terrain
         // heights would come from an unseeded hash. The loop waits frame by frame until the key
         // arrives.
-        while (!Overlord.main.controller.saveSubscription.TryGetObjectKey("SNH", out int[] hash))
+        int[] hash;
+        while (!Overlord.main.controller.saveSubscription.TryGetObjectKey("SNH", out hash))
             yield return new WaitForEndOfFrame();
         Noise.SetHash(hash);
 

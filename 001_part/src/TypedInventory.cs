@@ -60,7 +60,7 @@ public class TypedInventory : Inventory, IEnumerable
         return null;
     }
 
-    public override void PushItem(InventoryItem item, int count, bool automated)
+    public override void PushItem(InventoryItem item, int count, bool automated = true)
     {
         if (stacks.ContainsKey(item))
         {

@@ -193,7 +193,8 @@ public class VRPlayerInteraction : MonoBehaviour, IViewObject, WorldController.I
     {
         // Loading waits every frame until the save holds the "SNH" key, because terrain noise must
         // be hashed before sectors load.
-        while (!Overlord.main.controller.saveSubscription.TryGetObjectKey("SNH", out int[] snh))
+        int[] snh;
+        while (!Overlord.main.controller.saveSubscription.TryGetObjectKey("SNH", out snh))
         {
             yield return new WaitForEndOfFrame();
         }

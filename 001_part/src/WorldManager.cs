@@ -1121,7 +1121,7 @@ public class WorldManager : IJobManager
 		return newObject;
 	}
 
-	public FreeObject AddNewFreeObject(int type, v3 pos, quat rot, Dictionary<string, object> nodeDictionary)
+	public FreeObject AddNewFreeObject(int type, v3 pos, quat rot, Dictionary<string, object> nodeDictionary = null)
 	{
 		PlayerSave.FreeObjectInfo info = new PlayerSave.FreeObjectInfo();
 
