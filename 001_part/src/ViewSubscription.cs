@@ -144,7 +144,7 @@ public class ViewSubscription
 	/// </summary>
 	public void SetKey(string key, object val, bool force = false)
 	{
-		var keyHash = key.GetHashCode();
+		var keyHash = KeyHash(key);
 		if (!force && data.TryGetValue(keyHash, out var oldVal) && oldVal is IDirtyable oldValDirty && !oldValDirty.IsDirty())
 		{
 			return;
@@ -173,7 +173,7 @@ public class ViewSubscription
 	/// </summary>
 	public bool TryGetStructKey<T>(string key, out T data) where T : IEquatable<T>
 	{
-		if (this.data.TryGetValue(key.GetHashCode(), out var obj))
+		if (this.data.TryGetValue(KeyHash(key), out var obj))
 		{
 			if (obj is T cast)
 			{
@@ -205,7 +205,7 @@ public class ViewSubscription
 
 	public bool TryGetObjectKey<T>(string key, out T data) where T : class
 	{
-		if (this.data.TryGetValue(key.GetHashCode(), out var obj))
+		if (this.data.TryGetValue(KeyHash(key), out var obj))
 		{
 			if (obj is T cast)
 			{
@@ -223,7 +223,7 @@ public class ViewSubscription
 
 	public object GetKey(string key)
 	{
-		if (data.TryGetValue(key.GetHashCode(), out var obj))
+		if (data.TryGetValue(KeyHash(key), out var obj))
 		{
 			return obj;
 		}
@@ -263,5 +263,19 @@ public class ViewSubscription
 	public void UnrequestViewUpdate(IViewObject viewer)
 	{
 		viewers.Remove(viewer);
+	}
+
+	/// <summary>
+	/// Keys go between processes (host, guests) as hashes, so a key's hash must be the same in every
+	/// process; string.GetHashCode changes from run to run on .NET.
+	/// </summary>
+	public static int KeyHash(string key)
+	{
+		int hash = 5381;
+		for (int i = 0; i < key.Length; i++)
+		{
+			hash = (hash * 33) ^ key[i];
+		}
+		return hash;
 	}
 }

@@ -1348,7 +1348,7 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
                             int numUpdates = updater.updates.Count;
                             // SaveTime is matched by string hash, since that is how keys are
                             // stored; the offset is server save time minus local time.
-                            int saveTimeHash = "SaveTime".GetHashCode();
+                            int saveTimeHash = ViewSubscription.KeyHash("SaveTime");
                             for (int j = 0; j < numUpdates; j++)
                             {
                                 if (updater.updates[j].key == saveTimeHash)
