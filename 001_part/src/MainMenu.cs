@@ -603,7 +603,7 @@ public class MainMenu : MonoBehaviour
             StopCoroutine(loadingCoroutine);
         if (loadingThread != null)
         {
-            loadingThread.Abort();
+            loadingThread.Join(); // .NET has no Thread.Abort (Mono did): wait for the header read instead
             loadingThread = null;
         }
 
@@ -646,7 +646,7 @@ public class MainMenu : MonoBehaviour
 
         if (loadingThread != null)
         {
-            loadingThread.Abort();
+            loadingThread.Join(); // .NET has no Thread.Abort (Mono did): wait for the header read instead
         }
 
         loadingThread = new Thread(LoadSaveHeaders);
