@@ -10,7 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Zenject;
 
-public static class GameScene
+public static partial class GameScene
 {
     static GameObject flatPlayer, vrPlayer, elevatorLine;
 

@@ -19,7 +19,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using IO = InputOutputCollider.InputOutput;
 
-public static class Prefabs
+public static partial class Prefabs
 {
     static readonly Dictionary<string, GameObject> cache = new Dictionary<string, GameObject>();
 

@@ -32,7 +32,7 @@ using Valve.VR;
 using Zenject;
 using Object = UnityEngine.Object;
 
-public static class Start
+public static partial class Start
 {
     public static ProjectContext project;
 

@@ -16,7 +16,7 @@ using Valve.VR;
 using Valve.VR.InteractionSystem;
 using Zenject;
 
-public static class TitleScene
+public static partial class TitleScene
 {
     public static void Build()
     {
