@@ -11,6 +11,7 @@
 //   hold K / release K        hold or release key K (takes effect on the next frame)
 //   axis NAME V               set an input axis ("Mouse X", "Mouse ScrollWheel"...)
 //   mouse X Y                 mouse position;  mousebutton N 0|1   mouse button N up/down
+//   click PATH                a pointer click on the UI element at PATH (see Click.cs)
 //   vr ACTION SOURCE VALUE    a SteamVR action (short name) for a source (Any, LeftHand, RightHand...):
 //                             true/false/press for a button, a float, or x,y for a 2D axis
 //   Type.Method args...       call the public method on the first active component of that type in the
@@ -163,6 +164,7 @@ public static partial class Start
                     Engine.SetAxis(string.Join(" ", t.Skip(1).Take(t.Length - 2)), Num(t[t.Length - 1])); return;
                 case "mouse": Engine.SetMousePosition(new Vector3(Num(t[1]), Num(t[2]), 0f)); return;
                 case "mousebutton": Engine.SetMouseButton(int.Parse(t[1], CultureInfo.InvariantCulture), Bool(t[2])); return;
+                case "click": Click(line.Substring(t[0].Length).Trim()); return;
                 case "vr": SetVR(t[1], (SteamVR_Input_Sources)Enum.Parse(typeof(SteamVR_Input_Sources), t[2], true), t[3]); return;
             }
             int dot = t[0].LastIndexOf('.');
