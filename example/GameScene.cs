@@ -150,6 +150,7 @@ public static partial class GameScene
         body.AddComponent<FollowObject>();
         var fps = body.AddComponent<FPSControl>();
         fps.viewer = viewer;
+        ThirdPersonRig(fps, cam);
 
         var tetra = p.AddComponent<TetraConstruct>();
         tetra.targetCamera = cam;

@@ -414,12 +414,6 @@ public class OptionWindow : MonoBehaviour
 
         options.SetInt("VSync", vsync ? 1 : 0);
 
-        prevResolution = targetResolution;
-		prevQuality = targetQuality;
-        prevFullscreen = fullscreen;
-        prevgreebles = greebles;
-        prevvsync = vsync;
-
         // Countdown has its own update, so the apply and reset buttons are not refreshed while it
         // is shown.
         SwitchState(State.Countdown);
