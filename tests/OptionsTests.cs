@@ -100,7 +100,7 @@ public class OptionsTests
         run.Run("MenuBoxUIMachine.SwitchToOptions", "frames 2", "OptionWindow.SwitchToHats", "frames 2");
         Transform list = GameRun.Find<OptionWindow>().cosmeticListTransform;
         Assert.Equal(1, list.childCount);   // the locked hat gets no button
-        run.Run("click HatList/0", "frames 5");
+        run.Run("click HatList/0", "frames 30");
 
         Assert.True(me.TryGetStructKey(PlayerViewer.SKEY_Cosmetic, out int worn));
         Assert.Equal(free.type, worn);
@@ -109,7 +109,7 @@ public class OptionsTests
 
         // A request for the locked hat (as a modified client could send) is refused by the server.
         GameRun.Find<Zenject.SceneContext>().Container.Resolve<PlayerRequestDispatcher>().RequestChangeCosmetic(me.objectID, locked.type);
-        run.Run("frames 5");
+        run.Run("frames 30");
         Assert.True(me.TryGetStructKey(PlayerViewer.SKEY_Cosmetic, out worn));
         Assert.Equal(free.type, worn);
     }

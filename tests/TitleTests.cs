@@ -107,7 +107,10 @@ public class TitleTests
 
         Assert.True(run.Logged("Loading save: save0"));
         Assert.Equal(stones, LocalPlayer.GetInventory().ItemCount(stone));
-        foreach (var o in objects)
+        var read = Overlord.main.save.freeObjects.Values.Select(o => (o.id, o.item, o.pos)).OrderBy(o => o.id).ToArray();
+        Assert.Equal(objects, read);
+        // Every object is back in the world, but seeds: they sprout or wither as time goes on.
+        foreach (var o in objects.Where(o => ItemDatabase.singleton.ItemFromType(o.item).modelObjectType != nameof(Seed)))
         {
             WorldObject loaded = Manager.GetWorldObject(o.id);
             Assert.NotNull(loaded);
