@@ -12,7 +12,7 @@ public class StartTests
         var run = new GameRun();
         run.Run("frames 60");
         Assert.True(run.Logged("[START] MainMenu: AnyKey"));
-        Assert.True(run.Logged("VR enabled: False"));
+        Assert.False(GlobalVREnabler.enabled);   // "VR enabled" is logged by the first boot of the process only
 
         run.NewWorld();
         PlayerSave save = Overlord.main.save;
