@@ -38,6 +38,7 @@ public static partial class GameScene
 
         var bindings = canvas.gameObject.AddComponent<ZenjectBinding>();
         bindings.Components = new Component[] { canvas, menuBox, canvas.GetComponentInChildren<ItemTooltip>(true), canvas.GetComponentInChildren<SelectCountUI>(true) };
+        Tools(canvas, eventSystem);
 
         // The SceneContext with its installers. PlayerInstaller sits beside it as in the scene, but
         // is not listed: its `construction` (a plain PlayerConstruction class) can't be set from a
@@ -111,6 +112,7 @@ public static partial class GameScene
         menuBox.quitButton = NavButton("Quit", nameof(MenuBoxUIMachine.SwitchToQuit));
         menuBox.topQuitButton = menuBox.quitButton.GetComponent<Button>();
         menuBox.purchaseButton = Wiring.Child<Image>(menuBox.researchPicker, "Purchase").gameObject.AddComponent<Button>();
+        MenuPages(menuBox);
 
         menuBox.movementAnimator = menuBox.gameObject.AddComponent<MovementCurveAnimator>();
         menuBox.movementAnimator.curves = new System.Collections.Generic.List<MovementCurveAnimator.CurveDefinition>
@@ -185,7 +187,9 @@ public static partial class GameScene
         prompt.AddComponent<TMProReferenceHolder>().texts = new[] { Wiring.Child<TMPro.TextMeshProUGUI>(prompt, "Text") };
         Wiring.Child<Image>(prompt, "Key").gameObject.AddComponent<ControlTypeImageMapper>();
         tetra.promptBar.prefab = prompt;
-        tetra.promptBar.parentTransform = Wiring.Child(hud, "PromptLayout").transform;   // stays active while the bar is hidden
+        // The prompt rows' layout, on a canvas of its own: it stays active while the bar, or the whole HUD
+        // (cinematic mode), is hidden.
+        tetra.promptBar.parentTransform = Wiring.Child(Wiring.Child<Canvas>(p, "PromptCanvas"), "PromptLayout").transform;
         // One tutorial block per tutorial identifier that TutorialRegistrar routes to (the "Call"
         // tutorials ring instead).
         foreach (Tutorial t in GameData.All<Tutorial>().Where(t => !t.isTip && !t.identifier.StartsWith("Call")))

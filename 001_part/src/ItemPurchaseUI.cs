@@ -59,7 +59,7 @@ public class ItemPurchaseUI : MonoBehaviour {
 			// smelt building, and every ingredient must have been seen or built. Items without a
 			// recipe only need to have been seen.
 			viewingNext = PlayerSave.ResearchedFromSub(item, saveSub);
-			if (viewingNext && materials != null) {
+			if (viewingNext && materials != null && materials.Length != 0) {
 				// This assumes smeltBuildings is non-null whenever smeltIngredients is.
 				viewingNext = System.Array.Exists(item.smeltBuildings, (r)=>{return PlayerSave.ResearchedFromSub(r, saveSub);});
 				for (int j = 0; j < materials.Length; j++) {
