@@ -3,8 +3,9 @@
 //   reference chunks, item description, inventory count, recipe row of smelt inputs and builders, back
 //   and build buttons), and beside it the item list (ItemPurchaseUI: discovered items with their recipes,
 //   each row an ItemUIInfo whose smelter icon carries a SimpleItemTooltip) with its "Items" button;
-// - the shared hover tooltip (TooltipInfo + TooltipText) on the menu canvas, and a GraphicRaycaster so
-//   the mouse reaches the menu; EventSystemManualSelectionOverride on the EventSystem (mouse vs keys);
+// - the menu box as a canvas of its own with a GraphicRaycaster (the mouse reaches its pages), the shared
+//   hover tooltip (TooltipInfo + TooltipText) on the scene canvas, EventSystemManualSelectionOverride on
+//   the EventSystem (mouse vs keys);
 // - the UserReporting page: the UserReportingScript, the object hidden while a report is created, the
 //   first selected button;
 // - developer tools: the FPS display (four digit texts each for ms and fps), the post-processing Volume
@@ -24,6 +25,10 @@ public static partial class GameScene
     /// <summary>Completes the menu box pages (called by MenuBox once the navigation bar exists).</summary>
     static void MenuPages(MenuBoxUIMachine menuBox)
     {
+        // The box is a canvas of its own (TetraConstruct carries it on the player's camera), with its
+        // raycaster so the mouse reaches its pages.
+        menuBox.gameObject.AddComponent<Canvas>();
+        menuBox.gameObject.AddComponent<GraphicRaycaster>();
         LibraryPage(menuBox);
         BugReportPage(menuBox, menuBox.uiStateMachine.transform.Find("UserReporting").gameObject);
     }
@@ -37,7 +42,9 @@ public static partial class GameScene
 
         var tooltip = Wiring.Child<TooltipInfo>(canvas, "Tooltip");
         tooltip.gameObject.AddComponent<Animator>();
-        Wiring.Child<Text>(tooltip, "Text").gameObject.AddComponent<TooltipText>();
+        Text tip = Wiring.Child<Text>(tooltip, "Text");
+        tip.raycastTarget = false;   // the tooltip under the mouse doesn't take the hover from what it describes
+        tip.gameObject.AddComponent<TooltipText>();
 
         var fps = Wiring.Child<FPSDisplay>(canvas, "FPSDisplay");
         fps.ms = new TextMeshProUGUI[4];
@@ -146,6 +153,7 @@ public static partial class GameScene
         GameObject row = ui.itemPrefab = Engine.NewPrefab("ItemRowPrefab", typeof(RectTransform));
         var ii = row.AddComponent<ItemUIInfo>();
         row.AddComponent<ItemInfoHolder>();
+        row.AddComponent<SimpleItemTooltip>();
         ii.title = Wiring.Child<Text>(row, "Title");
         ii.sprite = Wiring.Child<HexagonSprite>(row, "Icon");
         ii.description = Wiring.Child<Text>(row, "Description");
