@@ -70,7 +70,8 @@ public static partial class Prefabs
         ["PetBuilder"] = p => { Viewer<PetBuilderViewer>(p, 1f); Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back); Port(p, 1, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
         ["Elevator"] = p =>
         {
-            Viewer<SpaceElevatorViewer>(p, 2f);
+            var ev = Viewer<SpaceElevatorViewer>(p, 2f);
+            ev.itemsPerBox = 10; ev.boxConstructionOffset = Vector3.up; ev.launchTrigger = "Launch";   // the launch's crates
             Port(p, 0, IO.Input, new Vector3(0, 0.5f, 2f), Vector3.forward); Port(p, 1, IO.Input, new Vector3(2f, 0.5f, 0), Vector3.right);
             Port(p, 2, IO.Input, new Vector3(0, 0.5f, -2f), Vector3.back); Port(p, 3, IO.Input, new Vector3(-2f, 0.5f, 0), Vector3.left);
         },
