@@ -171,7 +171,10 @@ public class Player : FreeObject, IInventoryHolder, IUpdateRequester
 		bool underMaxValue = (currentUpgradeValue+upgrade.cost) < manager.GetSave().playerUpgradeMax;
 
 		if (!hasUpgrade && underMaxValue)
+		{
 			currentUpgrades.Add(upgrade.id);
+			RefreshUpgrades();
+		}
 	}
 	
 	public void RemoveUpgrade(PlayerUpgrade upgrade)
