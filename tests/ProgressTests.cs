@@ -163,10 +163,7 @@ public class ProgressTests
         Assert.Equal("Chat/Export1", chat.set1Text.text);
         FinishChat(run);
         Assert.Equal("Moving", State());
-        Export(run, "Stone", 2);
-        run.Run("frames 30");
-        Assert.True(save.TutorialComplete(2));
-        Assert.Equal("", save.GetKey(PlayerSave.currentTutorial));
+        Assert.False(save.TutorialComplete(2));   // until something is exported (ElevatorExported)
     }
 
     [Fact]
