@@ -71,7 +71,7 @@ public static partial class GameScene
         menuBox.researchPicker = Prefabs.Register(Page("ResearchPicker").AddComponent<ResearchPicker>());
         menuBox.researchPicker.researchPrefab = UIPrefab<ResearchDisplay>("ResearchDisplayPrefab", typeof(Button));
         menuBox.researchDisplay = Prefabs.Register(Wiring.Child<ResearchDisplay>(menuBox.researchPicker, "CurrentResearch"));
-        Page("Online");
+        OnlinePage(menuBox, Page("Online"));
         menuBox.chatWindow = Prefabs.Register(Page("Chat").AddComponent<ChatUI>());
         menuBox.chatWindow.nextButton = Wiring.Child<Image>(menuBox.chatWindow, "NextButton");
         menuBox.chatWindow.textSpeed = 60;   // characters per second

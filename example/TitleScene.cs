@@ -101,6 +101,7 @@ public static partial class TitleScene
         // LobbyBrowser
         GameObject lobbies = menu.lobbyUIParent = Panel(m, "LobbyBrowser");
         menu.lobbyList = Wiring.Child<RectTransform>(lobbies, "LobbyList");
+        ((RectTransform)menu.lobbyList).anchoredPosition = new Vector2(0f, 200f);   // the list sits above the Back button
         menu.noFriendsView = Text(lobbies.transform, "NoFriends", "No friends are playing").gameObject;
         menu.lobbyBackButton = Btn(lobbies, "Back", menu, nameof(MainMenu.ShowTopLevel)).gameObject;
         GameObject lobbyButton = ButtonPrefab("LobbyButton", "FriendName");
