@@ -20,7 +20,7 @@
 //                             `Type.Property value` sets a property
 //   # comment                 ignored
 // Commands log nothing of their own except errors. The start reports each scene it loads, and after each
-// frame the item database once the title screen is up, and every change of MainMenu's state and of the shown OptionWindow's page ("[START] ..." lines).
+// frame the item database once the title screen is up, and every change of MainMenu's state (with the error text on ErrorPopup) and of the shown OptionWindow's page ("[START] ..." lines).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -134,7 +134,7 @@ public static partial class Start
         if (s_Menu != null && s_Menu.currentState != s_MenuState)
         {
             s_MenuState = s_Menu.currentState;
-            Debug.Log("[START] MainMenu: " + s_MenuState);
+            Debug.Log("[START] MainMenu: " + s_MenuState + (s_MenuState == MainMenu.State.ErrorPopup && s_Menu.errorText != null ? " " + s_Menu.errorText.text : ""));
         }
         if (s_Options != null && !s_Options.isActiveAndEnabled) s_OptionsState = OptionWindow.State.NumMenuStates;
         else if (s_Options != null && s_Options.currentState != s_OptionsState)

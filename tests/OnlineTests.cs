@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using UnityEngine;
 using Xunit;
 
 // Issue 19: jobs 11 (host online) and 12 (join a friend), run as two processes of the program
@@ -92,12 +93,52 @@ public partial class OnlineTests
         "MainMenu.set_newSaveName Shared World", "MainMenu.LoadNew", "frames 300",
     };
 
+    /// <summary>Return presses that take a player who just came in through the opening chat.</summary>
+    static readonly string[] ThroughTheOpeningChat = Enumerable.Range(0, 5).SelectMany(_ => new[] { "wait 0.5", "key Return", "frames 5" }).ToArray();
+
     /// <summary>A host in a new world that made a lobby from the Online page; returns the lobby id.</summary>
     static Peer Host(string steamDir, out string lobby)
     {
         var host = new Peer(steamDir, 1001, "Hosty");
         host.Send(NewWorld).Send("MenuBoxUIMachine.SwitchToOnline", "LobbyMakerUI.MakeLobby", "wait 0.5");
-        lobby = host.WaitFor("Connected to lobby as server: ").Split(": ")[1].Trim();
+        lobby = new string(host.WaitFor("Connected to lobby as server: ").Split(": ")[1].TakeWhile(char.IsDigit).ToArray());
         return host;
+    }
+
+    /// <summary>Input lines of a left click at a screen point.</summary>
+    static string[] ClickAt(int x, int y) => new[] { $"mouse {x} {y}", "frames 2", "mousebutton 0 1", "frames 1", "mousebutton 0 0", "frames 2" };
+
+    /// <summary>The host's save, as its Steam stand-in keeps it in remote storage.</summary>
+    static PlayerSave HostSave(string steamDir)
+    {
+        GameData.LoadDatabase();
+        using (var f = File.OpenRead(Path.Combine(steamDir, "1001", "remote", "save0.save")))
+            return PlayerSave.LoadFromStream(f);
+    }
+
+    // Job 11: the host makes a lobby from the Online page and invites; a guest who connects gets a
+    // player of its own that moves as the guest walks; the guest leaving drops it.
+    [Fact]
+    public void HostMakesALobbyServesAGuestAndDropsItWhenItLeaves()
+    {
+        string steam = SteamDir();
+        using var host = Host(steam, out string lobby);
+        host.Send("wait 30");
+
+        using (var guest = new Peer(steam, 1002, "Guesty", "connect_lobby", lobby))
+        {
+            guest.Send("frames 30", "wait 3").Send(ThroughTheOpeningChat).Send("hold W", "wait 1", "release W", "wait 1");
+            host.WaitFor("User 1002 connection accepted");
+            host.WaitFor("New player request from 1002");
+            host.WaitFor("to client 1002");
+            guest.Quit();
+        }
+        host.WaitFor("Removing disconnected client1002");
+        host.Quit();
+
+        PlayerSave save = HostSave(steam);
+        PlayerSave.FreeObjectInfo Body(string client) => save.freeObjects[save.previousClients.Single(c => c.clientID == client).playerIDs[0]];
+        Vector3 hostPos = Body("local").pos, guestPos = Body("1002").pos;
+        Assert.True(Vector3.Distance(hostPos, guestPos) > 1f, "the guest's player should have walked away from the host's: " + hostPos + " " + guestPos);
     }
 }
