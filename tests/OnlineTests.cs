@@ -45,8 +45,28 @@ public partial class OnlineTests
 
         public Peer Send(params string[] input)
         {
-            foreach (string l in input) process.StandardInput.WriteLine(l);
-            process.StandardInput.Flush();
+            lock (process)
+            {
+                foreach (string l in input) process.StandardInput.WriteLine(l);
+                process.StandardInput.Flush();
+            }
+            return this;
+        }
+
+        Thread pacer;
+        volatile bool pacing;
+
+        /// <summary>Keeps the program running frames at real-time pace (a `wait 0.25` line every
+        /// quarter second) until Quit, so it answers the other peer whenever that one needs it.</summary>
+        public Peer KeepRunning()
+        {
+            pacing = true;
+            pacer = new Thread(() => { while (pacing)
+            {
+                try { Send("wait 0.25"); } catch (Exception e) when (e is IOException || e is InvalidOperationException) { return; }
+                Thread.Sleep(250);
+            } }) { IsBackground = true };
+            pacer.Start();
             return this;
         }
 
@@ -73,13 +93,16 @@ public partial class OnlineTests
         /// <summary>Ends the input (the program then quits as the app does) and waits for the exit.</summary>
         public void Quit(double seconds = 30)
         {
-            process.StandardInput.Close();
+            pacing = false;
+            pacer?.Join();
+            lock (process) process.StandardInput.Close();
             Assert.True(process.WaitForExit(TimeSpan.FromSeconds(seconds)), name + " did not exit");
             process.WaitForExit();
         }
 
         public void Dispose()
         {
+            pacing = false;
             if (!process.HasExited) { try { process.Kill(true); } catch (InvalidOperationException) { } }
             process.Dispose();
         }
@@ -123,7 +146,7 @@ public partial class OnlineTests
     {
         string steam = SteamDir();
         using var host = Host(steam, out string lobby);
-        host.Send("wait 30");
+        host.KeepRunning();
 
         using (var guest = new Peer(steam, 1002, "Guesty", "connect_lobby", lobby))
         {
@@ -140,5 +163,31 @@ public partial class OnlineTests
         PlayerSave.FreeObjectInfo Body(string client) => save.freeObjects[save.previousClients.Single(c => c.clientID == client).playerIDs[0]];
         Vector3 hostPos = Body("local").pos, guestPos = Body("1002").pos;
         Assert.True(Vector3.Distance(hostPos, guestPos) > 1f, "the guest's player should have walked away from the host's: " + hostPos + " " + guestPos);
+    }
+
+    // Job 12: the guest's lobby browser lists the friend's lobby; a click joins it, the game scene
+    // loads as a client that is sent the host's world; the host quitting ends the guest's game with
+    // the ServerShutdown error.
+    [Fact]
+    public void GuestJoinsFromTheLobbyBrowserAndIsSentBackWhenTheHostQuits()
+    {
+        string steam = SteamDir();
+        using var host = Host(steam, out string lobby);
+        host.KeepRunning();
+        using var guest = new Peer(steam, 1002, "Guesty");
+        // The lobby list sits 200 units above the Back button (example/TitleScene.cs).
+        guest.Send("frames 30", "key Space", "frames 10", "MainMenu.ShowLobbyBrowser", "frames 5").Send(ClickAt(0, 200)).Send("wait 3");
+        guest.WaitFor("Loading scene AutomationGame");
+        guest.WaitFor("Requesting new player from server 1001");
+        host.WaitFor("New player request from 1002");
+        host.WaitFor("to client 1002");   // the objects near the guest's player go out as Create commands
+        guest.WaitFor("Player made: Player(Clone)");   // the host's body, made from a Create command
+        Assert.False(guest.Wrote("Lobby gameserver not found"));
+
+        host.Quit();
+        guest.Send("wait 2");
+        guest.WaitFor("Server requested disconnect");
+        guest.WaitFor("[START] MainMenu: ErrorPopup Errors/ServerShutdown");
+        guest.Quit();
     }
 }
