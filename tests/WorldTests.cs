@@ -12,11 +12,21 @@ public class WorldTests
     static Dictionary<ulong, ViewSubscription> ClientObjects => Wiring.Get<Dictionary<ulong, ViewSubscription>>(Controller, "clientSubscriptions");
     static string State => Wiring.Get<object>(GameRun.Find<TetraConstruct>(), "currentState").ToString();
 
+    /// <summary>Runs until the loading screen is gone: it waits for the sectors generated on worker
+    /// threads, which take longer than the frames of NewWorld when the machine is busy.</summary>
+    static GameRun Entered(GameRun run) => Until(run, () => State != "Loading").Run("frames 30");
+
+    static GameRun Until(GameRun run, System.Func<bool> done)
+    {
+        for (int i = 0; i < 120 && !done(); i++) run.Run("wait 0.25");
+        return run;
+    }
+
     /// <summary>A new world, with its opening chat read through with the confirm key.</summary>
     static GameRun WalkingInANewWorld()
     {
-        var run = new GameRun().NewWorld();
-        for (int i = 0; i < 10 && State == "ChatUI"; i++) run.Run("key Space", "wait 0.3");
+        var run = Entered(new GameRun().NewWorld());
+        for (int i = 0; i < 12 && State == "ChatUI"; i++) run.Run("key Space", "frames 30");
         Assert.Equal("Moving", State);
         return run;
     }
@@ -25,7 +35,7 @@ public class WorldTests
     [Fact]
     public void EnteringSeedsTheNoiseFromTheSaveClearsTheLoadingScreenAndOpensTheChatUntilAPetIsPetted()
     {
-        var run = new GameRun().NewWorld();
+        var run = Entered(new GameRun().NewWorld());
         var tetra = GameRun.Find<TetraConstruct>();
         PlayerSave save = Overlord.main.save;
         Assert.True(Controller.saveSubscription.TryGetObjectKey("SNH", out int[] hash));
@@ -39,7 +49,7 @@ public class WorldTests
         Assert.Equal(Controller.localPlayerSubscription.pos, (v3)fps.transform.position);
 
         save.SetKey("PetPetted", "1");
-        run.Run("MenuBoxUIMachine.QuitToMenu", "frames 60").LoadFirstSave();
+        Entered(run.Run("MenuBoxUIMachine.QuitToMenu", "frames 60").LoadFirstSave());
         Assert.Equal("Moving", State);
         Assert.False(GameRun.Find<TetraConstruct>().introForeground.activeSelf);
     }
@@ -73,7 +83,7 @@ public class WorldTests
         run.Run("MenuBoxUIMachine.QuitToMenu", "frames 60");
         PlayerSave saved = PlayerSave.Load("save0");
         Assert.True(Vector3.Distance(end, saved.freeObjects[id].pos.vector3) < 0.05f);
-        run.LoadFirstSave();
+        Entered(run.LoadFirstSave());
         Assert.True(Vector3.Distance(end, GameRun.Find<FPSControl>().transform.position) < 0.05f);
     }
 
@@ -90,7 +100,8 @@ public class WorldTests
         Assert.All(save.nodeSectors.Values, s => Assert.NotEmpty(s.generatedFree));
         int[] far = save.nodeSectors["(1, -1)"].generatedFree.Select(f => f.item).ToArray();
 
-        run.Run("hold LeftShift", "hold W", "frames 540", "release W", "release LeftShift", "frames 700");   // ~130 units north
+        run.Run("hold LeftShift", "hold W", "frames 540", "release W", "release LeftShift", "frames 660");   // ~130 units north
+        Until(run, () => save.nodeSectors.ContainsKey("(1, 1)") && !save.nodeSectors.ContainsKey("(1, -1)"));
         Assert.Equal(1, WorldManager.SectorIndex(Manager.GetWorldObject(Controller.localPlayerSubscription.objectID).GetPos()).y);
         Assert.Contains("(0, 1)", save.nodeSectors.Keys);
         Assert.Contains("(1, 1)", save.nodeSectors.Keys);
@@ -99,17 +110,30 @@ public class WorldTests
         Assert.Contains("(0, 0)", save.nodeSectors.Keys);
         Assert.Empty(Manager.GetSectorFreeObjects(new Vector2i(1, -1)));
         Assert.DoesNotContain(ClientObjects.Values, s => WorldManager.SectorIndex(s.pos) == new Vector2i(1, -1));
+
+        // The client's terrain meshes follow the player: its sector and the four beside it are
+        // loaded, those left more than two sectors behind are unloaded.
+        var tetra = GameRun.Find<TetraConstruct>();
+        var loaded = Wiring.Get<List<Vector2i>>(Wiring.Get<AsyncSectorLoader>(tetra, "sectorLoader"), "loadedSectors");
+        Assert.Subset(loaded.ToHashSet(), new[] { new Vector2i(0, 1), new Vector2i(-1, 1), new Vector2i(1, 1), new Vector2i(0, 0), new Vector2i(0, 2) }.ToHashSet());
+        Assert.DoesNotContain(new Vector2i(1, -1), loaded);
+        Assert.All(loaded, v => Assert.True(v.x * v.x + (v.y - 1) * (v.y - 1) <= 4));
+        // So does the biome art: 5x5 chunks of 50 units around it, each its biome's particles.
+        var chunks = Wiring.Get<Dictionary<Unity.Mathematics.int2, GameObject>>(Wiring.Get<BiomeArtGenerator>(tetra, "biomeArtGenerator"), "loadedChunks");
+        Assert.Equal(25, chunks.Count);
+        Assert.All(chunks.Values, c => Assert.True(c.activeSelf && c.name.Contains("Particles")));
     }
 
     // Job 13
     [Fact]
     public void EveryObjectSentToTheClientHasAViewerFromItsPrefabThatFollowsItAndGoesWithIt()
     {
-        var run = new GameRun().NewWorld();
+        var run = Entered(new GameRun().NewWorld());
         var client = ClientObjects;
         ulong player = Controller.localPlayerSubscription.objectID;
-        var sent = new[] { new Vector2i(0, -1), new Vector2i(1, -1), new Vector2i(0, 0) }
-            .SelectMany(s => Manager.GetSectorFreeObjects(s)).ToList();
+        var local = Wiring.Get<System.Collections.IList>(Controller, "clients")[0];
+        var sent = Wiring.Get<HashSet<Vector2i>>(local, "sentSectors").SelectMany(s => Manager.GetSectorFreeObjects(s)).ToList();
+        Assert.Contains(sent, o => o.item == ItemDatabase.singleton.elevatorItem);
         Assert.Equal(sent.Select(o => o.GetID()).OrderBy(i => i), client.Keys.OrderBy(i => i));
         foreach (FreeObject obj in sent.Where(o => o.GetID() != player))
         {
@@ -119,6 +143,12 @@ public class WorldTests
             Assert.StartsWith(obj.item.prefab.name, view.representing.name);
             Assert.True((obj.GetPos() - view.pos).magnitude < 0.5f);   // pets may have taken a step since the last update
         }
+
+        // Deposits show one of their prefab's looks, chosen by the object's id.
+        var stone = client.Values.Select(v => v.representing.GetComponent<MeshGroupInstantiater>()).First(v => v != null);
+        Assert.Contains(stone.target.sharedMesh, stone.options);
+        var ore = client.Values.Select(v => v.representing.GetComponent<PrefabGroupInstantiator>()).First(v => v != null);
+        Assert.Contains(ore.options, o => ore.transform.Cast<Transform>().Any(c => c.name == o.name + "(Clone)"));
 
         // Pets walk about on the server; their viewers' subscriptions follow.
         var pet = sent.OfType<BasicPet>().First();
@@ -139,7 +169,7 @@ public class WorldTests
     [Fact]
     public void APredictionIsClaimedByTheCreateCarryingItsKeyAndAnUnclaimedOneTimesOut()
     {
-        var run = new GameRun().NewWorld();
+        var run = Entered(new GameRun().NewWorld());
         var tetra = GameRun.Find<TetraConstruct>();
         var requests = Wiring.Get<PlayerRequestDispatcher>(tetra, "requests");
         ulong player = Controller.localPlayerSubscription.objectID;
