@@ -5,8 +5,12 @@ using Xunit;
 
 // Issue 13: entering the world, walking, the world's generation and streaming around the player,
 // and the replication of the server's objects to the local client's viewers.
-public class WorldTests
+public class WorldTests : System.IDisposable
 {
+    // GlobalVREnabler reads the command line once per process; the next test's boot (StartTests
+    // checks its log line) must find it as a fresh process does.
+    public void Dispose() => typeof(GlobalVREnabler).GetField("setup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+
     static WorldController Controller => Overlord.main.controller;
     static WorldManager Manager => Wiring.Get<WorldManager>(Controller, "manager");
     static Dictionary<ulong, ViewSubscription> ClientObjects => Wiring.Get<Dictionary<ulong, ViewSubscription>>(Controller, "clientSubscriptions");
@@ -75,6 +79,8 @@ public class WorldTests
 
         run.Run("hold Space", "frames 60", "release Space", "frames 60");   // up
         Assert.InRange(Above(fps.transform.position), startHeight + 3f, startHeight + 7f);
+        run.Run("hold LeftControl", "frames 180", "release LeftControl", "frames 60");   // down, to the lowest height (1)
+        Assert.InRange(Above(fps.transform.position), 0.8f, 1.3f);
         run.Run("hold LeftShift", "hold D", "frames 60", "release D", "release LeftShift", "frames 60");   // sprint right
         Assert.InRange(fps.transform.position.x - walked.x, 12f, 17f);
         Vector3 end = fps.transform.position;
