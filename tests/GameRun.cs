@@ -16,6 +16,8 @@ sealed class GameRun
     {
         Engine.Reset();
         GameData.Reload();
+        // GlobalVREnabler reads the command line once per process: each run boots as a new process.
+        typeof(GlobalVREnabler).GetField("setup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
         this.dataPath = dataPath ?? Directory.CreateTempSubdirectory("game").FullName;
         Engine.persistentDataPath = this.dataPath;
         Engine.onLog += (type, text) => log.Add(text);
@@ -35,14 +37,26 @@ sealed class GameRun
     public GameRun NewWorld(string title = "Test World", int frames = 300)
     {
         return Run("frames 30", "key Space", "frames 10", "MainMenu.ShowSaves", "wait 0.3",
-            "MainMenu.SwitchState NewSave", "MainMenu.set_newSaveName " + title, "MainMenu.LoadNew", "frames " + frames);
+            "MainMenu.SwitchState NewSave", "MainMenu.set_newSaveName " + title, "MainMenu.LoadNew", "frames " + frames).Entered();
     }
 
     /// <summary>Title screen, any key, the saves list, then loads the first save listed.</summary>
     public GameRun LoadFirstSave(int frames = 300)
     {
         return Run("frames 30", "key Space", "frames 10", "MainMenu.ShowSaves", "wait 0.3",
-            "MainMenu.ShowSave 0", "MainMenu.Load 0", "frames " + frames);
+            "MainMenu.ShowSave 0", "MainMenu.Load 0", "frames " + frames).Entered();
+    }
+
+    /// <summary>Waits (in real time, 30 s at most) while the flat player's loading screen is up: the
+    /// sectors are generated on worker threads, which a busy machine makes slower than the frames.</summary>
+    GameRun Entered()
+    {
+        for (int i = 0; i < 120 && Find<TetraConstruct>() is TetraConstruct player
+            && Wiring.Get<object>(player, "currentState").ToString() == "Loading"; i++)
+        {
+            Run("wait 0.25");
+        }
+        return this;
     }
 
     public bool Logged(string text) => log.Any(l => l.Contains(text));
