@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+// Issue 15: miners, smelters, factories and the pet assembler, moving items, inspecting and driving
+// machines, the collector robot and farming, run from the title screen as the start joins them. The
+// player places what the job is about through its own requests (PlayerRequestDispatcher); what the job
+// only needs nearby is put in the world with the server's own WorldManager.AddNewFreeObject.
+public class MachineTests
+{
+    readonly ITestOutputHelper output;
+    public MachineTests(ITestOutputHelper output) { this.output = output; }
+
+    static WorldManager Manager => Wiring.Get<WorldManager>(Overlord.main.controller, "manager");
+    static ulong PlayerID => Overlord.main.controller.localPlayerSubscription.objectID;
+    static Player LocalPlayer => (Player)Manager.GetWorldObject(PlayerID);
+    static PlayerRequestDispatcher Requests => Wiring.Get<PlayerRequestDispatcher>(GameRun.Find<MenuBoxUIMachine>(), "requests");
+    static Item ItemNamed(string name) => GameData.Get<Item>(name);
+    static int Count(Inventory inv, string item) => inv.ItemCount(ItemNamed(item).inventoryItem);
+
+    static v3 Ground(float x, float z) => new v3(x, TetraConstruct.HeightFuncSafe(new v3(x, 0, z)), z);
+    /// <summary>A ground spot `ahead` units in front of the player (who faces +z in a new world).</summary>
+    static v3 Ahead(float ahead, float side = 0) { v3 p = LocalPlayer.GetPos(); return Ground(p.x + side, p.z + ahead); }
+
+    /// <summary>A new world with the opening chat read through (Confirm), walking.</summary>
+    static GameRun NewWorld()
+    {
+        var run = new GameRun();
+        run.NewWorld();
+        var tetra = GameRun.Find<TetraConstruct>();
+        for (int i = 0; i < 8 && !Wiring.Get<object>(tetra, "currentState").ToString().Equals("Moving"); i++)
+            run.Run("key Return", "frames 90");
+        return run;
+    }
+
+    /// <summary>Turns the camera (Mouse Y) until it looks at the target, as a player does.</summary>
+    static void Aim(GameRun run, Vector3 target)
+    {
+        Transform cam = GameRun.Find<TetraConstruct>().targetCamera.transform;
+        for (int i = 0; i < 400; i++)
+        {
+            Vector3 d = (target - cam.position).normalized;
+            float want = -Mathf.Asin(d.y) * Mathf.Rad2Deg, have = -Mathf.Asin(cam.forward.y) * Mathf.Rad2Deg;
+            if (Mathf.Abs(want - have) < 1f) break;
+            run.Run("axis Mouse Y " + (want > have ? "-0.5" : "0.5"), "frames 1");
+        }
+        run.Run("axis Mouse Y 0", "frames 1");
+    }
+
+    /// <summary>Looks at the object and presses Interact (F): the inspector its model type names opens.</summary>
+    static void Inspect(GameRun run, WorldObject obj)
+    {
+        Aim(run, (Vector3)obj.GetPos() + Vector3.up);
+        run.Run("key F", "frames 10");
+    }
+
+    // ---- job 26 ---------------------------------------------------------------------------------
+    [Fact]
+    public void AMinerByADepositFillsItsCrateUntilTheDepositIsReplacedAndTakeEmptiesIt()
+    {
+        var run = NewWorld();
+        v3 veinPos = Ahead(5);
+        FreeObject vein = Manager.AddNewFreeObject(ItemNamed("OreVein").type, veinPos, new quat(0, 0, 0, 1));
+        Assert.Equal(1, Count(LocalPlayer.inventory, "Miner"));
+        Requests.RequestBuild(PlayerID, ItemNamed("Miner").type, (Vector3)Ahead(3), 0f);
+        run.Run("frames 5");
+        Assert.Equal(0, Count(LocalPlayer.inventory, "Miner"));
+        var miner = Manager.GetNearbyObjects(Ahead(3), 1, o => o is Miner).OfType<Miner>().Single();
+        Assert.Equal(3, miner.resourcesRemaining);
+        Assert.Equal(60f, miner.ProductionRate());
+
+        Inspect(run, miner);
+        var menu = GameRun.Find<MenuBoxUIMachine>();
+        var ui = GameRun.Find<MinerUI>();
+        Assert.Equal(MenuBoxUIMachine.State.Inventory, menu.currentState);
+        Assert.True(ui.isActiveAndEnabled);
+        Assert.Equal("60", ui.rateText.text);
+
+        run.Run("frames 200");   // two ores at one a second fill the crate of two
+        Assert.Equal(2, Count(miner.GetInventory(), "Ore"));
+        Assert.Equal("1", ui.remainingText.text);
+        Assert.Equal("2/2", ui.inMinerCountText.text);
+        run.Run("frames 120");             // full: the last ore waits
+        Assert.Equal(1, miner.resourcesRemaining);
+
+        int before = Count(LocalPlayer.inventory, "Ore");
+        run.Run("MinerUI.Take", "frames 5");
+        Assert.Equal(before + 2, Count(LocalPlayer.inventory, "Ore"));
+        Assert.Equal((before + 2).ToString(), ui.playerCount.text);
+
+        run.Run("frames 150");             // the last ore: the vein is used up and leaves a stone deposit
+        Assert.True(vein.deleteFlag);
+        Assert.Equal(1, Count(miner.GetInventory(), "Ore"));
+        Assert.Contains(Manager.GetNearbyObjects(veinPos, 0.5f, o => !o.deleteFlag), o => o.item == ItemNamed("StoneDeposit"));
+        Assert.Equal(0, miner.resourcesRemaining);
+        Assert.False(ui.sideBarParent.activeSelf);
+    }
+}
