@@ -91,6 +91,7 @@ public static partial class GameScene
         menuBox.unbuilderUI = Panel<UnbuilderUI>("Unbuilder");
         menuBox.minerUI = Panel<MinerUI>("Miner");
         menuBox.spaceElevatorUI = Panel<SpaceElevatorUI>("SpaceElevator");
+        MachinePanels(menuBox);
         menuBox.inventoryStates.uis = Children(inventory);
         menuBox.uiStateMachine.uis = Children(menuBox.uiStateMachine.gameObject);
         foreach (GameObject page in menuBox.uiStateMachine.uis.Concat(menuBox.inventoryStates.uis)) page.SetActive(false);

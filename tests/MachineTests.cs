@@ -98,4 +98,50 @@ public class MachineTests
         Assert.Equal(0, miner.resourcesRemaining);
         Assert.False(ui.sideBarParent.activeSelf);
     }
+
+    /// <summary>A pointer press on a UI element with Shift held (ItemButton moves its whole stack across).</summary>
+    static void ShiftClick(GameRun run, Component target)
+    {
+        run.Run("hold LeftShift", "frames 1");
+        UnityEngine.EventSystems.ExecuteEvents.Execute(target.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        run.Run("release LeftShift", "frames 5");
+    }
+
+    static T Put<T>(string item, v3 pos) where T : WorldObject => (T)(WorldObject)Manager.AddNewFreeObject(ItemNamed(item).type, pos, new quat(0, 0, 0, 1));
+
+    // ---- job 27 ---------------------------------------------------------------------------------
+    [Fact]
+    public void ASmelterSmeltsOreIntoMetalBarsAndCountsTheBuiltItem()
+    {
+        var run = NewWorld();
+        var smelter = Put<Smelter>("Smelter", Ahead(3));
+        LocalPlayer.inventory.PushItem(ItemNamed("Ore").inventoryItem, 5, true);
+        Inspect(run, smelter);
+        var ui = GameRun.Find<SmelterUI>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        Assert.Equal(ItemNamed("Smelter").displayName, ui.title.text);
+
+        // The player moves ore in (the move an item slot's shift-click asks for): the empty smelter takes one,
+        // then makes its input stack the recipe's (2 ore) size twice and its output the recipe's batch.
+        string ore = WorldManager.inventoryItemMovePrefix + ItemNamed("Ore").type;
+        Requests.RequestInventoryMove(PlayerID, PlayerID, smelter.GetID(), ore);
+        run.Run("frames 10");
+        Assert.Equal(4, Count(LocalPlayer.inventory, "Ore"));
+        Requests.RequestInventoryMove(PlayerID, PlayerID, smelter.GetID(), ore);
+        run.Run("frames 10");
+        Assert.Equal(1, Count(LocalPlayer.inventory, "Ore"));
+        run.Run("frames 60");   // one smelt of 3 ticks; the output holds one batch, so the next waits
+        Assert.Equal(1, smelter.inputOutput.outputs[0].Count());
+        Assert.Equal(2, smelter.inputOutput.inputs[0].Count());
+        Assert.True(Overlord.main.save.ItemBuilt(ItemNamed("MetalBar")));
+        ItemButton outputSlot = ui.outputInventoryParent.GetComponentsInChildren<ItemButton>().Single();
+        Assert.Equal("1", outputSlot.texts[0].text);
+
+        // shift-click on the output slot takes the bar; the smelter goes on with the rest
+        ShiftClick(run, outputSlot);
+        Assert.Equal(1, Count(LocalPlayer.inventory, "MetalBar"));
+        run.Run("frames 60");
+        Assert.Equal(1, smelter.inputOutput.outputs[0].Count());
+        Assert.Equal(0, smelter.inputOutput.inputs[0].Count());
+    }
 }
