@@ -67,7 +67,12 @@ public static partial class Prefabs
         ["Miner"] = p => { Viewer<MinerViewer>(p, 1f); Port(p, 0, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
         ["Smelter"] = p => { Viewer<SmelterViewer>(p, 1f); Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back); Port(p, 1, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
         ["Factory"] = p => { Viewer<FactoryViewer>(p, 1f); Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back); Port(p, 1, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
-        ["PetBuilder"] = p => { Viewer<PetBuilderViewer>(p, 1f); Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back); Port(p, 1, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
+        ["PetBuilder"] = p =>
+        {
+            // one centrifuge kind (a blank part) for every ingredient
+            Viewer<PetBuilderViewer>(p, 1f).pairs = new[] { new PetBuilderViewer.CentrifugeItemPair { items = new List<Item>(), prefab = Get("Blank/Centrifuge"), width = 0.5f } };
+            Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back); Port(p, 1, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward);
+        },
         ["Elevator"] = p =>
         {
             Viewer<SpaceElevatorViewer>(p, 2f);

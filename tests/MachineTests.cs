@@ -144,4 +144,60 @@ public class MachineTests
         Assert.Equal(1, smelter.inputOutput.outputs[0].Count());
         Assert.Equal(0, smelter.inputOutput.inputs[0].Count());
     }
+
+    // ---- job 28 ---------------------------------------------------------------------------------
+    [Fact]
+    public void AFactorySetFromItsRecipePickerMakesGearsFromWhatThePlayerAdds()
+    {
+        var run = NewWorld();
+        var factory = Put<ItemFactory>("Factory", Ahead(3));
+        LocalPlayer.inventory.PushItem(ItemNamed("MetalBar").inventoryItem, 3, true);
+        Inspect(run, factory);
+        var ui = GameRun.Find<FactoryUI>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        Assert.DoesNotContain(ui.input1Buttons, b => b.activeSelf);
+
+        run.Run("FactoryUI.FillRecipePicker", "frames 2");
+        Assert.Single(ui.recipePicker.listParent.GetComponentsInChildren<ItemDisplay>());   // only the gear is made here
+        run.Run("RecipePicker.Pick 0", "frames 20");
+        Assert.Equal(ItemNamed("Gear"), factory.producing);
+        Assert.Equal(ItemNamed("Gear").displayName, ui.outputTitle.text);
+
+        // Add: the count window offers what fits (2 bars, 4 stones) and moves the chosen count
+        run.Run("FactoryUI.AddInput 0", "frames 2", "SelectCountUI.currentCount 2", "SelectCountUI.OnClick", "frames 20");
+        run.Run("FactoryUI.AddInput 1", "frames 2", "SelectCountUI.currentCount 4", "SelectCountUI.OnClick", "frames 20");
+        Assert.Equal(1, Count(LocalPlayer.inventory, "MetalBar"));
+        Assert.Equal(16, Count(LocalPlayer.inventory, "Stone"));
+        Assert.True(factory.currentlyWorking);      // one batch started: its ingredients are taken
+        Assert.Equal(1, factory.GetInventory().ItemCount(ItemNamed("MetalBar").inventoryItem));
+
+        run.Run("frames 500");                      // two batches of 4 s
+        Assert.Equal(2, ((InputOutputInventory)factory.GetInventory()).outputs[0].Count());
+        Assert.Equal("2", ui.outputCount.text);
+        run.Run("FactoryUI.TakeOutput 0", "frames 20");
+        Assert.Equal(2, Count(LocalPlayer.inventory, "Gear"));
+    }
+
+    [Fact]
+    public void APetAssemblerBuildsAPetFromItsParts()
+    {
+        var run = NewWorld();
+        Overlord.main.save.GiveResearch(GameData.Get<ResearchNode>("Petting"));
+        var builder = Put<PetBuilder>("PetBuilder", Ahead(3));
+        LocalPlayer.inventory.PushItem(ItemNamed("Gear").inventoryItem, 1, true);
+        LocalPlayer.inventory.PushItem(ItemNamed("Carrot").inventoryItem, 2, true);
+        Inspect(run, builder);
+        var ui = GameRun.Find<FactoryUI>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        run.Run("FactoryUI.FillRecipePicker", "frames 2", "RecipePicker.Pick 0", "frames 20");
+        Assert.Equal(ItemNamed("Blob"), builder.producing);
+        Assert.DoesNotContain(ui.outputButtons, b => b.activeSelf);   // a pet assembler's output is not taken by hand
+
+        run.Run("FactoryUI.AddInput 0", "frames 20");             // one gear fits: moved without the count window
+        run.Run("FactoryUI.AddInput 1", "frames 2", "SelectCountUI.currentCount 2", "SelectCountUI.OnClick", "frames 20");
+        int pets = Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet).Count;
+        run.Run("frames 400");                                  // 5 s to build, then the pet walks out
+        Assert.Equal(pets + 1, Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet).Count);
+        Assert.Equal(0, builder.GetInventory().ItemCount(ItemNamed("Blob").inventoryItem));
+    }
 }
