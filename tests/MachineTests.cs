@@ -200,4 +200,40 @@ public class MachineTests
         Assert.Equal(pets + 1, Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet).Count);
         Assert.Equal(0, builder.GetInventory().ItemCount(ItemNamed("Blob").inventoryItem));
     }
+
+    // ---- job 40 ---------------------------------------------------------------------------------
+    [Fact]
+    public void ASeedPlacesItsPlantOnAFreeSpotAndThePlantGrowsIntoACarrot()
+    {
+        var run = NewWorld();
+        v3 free = Ahead(12), blocked = Ahead(12, 6);      // out of the player's pickup reach
+        Put<Crate>("Box", blocked);
+        Put<Seed>("CarrotSeed", free);
+        Put<Seed>("CarrotSeed", blocked);
+        Func<v3, string, int> At = (pos, item) => Manager.GetNearbyObjects(pos, 0.2f, o => !o.deleteFlag && o.item == ItemNamed(item)).Count;
+
+        Engine.frameTime = 0.1f;                          // game time goes faster; ticks stay at 10 Hz
+        try
+        {
+            run.Run("frames 45");                          // not yet: a seed plants after 5 s (plus up to 3%)
+            Assert.Equal(1, At(free, "CarrotSeed"));
+            run.Run("frames 15");
+            Assert.Equal(0, At(free, "CarrotSeed"));
+            Assert.Equal(0, At(blocked, "CarrotSeed"));
+            Assert.Equal(1, At(free, "CarrotSprout"));
+            Assert.Equal(0, At(blocked, "CarrotSprout"));   // the box is in the way: nothing grows there
+            var sprout = Manager.GetNearbyObjects(free, 0.2f, o => o is Vegetable).Single();
+            Assert.IsType<VegetableViewer>(FindViewer(sprout));
+
+            run.Run("frames 320");                         // the sprout's 30 s: it becomes a carrot
+            Assert.True(sprout.deleteFlag);
+            Assert.Equal(0, At(free, "CarrotSprout"));
+            Assert.Equal(1, At(free, "Carrot"));
+            Assert.True(((Vegetable)Manager.GetNearbyObjects(free, 0.2f, o => o is Vegetable).Single()).Harvestable());
+        }
+        finally { Engine.frameTime = 1f / 60f; }
+    }
+
+    static WorldObjectViewer FindViewer(WorldObject o) =>
+        UnityEngine.Object.FindObjectsOfType<WorldObjectViewer>().FirstOrDefault(v => v.subscription != null && v.subscription.objectID == o.GetID());
 }
