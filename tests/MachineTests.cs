@@ -236,4 +236,81 @@ public class MachineTests
 
     static WorldObjectViewer FindViewer(WorldObject o) =>
         UnityEngine.Object.FindObjectsOfType<WorldObjectViewer>().FirstOrDefault(v => v.subscription != null && v.subscription.objectID == o.GetID());
+
+    // ---- job 39 ---------------------------------------------------------------------------------
+    [Fact]
+    public void TheCollectorsFilterSendsItsRobotForRipeCarrotsToItsBase()
+    {
+        var run = NewWorld();
+        var station = Put<Unbuilder>("Unbuilder", Ahead(3));
+        var robot = (UnbuilderRobot)Manager.GetWorldObject(station.linkedPickup);
+        var carrots = new[] { Put<Vegetable>("Carrot", Ahead(14, -4)), Put<Vegetable>("Carrot", Ahead(16, 4)) };
+        Inspect(run, station);
+        var ui = GameRun.Find<UnbuilderUI>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        Assert.False(ui.countParent.activeSelf);           // no filter yet
+
+        // the picker offers what can be collected around (by the viewers in reach); the player clicks the carrot
+        run.Run("UnbuilderUI.FillFilterPicker", "frames 2");
+        ItemDisplay entry = ui.recipePicker.listParent.GetComponentsInChildren<ItemDisplay>().Single(d => d.GetItem() == ItemNamed("Carrot"));
+        UnityEngine.EventSystems.ExecuteEvents.Execute(entry.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        run.Run("frames 20");
+        Assert.Equal(ItemNamed("Carrot").type, station.itemFilter);
+        Assert.True(ui.countParent.activeSelf);
+        Assert.Equal("0", ui.filterCount.text);
+
+        Engine.frameTime = 0.1f;
+        try { run.Run("frames 400"); }
+        finally { Engine.frameTime = 1f / 60f; }
+        Assert.All(carrots, c => Assert.True(c.deleteFlag));
+        Assert.Equal(2, station.crateInv.ItemCount(ItemNamed("Carrot").inventoryItem));
+        Assert.Equal("2", ui.filterCount.text);
+    }
+
+    // ---- jobs 29, 30 ----------------------------------------------------------------------------
+    [Fact]
+    public void ItemsMoveBetweenThePlayerAndAPlacedBoxWhoseInspectorFollowsIt()
+    {
+        var run = NewWorld();
+        Requests.RequestBuild(PlayerID, ItemNamed("Box").type, (Vector3)Ahead(3), 0f);
+        run.Run("frames 5");
+        var box = Manager.GetNearbyObjects(Ahead(3), 1, o => o is Crate).OfType<Crate>().Single();
+        Assert.Equal(1, Count(LocalPlayer.inventory, "Box"));
+        Inspect(run, box);
+        var ui = GameRun.Find<CrateInspector>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        Assert.Equal("0/2", ui.stackCountText.text);
+
+        // shift-click on the player's stone slot: the whole stack goes into the box, and both panels follow
+        ViewSubscription playerSub = Overlord.main.controller.localPlayerSubscription;
+        string stoneStack = UnboundedInventory.StackStringFromSubscriptionForItem(playerSub, ItemNamed("Stone").inventoryItem);
+        ItemButton stoneSlot = ui.playerInventoryParent.GetComponentsInChildren<ItemButton>().Single(b => Wiring.Get<string>(b, "stackID") == stoneStack);
+        Assert.Equal("20", stoneSlot.texts[0].text);
+        ShiftClick(run, stoneSlot);
+        run.Run("frames 20");
+        Assert.Equal(0, Count(LocalPlayer.inventory, "Stone"));
+        Assert.Equal(20, Count(box.GetInventory(), "Stone"));
+        Assert.Equal("1/2", ui.stackCountText.text);
+        ItemButton[] boxSlots = ui.crateInventoryParent.GetComponentsInChildren<ItemButton>();
+        Assert.Equal("20", boxSlots[0].texts[0].text);
+
+        // a count taken back (the count window's move), then drops onto stacks: onto an empty stack the
+        // items go over, onto a stack of another item the two swap
+        string[] ids = boxSlots.Select(b => Wiring.Get<string>(b, "stackID")).ToArray();
+        Requests.RequestInventoryMove(PlayerID, box.GetID(), PlayerID, ids[0], "", 5);
+        run.Run("frames 20");
+        Assert.Equal(5, Count(LocalPlayer.inventory, "Stone"));
+        string pipeStack = UnboundedInventory.StackStringFromSubscriptionForItem(playerSub, ItemNamed("Pipe").inventoryItem);
+        Requests.RequestInventoryMove(PlayerID, PlayerID, box.GetID(), pipeStack, ids[1]);
+        run.Run("frames 20");
+        Assert.Equal(0, Count(LocalPlayer.inventory, "Pipe"));
+        Assert.Equal("2/2", ui.stackCountText.text);
+        Requests.RequestInventoryMove(PlayerID, box.GetID(), box.GetID(), ids[0], ids[1]);
+        run.Run("frames 20");
+        var stacks = ((CrateInventory)box.GetInventory()).stacks;
+        Assert.Equal(ItemNamed("Pipe"), stacks[0].item.item);
+        Assert.Equal(ItemNamed("Stone"), stacks[1].item.item);
+        Assert.Equal("10", boxSlots[0].texts[0].text);
+        Assert.Equal("15", boxSlots[1].texts[0].text);
+    }
 }
