@@ -84,6 +84,7 @@ public static partial class Prefabs
             var v = Viewer<BuilderViewer>(p, 1f);
             Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back);
             var panel = Wiring.Child<TargetingControlPanelViewer>(p, "ControlPanel");
+            Panel(panel);
             Wiring.Set(panel, "linkedViewer", v);
             Link(panel, 0);
         },
@@ -92,6 +93,7 @@ public static partial class Prefabs
             var v = Viewer<UnbuilderViewer>(p, 1f);
             Port(p, 0, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward);
             v.controlPanel = Wiring.Child<ManualControlPanelViewer>(p, "ControlPanel");
+            Panel(v.controlPanel);
             Wiring.Set(v.controlPanel, "linkedViewer", v);
             Link(v.controlPanel, 0);
         },
@@ -100,6 +102,7 @@ public static partial class Prefabs
         {
             var v = Viewer<IndustrialPetterViewer>(p, 1f);
             var panel = Wiring.Child<ManualControlPanelViewer>(p, "ControlPanel");
+            Panel(panel);
             Wiring.Set(panel, "linkedViewer", v);
             Link(panel, 0);
         },
@@ -113,6 +116,14 @@ public static partial class Prefabs
         T v = p.AddComponent<T>();
         Link(v, 1);
         return v;
+    }
+
+    /// <summary>A control panel stands out at the back of its machine (local -z), where the player
+    /// looks at it and drives with Interact.</summary>
+    static void Panel(Component panel)
+    {
+        panel.transform.localPosition = new Vector3(0, 1f, -1.3f);
+        panel.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.5f);
     }
 
     static void Port(GameObject p, int index, IO type, Vector3 pos, Vector3 normal)

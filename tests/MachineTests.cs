@@ -313,4 +313,27 @@ public class MachineTests
         Assert.Equal("10", boxSlots[0].texts[0].text);
         Assert.Equal("15", boxSlots[1].texts[0].text);
     }
+
+    // ---- job 38 ---------------------------------------------------------------------------------
+    [Fact]
+    public void DrivingTheCollectorFromItsControlPanelMovesItsRobot()
+    {
+        var run = NewWorld();
+        var station = Put<Unbuilder>("Unbuilder", Ahead(4));
+        var robot = (UnbuilderRobot)Manager.GetWorldObject(station.linkedPickup);
+        run.Run("frames 20");
+        Aim(run, (Vector3)station.GetPos() + new Vector3(0, 1f, -1.3f));
+        run.Run("key F", "frames 5");
+        var tetra = GameRun.Find<TetraConstruct>();
+        Assert.Equal("Driving", Wiring.Get<object>(tetra, "currentState").ToString());
+        Assert.NotEqual(MenuBoxUIMachine.State.Inventory, GameRun.Find<MenuBoxUIMachine>().currentState);
+
+        v3 start = robot.GetPos();
+        run.Run("hold W", "frames 120");
+        Assert.Equal(1f, robot.playerControlVector.y);
+        run.Run("release W", "frames 5");
+        Assert.True((robot.GetPos() - start).magnitude > 1f);
+        run.Run("key Escape", "frames 5");   // OpenMenu leaves the panel
+        Assert.Equal("Moving", Wiring.Get<object>(tetra, "currentState").ToString());
+    }
 }
