@@ -60,6 +60,8 @@ public static partial class Prefabs
             v.animatorKeyPairs = new PetViewer.AnimatorPairList[Enum.GetValues(typeof(PetViewer.AnimStates)).Length];
             for (int i = 0; i < v.animatorKeyPairs.Length; i++) v.animatorKeyPairs[i].pairs = new PetViewer.AnimatorKeyPair[0];
         },
+        // a pet the flat-screen player can pick up and throw (TetraConstruct's HoldingPet)
+        ["GrabPet"] = p => { Kinds["Pet"](p); p.AddComponent<Rigidbody>(); p.AddComponent<Grabbable>(); },
         ["Fence"] = p => { Viewer<FenceViewer>(p, 0.2f); },
         ["Pipe"] = p => { Viewer<PipeViewer>(p, 0.2f); },
         ["Box"] = p => { Viewer<BoxViewer>(p, 1f); Port(p, 0, IO.Both, new Vector3(0, 0.5f, 1f), Vector3.forward); Port(p, 1, IO.Stack, new Vector3(0, 1f, 0), Vector3.up); },

@@ -1,0 +1,123 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+// Issue 17: petting a pet (job 31), pets living by themselves (32), tracking a pet (35), emotes (41).
+public class PetTests
+{
+    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+    static WorldManager Manager => (WorldManager)typeof(WorldController).GetField("manager", Any).GetValue(Overlord.main.controller);
+    static IEnumerable<WorldObject> Objects => ((Dictionary<ulong, WorldObject>)typeof(WorldManager).GetField("universalDictionary", Any).GetValue(Manager)).Values.ToList();
+    static Player LocalPlayer => Objects.OfType<Player>().First();
+    static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any).GetValue(o);
+    static string State(TetraConstruct t) => typeof(TetraConstruct).GetField("currentState", Any).GetValue(t).ToString();
+
+    /// <summary>A new world, its opening call read through with Return.</summary>
+    static GameRun World()
+    {
+        var run = new GameRun();
+        run.NewWorld();
+        var tetra = GameRun.Find<TetraConstruct>();
+        for (int i = 0; i < 20 && tetra.InChatState(); i++) run.Run("key Return", "frames 30");
+        Assert.False(tetra.InChatState());
+        return run;
+    }
+
+    /// <summary>A new object of the named item on the ground at (dx, dz) from the player, facing +z.</summary>
+    static FreeObject Spawn(string item, float dx, float dz)
+    {
+        v3 p = LocalPlayer.GetPos() + new v3(dx, 0f, dz);
+        p.y = TetraConstruct.HeightFuncSafe(p);
+        return Manager.AddNewFreeObject(GameData.Get<Item>(item).type, p, quat.identity);
+    }
+
+    /// <summary>The player looks down (mouse) and the pet is put where the view ray meets the ground,
+    /// within the interaction reach; its viewer is up a few frames later.</summary>
+    static FreeObject SpawnInView(GameRun run, string item)
+    {
+        run.Run("axis Mouse Y -10", "frames 6", "axis Mouse Y 0", "frames 1");
+        Transform cam = GameRun.Find<TetraConstruct>().targetCamera.transform;
+        Vector3 at = cam.position;
+        for (float d = 0.5f; d < 5f; d += 0.05f)
+        {
+            at = cam.position + cam.forward * d;
+            if (at.y - TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)) < 0.5f) break;
+        }
+        FreeObject pet = Manager.AddNewFreeObject(GameData.Get<Item>(item).type, new v3(at.x, TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)), at.z), quat.identity);
+        run.Run("frames 30");
+        return pet;
+    }
+
+    static void GivePettingUpgrade(GameRun run)
+    {
+        Get<PlayerRequestDispatcher>(GameRun.Find<TetraConstruct>(), "requests").RequestUpgradeChange(LocalPlayer.GetID(), ItemDatabase.singleton.pettingUpgrade1.id, true);
+        run.Run("frames 2");
+    }
+
+    static int Toggles(WorldObject pet) => pet.GetCurrentSubscription().TryGetStructKey("PetViewerToggles", out int t) ? t : 0;
+
+    // ---- job 31 ------------------------------------------------------------------------------------
+    [Fact]
+    public void PettingABlobSetsPetPettedAndOnlyWithTheUpgradeItFollows()
+    {
+        var run = World();
+        // A BasicPet takes no petting in the first 15 s of a world (it counts as just frightened).
+        while (Manager.time < 16f) run.Run("frames 60");
+        var blob = (BasicPet)SpawnInView(run, "Blob");
+
+        run.Run("key F", "frames 2");
+        Assert.Equal("1", Manager.GetSave().GetKey("PetPetted"));
+        Assert.False(Get<bool>(blob, "followingPlayer"));
+        Assert.Equal(0, Toggles(blob) & (int)PetViewer.ViewToggles.Petted);
+
+        GivePettingUpgrade(run);
+        Assert.True(LocalPlayer.HasUpgrade(ItemDatabase.singleton.pettingUpgrade1));
+        run.Run("key F", "frames 2");
+        Assert.True(Get<bool>(blob, "followingPlayer"));
+        Assert.NotEqual(0, Toggles(blob) & (int)PetViewer.ViewToggles.Petted);
+        Assert.NotEqual(0, Toggles(blob) & (int)PetViewer.ViewToggles.Happy);
+    }
+
+    [Fact]
+    public void AGrabbablePetIsHeldThenThrownWithPlace()
+    {
+        var run = World();
+        SpawnInView(run, "Squid");
+        var tetra = GameRun.Find<TetraConstruct>();
+
+        run.Run("key F", "frames 2");
+        Assert.Equal("HoldingPet", State(tetra));
+        Grabbable held = Get<Grabbable>(tetra, "holding");
+        Rigidbody body = held.GetComponent<Rigidbody>();
+        Assert.True(body.isKinematic);
+
+        run.Run("key Mouse0", "frames 1");
+        Assert.Equal("Moving", State(tetra));
+        Assert.False(body.isKinematic);
+        Assert.True(body.velocity.magnitude > 9f);
+    }
+
+    // ---- job 32 ------------------------------------------------------------------------------------
+    [Fact]
+    public void PetsSeeASpookAndFleeOrHideAndInk()
+    {
+        var run = World();
+        var critter = (PetBrain)Spawn("Critter", -6f, 0f);
+        var squid = (PetBrain)Spawn("Squid", 6f, 0f);
+        WorldObject spook = Spawn("Spook", -6f, 4f);
+        Spawn("Spook", 6f, 4f);
+        float before = (critter.GetPos() - spook.GetPos()).magnitude;
+
+        run.Run("frames 180");
+        Assert.True(critter.GetProperty<Fear>().fear > 5f);
+        Assert.Equal("PetFleeOnFear", Get<string>(critter, "lastAction"));
+        Assert.True((critter.GetPos() - spook.GetPos()).magnitude > before + 2f);
+        Assert.Equal("PetHideOnFear", Get<string>(squid, "lastAction"));
+        Assert.True(squid.GetCurrentSubscription().TryGetStructKey("PetViewerAnim", out byte anim) && anim == (byte)PetViewer.AnimStates.Afraid);
+        Assert.InRange(Objects.Count(o => o.item.name == "Items/Ink"), 2, 3);
+    }
+}
