@@ -68,6 +68,7 @@ public static partial class GameScene
         GameObject Page(string name) => Wiring.Child(menuBox.uiStateMachine, name);
         GameObject pets = Page("Pets");
         menuBox.petInfoParent = pets.transform;
+        menuBox.petTrackPrefab = PetTrackPrefab();
         menuBox.researchPicker = Prefabs.Register(Page("ResearchPicker").AddComponent<ResearchPicker>());
         menuBox.researchPicker.researchPrefab = UIPrefab<ResearchDisplay>("ResearchDisplayPrefab", typeof(Button));
         menuBox.researchDisplay = Prefabs.Register(Wiring.Child<ResearchDisplay>(menuBox.researchPicker, "CurrentResearch"));

@@ -48,7 +48,8 @@ public class PetTests
             if (at.y - TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)) < 0.5f) break;
         }
         FreeObject pet = Manager.AddNewFreeObject(GameData.Get<Item>(item).type, new v3(at.x, TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)), at.z), quat.identity);
-        run.Run("frames 30");
+        for (int i = 0; i < 60 && !Object.FindObjectsOfType<WorldObjectViewer>().Any(v => v.objectID == pet.GetID()); i++) run.Run("frames 1");
+        run.Run("frames 1");
         return pet;
     }
 
@@ -119,5 +120,96 @@ public class PetTests
         Assert.Equal("PetHideOnFear", Get<string>(squid, "lastAction"));
         Assert.True(squid.GetCurrentSubscription().TryGetStructKey("PetViewerAnim", out byte anim) && anim == (byte)PetViewer.AnimStates.Afraid);
         Assert.InRange(Objects.Count(o => o.item.name == "Items/Ink"), 2, 3);
+    }
+
+    [Fact]
+    public void AHungryPetEatsAndAPetWatersAPlantAndLicksAnother()
+    {
+        var run = World();
+        var critter = (PetBrain)Spawn("Critter", -8f, 0f);
+        critter.GetProperty<Hunger>().SetHungry();
+        WorldObject carrot = Spawn("Carrot", -8f, 3f);
+        // The squid stands behind the carrot (a carrot is a plant to water too) and faces a sprout.
+        var squid = (PetBrain)Spawn("Squid", 8f, 8f);
+        var sprout = (Vegetable)Spawn("CarrotSprout", 8f, 11f);
+
+        for (int i = 0; i < 15 && !(carrot.deleteFlag && sprout.isWatered); i++) run.Run("frames 120");
+        Assert.True(carrot.deleteFlag);
+        Assert.True(critter.GetProperty<Hunger>().eaten > 0.5f);   // 1 per carrot, less the drain since
+        Assert.True(sprout.isWatered);
+        Assert.True(squid.GetProperty<PetWaterPlants>().CurrentHappinessPercentage() > 0f);
+
+        // With the plant watered, the squid goes to lick the critter it sees (a pet before anything else).
+        squid.SetRot(quat.AngleAxis(-Mathf.PI / 2f, v3.up));
+        for (int i = 0; i < 10 && Get<ulong>(squid.GetProperty<PetGoLickSomeone>(), "lastLicked") == 0; i++) run.Run("frames 120");
+        Assert.Equal(critter.GetID(), Get<ulong>(squid.GetProperty<PetGoLickSomeone>(), "lastLicked"));
+    }
+
+    [Fact]
+    public void ThePetActionStackKeepsHigherPrioritiesAndUninterruptibleActions()
+    {
+        var run = World();
+        var pet = (PetBrain)Spawn("Critter", 0f, 20f);
+        IEnumerator Wait() { while (true) yield return null; }
+
+        pet.AddAndClearStack(Wait(), false, true, 5f, "A");
+        pet.AddAndClearStack(Wait(), false, true, 3f, "B");
+        Assert.Equal("A", Get<string>(pet, "lastAction"));
+        pet.AddAndClearStack(Wait(), false, false, 7f, "C");
+        pet.AddAndClearStack(Wait(), false, true, 10f, "D");
+        Assert.Equal("C", Get<string>(pet, "lastAction"));
+        Assert.Equal(7f, pet.currentActionPriority);
+        run.Run("frames 2");
+        Assert.Equal("C", Get<string>(pet, "lastAction"));
+
+        // Hunger: eaten drains at hungerPerMinute; below hungerBehaviorThreshold food is worth hungryPriority.
+        Hunger hunger = pet.GetProperty<Hunger>();
+        hunger.eaten = 1f;
+        hunger.Update(60f);
+        Assert.Equal(0.5f, hunger.eaten, 2);
+        Assert.Equal(0.5f, hunger.CurrentHappinessPercentage(), 2);
+        Assert.False(pet.GetProperty<Happiness>().aboveBehaviorThreshold);
+
+        // Fear: a response starts only above its trigger level (5 here), and not over an uninterruptible action.
+        Fear fear = pet.GetProperty<Fear>();
+        fear.fear = 5f;
+        pet.GetProperty<PetFleeOnFear>().Update(0f);
+        Assert.Equal("C", Get<string>(pet, "lastAction"));
+    }
+
+    // ---- job 35 ------------------------------------------------------------------------------------
+    [Fact]
+    public void TrackingAnExportedPetFromThePetsPageShowsItOnTheHud()
+    {
+        var run = World();
+        Item blob = GameData.Get<Item>("Blob");
+        Overlord.main.save.AddToExported(blob, 1);   // as a Blob beamed into an elevator is counted
+        run.Run("frames 10", "key Tab", "frames 2", "MenuBoxUIMachine.SwitchToPets", "frames 2");
+
+        var menu = GameRun.Find<MenuBoxUIMachine>();
+        var buttons = Get<List<GameObject>>(menu, "petWindowList").Where(b => b.activeSelf).ToList();
+        Assert.Single(buttons);
+        buttons[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        run.Run("frames 10");
+
+        Assert.True(LocalPlayer.GetCurrentSubscription().TryGetStructKey(Player.TrackingStr, out int tracked));
+        Assert.Equal(blob.type, tracked);
+        var hud = GameRun.Find<TetraConstruct>().trackedPetUI;
+        Assert.True(hud.trackedParent.activeSelf);
+        Assert.Equal(blob.displayName, hud.petTitle.text);
+        Assert.Equal("1", hud.exportCount.text);
+    }
+
+    // ---- job 41 ------------------------------------------------------------------------------------
+    [Fact]
+    public void TheGestureKeyPlaysTheEmoteOnThePlayerViewer()
+    {
+        var run = World();
+        run.Run("key G", "frames 10");
+        Assert.True(LocalPlayer.GetCurrentSubscription().TryGetStructKey(PlayerViewer.SKEY_EmoteKey, out int emote));
+        Assert.Equal((int)Player.Emote.Wave, emote);
+        Animator animator = GameRun.Find<LocalPlayerViewer>().targetAnimator;
+        Assert.Equal((int)Player.Emote.Wave, animator.GetInteger("State"));
+        Assert.True(animator.GetBool("TriggerEmote"));
     }
 }
