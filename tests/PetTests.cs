@@ -151,16 +151,17 @@ public class PetTests
         var run = World();
         var pet = (PetBrain)Spawn("Critter", 0f, 20f);
         IEnumerator Wait() { while (true) yield return null; }
+        IEnumerator Once() { yield return null; }
 
         pet.AddAndClearStack(Wait(), false, true, 5f, "A");
         pet.AddAndClearStack(Wait(), false, true, 3f, "B");
         Assert.Equal("A", Get<string>(pet, "lastAction"));
-        pet.AddAndClearStack(Wait(), false, false, 7f, "C");
+        pet.AddAndClearStack(Once(), false, false, 7f, "C");
         pet.AddAndClearStack(Wait(), false, true, 10f, "D");
         Assert.Equal("C", Get<string>(pet, "lastAction"));
         Assert.Equal(7f, pet.currentActionPriority);
-        run.Run("frames 2");
-        Assert.Equal("C", Get<string>(pet, "lastAction"));
+        run.Run("frames 3");   // C ends: the brain takes its idle action
+        Assert.NotEqual("C", Get<string>(pet, "lastAction"));
 
         // Hunger: eaten drains at hungerPerMinute; below hungerBehaviorThreshold food is worth hungryPriority.
         Hunger hunger = pet.GetProperty<Hunger>();
@@ -170,11 +171,15 @@ public class PetTests
         Assert.Equal(0.5f, hunger.CurrentHappinessPercentage(), 2);
         Assert.False(pet.GetProperty<Happiness>().aboveBehaviorThreshold);
 
-        // Fear: a response starts only above its trigger level (5 here), and not over an uninterruptible action.
+        // Fear: a response starts only above its trigger level (5 here); fleeing is itself uninterruptible.
         Fear fear = pet.GetProperty<Fear>();
         fear.fear = 5f;
         pet.GetProperty<PetFleeOnFear>().Update(0f);
-        Assert.Equal("C", Get<string>(pet, "lastAction"));
+        Assert.NotEqual("PetFleeOnFear", Get<string>(pet, "lastAction"));
+        fear.fear = 5.5f;
+        pet.GetProperty<PetFleeOnFear>().Update(0f);
+        Assert.Equal("PetFleeOnFear", Get<string>(pet, "lastAction"));
+        Assert.False(pet.currentActionIsInterruptible);
     }
 
     // ---- job 35 ------------------------------------------------------------------------------------
