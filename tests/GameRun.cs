@@ -59,6 +59,14 @@ sealed class GameRun
         return this;
     }
 
+    /// <summary>Runs frames until done holds (at most the given number): what the server changes
+    /// reaches the client's views within a time budget per frame, so a busy machine needs more frames.</summary>
+    public GameRun Until(Func<bool> done, int frames = 600)
+    {
+        for (int i = 0; i < frames && !done(); i++) Run("frames 1");
+        return this;
+    }
+
     public bool Logged(string text) => log.Any(l => l.Contains(text));
 
     public static T Find<T>() where T : Component => (T)Start.FindComponent(typeof(T), true);

@@ -75,7 +75,7 @@ public class MachineTests
         Assert.True(ui.isActiveAndEnabled);
         Assert.Equal("60", ui.rateText.text);
 
-        run.Run("frames 200");   // two ores at one a second fill the crate of two
+        run.Run("frames 200").Until(() => ui.inMinerCountText.text == "2/2");   // two ores at one a second fill the crate of two
         Assert.Equal(2, Count(miner.GetInventory(), "Ore"));
         Assert.Equal("1", ui.remainingText.text);
         Assert.Equal("2/2", ui.inMinerCountText.text);
@@ -83,7 +83,7 @@ public class MachineTests
         Assert.Equal(1, miner.resourcesRemaining);
 
         int before = Count(LocalPlayer.inventory, "Ore");
-        run.Run("MinerUI.Take", "frames 5");
+        run.Run("MinerUI.Take", "frames 5").Until(() => ui.playerCount.text == (before + 2).ToString());
         Assert.Equal(before + 2, Count(LocalPlayer.inventory, "Ore"));
         Assert.Equal((before + 2).ToString(), ui.playerCount.text);
 

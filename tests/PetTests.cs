@@ -48,8 +48,7 @@ public class PetTests
             if (at.y - TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)) < 0.5f) break;
         }
         FreeObject pet = Manager.AddNewFreeObject(GameData.Get<Item>(item).type, new v3(at.x, TetraConstruct.HeightFuncSafe(new v3(at.x, 0f, at.z)), at.z), quat.identity);
-        for (int i = 0; i < 60 && !Object.FindObjectsOfType<WorldObjectViewer>().Any(v => v.objectID == pet.GetID()); i++) run.Run("frames 1");
-        run.Run("frames 1");
+        run.Until(() => Object.FindObjectsOfType<WorldObjectViewer>().Any(v => v.objectID == pet.GetID())).Run("frames 1");
         return pet;
     }
 
