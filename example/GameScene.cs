@@ -32,6 +32,7 @@ public static partial class GameScene
 
         var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
         MenuBoxUIMachine menuBox = MenuBox(canvas);
+        if (GlobalVREnabler.enabled) VRSceneParts(canvas, menuBox);
         var chatCamera = Wiring.Child<Camera>(canvas, "ChatCamera");
         chatCamera.gameObject.AddComponent<ChatUICameraHookup>();
         Wiring.Child<ChatUICharacterHookup>(chatCamera, "CharacterParent");
@@ -200,20 +201,6 @@ public static partial class GameScene
         // The scene's hookup of the shared culling group (CullingGroupRequester) to the player camera.
         head.AddComponent<CullingCameraHookup>();
 
-        foreach (var c in p.GetComponentsInChildren<MonoBehaviour>(true).Where(c => c.GetType().Assembly == typeof(Item).Assembly).ToArray())
-            Prefabs.Link(c, 2);
-        return p;
-    }
-
-    static GameObject VRPlayerPrefab()
-    {
-        GameObject p = Engine.NewPrefab("VRPlayer");
-        GameObject head = Wiring.Child(p, "Head");
-        head.AddComponent<Camera>();
-        head.AddComponent<PlayerHeadTransform>();
-        var vr = p.AddComponent<VRPlayerInteraction>();
-        Prefabs.Register(vr);
-        p.AddComponent<NotificationManager>();
         foreach (var c in p.GetComponentsInChildren<MonoBehaviour>(true).Where(c => c.GetType().Assembly == typeof(Item).Assembly).ToArray())
             Prefabs.Link(c, 2);
         return p;

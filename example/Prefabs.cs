@@ -44,6 +44,7 @@ public static partial class Prefabs
         ["UIElement"] = p => { Wiring.Fill(p.AddComponent<Image>()); },
         ["Particles"] = p => { p.AddComponent<ParticleSystem>(); },
         ["Line"] = p => { Wiring.Fill(p.AddComponent<LineRenderer>()); },
+        ["VR"] = VRPrefab,   // VR tools and build bar (VR.cs)
         // the remote player's body (the local one is the flat/VR player in GameScene)
         ["Player"] = p => { Viewer<PlayerViewer>(p, 0.5f); },
         // resource deposits, pickups, seeds, pet boxes, robots' towers, hats: a plain viewer

@@ -132,6 +132,7 @@ public static partial class Start
                 Debug.Log("[START] Item database " + db.name + " " + db.version + " loaded: " + (db.database?.Length ?? 0) + " items, "
                     + (db.research?.Length ?? 0) + " research nodes, " + (db.changelogs?.Count ?? 0) + " changelogs");
         }
+        VRInput.Watch();
         if (s_Menu != null && s_Menu.currentState != s_MenuState)
         {
             s_MenuState = s_Menu.currentState;
@@ -250,7 +251,7 @@ public static partial class Start
     static Type FindType(string name)
     {
         if (s_Types.TryGetValue(name, out Type t)) return t;
-        foreach (Assembly a in new[] { typeof(MainMenu).Assembly, typeof(Object).Assembly })
+        foreach (Assembly a in new[] { typeof(MainMenu).Assembly, typeof(Object).Assembly, typeof(Start).Assembly })
         {
             t = a.GetType(name) ?? a.GetTypes().FirstOrDefault(x => x.Name == name || x.FullName == name);
             if (t != null) break;

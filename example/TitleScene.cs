@@ -119,7 +119,11 @@ public static partial class TitleScene
         // In the title there is no world: no hats to pick
         menu.optionWindow.sidebarParent.Find("Hats").gameObject.SetActive(false);
 
-        if (GlobalVREnabler.enabled) BuildVRRig();
+        if (GlobalVREnabler.enabled)
+        {
+            BuildVRRig();
+            VRCanvas(canvas, menu);
+        }
         else
         {
             var cam = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();

@@ -1,5 +1,5 @@
 // Stand-in for SteamVR's Interaction System (Valve.VR.InteractionSystem): Hand, Interactable,
-// LinearMapping, GrabTypes and ControllerButtonHints. A Hand keeps what it hovers and holds, reads its
+// InteractableHoverEvents, LinearMapping, LinearDrive, GrabTypes and ControllerButtonHints. A Hand keeps what it hovers and holds, reads its
 // grab buttons from the SteamVR actions, and sends the Interaction System's messages (OnHandHoverBegin,
 // HandHoverUpdate, OnHandHoverEnd, OnAttachedToHand, HandAttachedUpdate, OnDetachedFromHand) as Unity's
 // SendMessage does. There is no tracking or physics: hovering is what the start sets.
@@ -195,6 +195,45 @@ namespace Valve.VR.InteractionSystem
     public class LinearMapping : MonoBehaviour
     {
         public float value;
+    }
+
+    /// <summary>UnityEvents a scene wires to the Hand's messages for the object it sits on.</summary>
+    public class InteractableHoverEvents : MonoBehaviour
+    {
+        public UnityEngine.Events.UnityEvent onHandHoverBegin = new UnityEngine.Events.UnityEvent(), onHandHoverEnd = new UnityEngine.Events.UnityEvent(),
+            onAttachedToHand = new UnityEngine.Events.UnityEvent(), onDetachedFromHand = new UnityEngine.Events.UnityEvent();
+
+        void OnHandHoverBegin() => onHandHoverBegin?.Invoke();
+        void OnHandHoverEnd() => onHandHoverEnd?.Invoke();
+        void OnAttachedToHand(Hand hand) => onAttachedToHand?.Invoke();
+        void OnDetachedFromHand(Hand hand) => onDetachedFromHand?.Invoke();
+    }
+
+    /// <summary>A handle dragged between two points: a hand hovering it grabs it when a grab starts,
+    /// and while held the linearMapping's value is where the hand lies between startPosition (0) and
+    /// endPosition (1); the grab's end lets go.</summary>
+    public class LinearDrive : MonoBehaviour
+    {
+        public Transform startPosition;
+        public Transform endPosition;
+        public LinearMapping linearMapping;
+
+        void HandHoverUpdate(Hand hand)
+        {
+            GrabTypes grab = hand.GetGrabStarting();
+            if (grab != GrabTypes.None) hand.AttachObject(gameObject, grab, Hand.AttachmentFlags.DetachOthers);
+        }
+
+        void HandAttachedUpdate(Hand hand)
+        {
+            if (startPosition != null && endPosition != null && linearMapping != null)
+            {
+                Vector3 dir = endPosition.position - startPosition.position;
+                float len = dir.sqrMagnitude;
+                if (len > 0) linearMapping.value = Mathf.Clamp01(Vector3.Dot(hand.transform.position - startPosition.position, dir) / len);
+            }
+            if (hand.IsGrabEnding(gameObject)) hand.DetachObject(gameObject);
+        }
     }
 
     /// <summary>Text hints beside controller buttons. Nothing is drawn: the shown hints are kept.</summary>

@@ -305,9 +305,10 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Planar screen maths: every canvas is taken as a screen-space overlay canvas, where world units
-    /// are screen pixels and screen points lie in the z = 0 plane seen along +z. The camera
-    /// arguments are accepted and not used (no projection is stood in).
+    /// Screen maths. Without a camera (a screen-space overlay canvas) world units are screen pixels and
+    /// screen points lie in the z = 0 plane seen along +z. With a camera (a world-space or camera
+    /// canvas, as Unity is given one) the screen point is the camera's ray through it, met with the
+    /// rect's plane.
     /// </summary>
     public static class RectTransformUtility
     {
@@ -315,11 +316,12 @@ namespace UnityEngine
         {
             worldPoint = Vector2.zero;
             Vector3 n = rect.rotation * Vector3.back;
-            Vector3 origin = new Vector3(screenPoint.x, screenPoint.y, 0f);
-            float denom = Vector3.Dot(n, Vector3.forward);
+            Ray ray = cam != null ? cam.ScreenPointToRay(screenPoint) : new Ray(new Vector3(screenPoint.x, screenPoint.y, 0f), Vector3.forward);
+            float denom = Vector3.Dot(n, ray.direction);
             if (Mathf.Abs(denom) < 1e-6f) return false;
-            float t = Vector3.Dot(n, rect.position - origin) / denom;
-            worldPoint = origin + Vector3.forward * t;
+            float t = Vector3.Dot(n, rect.position - ray.origin) / denom;
+            if (cam != null && t < 0f) return false;   // behind the camera
+            worldPoint = ray.origin + ray.direction * t;
             return true;
         }
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
@@ -329,7 +331,7 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(w);
             return true;
         }
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 p) && rect.rect.Contains(p);
     }
