@@ -64,4 +64,52 @@ public class VRTests
         Assert.InRange(r.player.pos.z - SpawnZ, 2f, 100f);
         Assert.InRange(r.player.pos.x, SpawnX - 0.5f, SpawnX + 0.5f);
     }
+
+    [Fact]
+    public void TeleportingLandsWhereTheHandPointedWhenTheStickIsLetGo()
+    {
+        // Teleport is the default control type: the reach grows with the time the stick is held forward.
+        Result r = Play(new string[0],
+            "vr SmoothMove RightHand 0,1", "frames 30", "vr SmoothMove RightHand 0,0", "frames 10");
+
+        Assert.InRange(r.player.pos.z - SpawnZ, 5f, 20f);
+        Assert.InRange(r.player.pos.x, SpawnX - 0.5f, SpawnX + 0.5f);
+    }
+
+    [Fact]
+    public void GrabbingTheWorldAndPullingDragsThePlayerAlong()
+    {
+        Result r = Play(new[] { "OptionWindow.SwitchVRControlType Gladiator" },
+            "VRInput.Pose Right 0.25 1.2 0.8", "frames 2", "vr WorldGrab RightHand true", "frames 5",
+            "VRInput.Pose Right 0.25 1.2 -0.7", "frames 5", "vr WorldGrab RightHand false", "frames 5",
+            "VRInput.Pose Right 0.25 1.2 0.8", "frames 2", "vr WorldGrab RightHand true", "frames 5",
+            "VRInput.Pose Right 0.25 1.2 -0.7", "frames 5", "vr WorldGrab RightHand false", "frames 10");
+
+        Assert.InRange(r.player.pos.z - SpawnZ, 2.5f, 3.5f);
+        Assert.InRange(r.player.pos.x, SpawnX - 0.1f, SpawnX + 0.1f);
+    }
+
+    [Fact]
+    public void ASnapTurnTurnsTheViewOnceAboutTheHead()
+    {
+        Result r = Play(new[] { "OptionWindow.set_turnControls true", "OptionWindow.set_SetTurn90 true" },
+            "vr SmoothMove RightHand 1,0", "frames 20", "vr SmoothMove RightHand 0,0", "frames 10");
+
+        var rot = new Quaternion(r.player.rot.x, r.player.rot.y, r.player.rot.z, r.player.rot.w);
+        Assert.InRange(Mathf.DeltaAngle(0f, rot.eulerAngles.y), 89f, 91f);   // once, though the stick was held
+        Assert.InRange(r.player.pos.x, SpawnX - 0.1f, SpawnX + 0.1f);       // the head stays put
+        Assert.InRange(r.player.pos.z, SpawnZ - 0.1f, SpawnZ + 0.1f);
+    }
+
+    [Fact]
+    public void DraggingTheWristSliderScalesThePlayerBehindAFade()
+    {
+        // The right hand takes the slider on the left wrist and pulls it to its far end (the largest size).
+        Result r = Play(new string[0],
+            "VRInput.Pose Right -0.25 1.25 0.3", "VRInput.Hover Right PlayerScaleInteraction", "frames 2",
+            "vr GrabPinch RightHand true", "frames 2", "VRInput.Pose Right -0.05 1.25 0.3", "frames 5",
+            "vr GrabPinch RightHand false", "frames 30");
+
+        Assert.Contains("[START] VR player scale: 4", r.output);
+    }
 }
