@@ -150,6 +150,7 @@ public static partial class Prefabs
         p.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
         var build = Wiring.Child<RectTransform>(p, "BuildAnim").gameObject.AddComponent<BuildAnim>();
         build.canvas = p.GetComponent<Canvas>();
+        build.useInspectionUI = false;   // the VR bar shows no inspector panel
         GameObject button = build.buttonPrefab = Engine.NewPrefab("VRBuildButton", typeof(RectTransform));
         ((RectTransform)button.transform).sizeDelta = new Vector2(100, 100);
         var selection = button.AddComponent<VRStructureSelection>();
@@ -198,7 +199,7 @@ public static class VRInput
         if (what.Equals("none", StringComparison.OrdinalIgnoreCase)) { h.hoveringInteractable = null; return; }
         Interactable found = Object.FindObjectsOfType<Interactable>().FirstOrDefault(i => i.isActiveAndEnabled
             && (i.name == what || i.GetComponents<Component>().Any(c => c.GetType().Name == what)
-                || (i.GetComponent<VRStructureSelection>()?.item?.name == what)));
+                || (i.GetComponent<VRStructureSelection>()?.item is Item item && (item.name == what || item.name.EndsWith("/" + what)))));
         if (found == null) throw new ArgumentException("nothing to hover named " + what);
         h.hoveringInteractable = found;
     }
@@ -212,7 +213,7 @@ public static class VRInput
         else
         {
             WorldObjectViewer viewer = Object.FindObjectsOfType<WorldObjectViewer>()
-                .Where(v => v.isActiveAndEnabled && v.item != null && v.item.name == what && v.GetComponent<Collider>() != null)
+                .Where(v => v.isActiveAndEnabled && v.item != null && (v.item.name == what || v.item.name.EndsWith("/" + what)) && v.GetComponent<Collider>() != null)
                 .OrderBy(v => (v.transform.position - h.transform.position).sqrMagnitude).FirstOrDefault();
             if (viewer == null) throw new ArgumentException("nothing to aim at named " + what);
             target = viewer.GetComponent<Collider>().bounds.center;
