@@ -112,4 +112,79 @@ public class VRTests
 
         Assert.Contains("[START] VR player scale: 4", r.output);
     }
+
+    [Fact]
+    public void OnTheVRTitleScreenTheHandsLaserClicksTheMenu()
+    {
+        string output = WiringTests.RunProgram(string.Join("\n", "frames 60", "vr InteractUI Any press", "frames 10",
+            "VRInput.AimAt Right Options", "frames 2", "vr InteractUI RightHand press", "frames 5") + "\n", "vrmode", "vive");
+
+        Assert.Contains("VR enabled: True", output);
+        Assert.Contains("[START] MainMenu: TopLevel", output);   // the trigger is "any key"
+        Assert.Contains("[START] MainMenu: Options", output);    // the laser's click on the Options button
+    }
+
+    // The menu button on a hand lays out the tools; the hand hovering one and gripping takes it.
+    static string[] TakeTool(string tool) =>
+        new[] { "vr Menu RightHand press", "frames 5", "VRInput.Hover Right " + tool, "frames 2", "vr GrabGrip RightHand true", "frames 5" };
+
+    static readonly string[] LetGo = { "vr GrabGrip RightHand false", "frames 5", "VRInput.Hover Right none", "VRInput.Turn Right 0 0" };
+
+    // The placer takes the Box from the build bar and puts it down ahead, where the hand points.
+    static readonly string[] PlaceABox =
+    {
+        "frames 60", "VRInput.Hover Right Box", "frames 2", "vr InteractUI RightHand press", "frames 5",
+        "VRInput.Turn Right 40 0", "frames 30", "vr InteractUI RightHand press", "frames 30",
+    };
+
+    [Fact]
+    public void TheHammerHeldOnABuildingTakesItDown()
+    {
+        Item box = GameData.Get<Item>("Box");
+        Result r = Play(new string[0], TakeTool("PlacingTool").Concat(PlaceABox).Concat(LetGo).Concat(TakeTool("DestructionTool")).Concat(new[]
+        {
+            "VRInput.AimAt Right Box", "vr InteractUI RightHand true", "frames 60", "vr InteractUI RightHand false", "frames 30",
+        }).ToArray());
+
+        Assert.Contains("[START] VR RightHand holds DestructionTool", r.output);
+        ulong id = ulong.Parse(Regex.Match(r.output, @"aims at Box (\d+)").Groups[1].Value);
+        Assert.Contains("[MANAGER] Player destroy object: " + id, r.output);
+        Assert.DoesNotContain(r.save.freeObjects.Values, o => o.item == box.type);
+    }
+
+    [Fact]
+    public void ThePlacerBuildsTheItemTouchedOnTheBuildBarWhereTheHandPoints()
+    {
+        Item box = GameData.Get<Item>("Box");
+        Result r = Play(new string[0], TakeTool("PlacingTool").Concat(PlaceABox).ToArray());
+
+        Assert.Contains("[START] VR RightHand holds PlacingTool", r.output);
+        PlayerSave.FreeObjectInfo placed = r.save.freeObjects.Values.Single(o => o.item == box.type);
+        Assert.InRange(placed.pos.x, SpawnX - 1f, SpawnX + 2f);
+        Assert.InRange(placed.pos.z, SpawnZ, SpawnZ + 10f);      // ahead, where the hand points down
+    }
+
+    [Fact]
+    public void TheInspectorOpensTheMachinesPanelAndTheMenuToolSwitchesPages()
+    {
+        Item miner = GameData.Get<Item>("Miner");
+        Result r = Play(new string[0], TakeTool("PlacingTool").Concat(new[]
+        {
+            "frames 60", "VRInput.Hover Right Miner", "frames 2", "vr InteractUI RightHand press", "frames 5",
+            "VRInput.Turn Right 40 0", "frames 30", "vr InteractUI RightHand press", "frames 30",
+        }).Concat(LetGo).Concat(TakeTool("InspectionTool")).Concat(new[]
+        {
+            "VRInput.AimAt Right Miner", "frames 2", "vr InteractUI RightHand press", "frames 30",
+        }).Concat(LetGo).Concat(TakeTool("MenuTool")).Concat(new[]
+        {
+            "frames 30", "VRInput.AimAt Right Library", "frames 2", "vr InteractUI RightHand press", "frames 10",
+        }).ToArray());
+
+        ulong id = r.save.freeObjects.Values.Single(o => o.item == miner.type).id;
+        Assert.Contains("[START] VR RightHand aims at Miner " + id, r.output);
+        Assert.Contains("[START] VR RightHand holds InspectionTool", r.output);
+        Assert.Contains("[START] MenuBox: Inventory", r.output);   // the miner's panel
+        Assert.Contains("[START] VR RightHand holds MenuTool", r.output);
+        Assert.Contains("[START] MenuBox: Library", r.output);     // the laser's click on the Library tab
+    }
 }

@@ -11,7 +11,7 @@ using Valve.VR.InteractionSystem;
 /// a world-space canvas is hovered, and the hand's InteractUI action presses and clicks it. The
 /// laser is drawn from the root to the hit, with the hit marker at the end; with nothing hit it is
 /// hidden unless alwaysShowLaser, when it runs maxDistance. The UI raycast is made through a small
-/// disabled camera on the root, looking down the laser.
+/// disabled camera put on the root, looking down the laser.
 /// </summary>
 public class WorldPointer
 {
@@ -22,7 +22,8 @@ public class WorldPointer
         public GameObject hitPrefab;
     }
 
-    public bool enabled;
+    /// <summary>On from the start, as a component is; the tools turn it on and off as they are held.</summary>
+    public bool enabled = true;
     public bool alwaysShowLaser;
     public float maxDistance = 30f;
 
@@ -72,12 +73,14 @@ public class WorldPointer
         return pointer;
     }
 
+    /// <summary>
+    /// The camera is not parented to the root: a root on a tool goes when the tool is let go, and
+    /// the camera must outlive it. It is put on the root before each raycast instead.
+    /// </summary>
     public void SetRoot(Transform root)
     {
         this.root = root;
-        eventCamera.transform.SetParent(root, false);
-        eventCamera.transform.localPosition = Vector3.zero;
-        eventCamera.transform.localRotation = Quaternion.identity;
+        eventCamera.transform.SetPositionAndRotation(root.position, root.rotation);
     }
 
     /// <summary>
@@ -150,6 +153,7 @@ public class WorldPointer
     private GameObject Raycast(Ray ray, List<RaycastResult> results, out float distance)
     {
         distance = maxDistance;
+        eventCamera.transform.SetPositionAndRotation(root.position, root.rotation);
         Canvas[] canvases = UnityEngine.Object.FindObjectsOfType<Canvas>();
         Camera[] previous = new Camera[canvases.Length];
         for (int i = 0; i < canvases.Length; i++)
