@@ -89,6 +89,9 @@ public static partial class GameScene
         var follow = menuBox.gameObject.AddComponent<PhysicsTowardsTransform>();
         follow.force = 10f; follow.torque = 5f; follow.targetDistance = 0.5f; follow.maxDistance = 2f;
         follow.minRotationTrackDistance = 0.1f; follow.disableDistance = 10f;
+        // The canvas's other panels (tooltip, count window) at the menu's scale, not 100 m wide.
+        foreach (Transform child in canvas.transform)
+            if (child != menuBox.transform) child.localScale = Vector3.one * 0.001f;
         // The navigation buttons side by side (a scene file would lay them out).
         Transform nav = menuBox.transform.Find("Navigation");
         for (int i = 0; i < nav.childCount; i++)

@@ -165,7 +165,7 @@ public class VRTests
     }
 
     [Fact]
-    public void TheInspectorOpensTheMachinesPanelAndTheMenuToolSwitchesPages()
+    public void TheInspectorPointedAtAMachineOpensItsPanel()
     {
         Item miner = GameData.Get<Item>("Miner");
         Result r = Play(new string[0], TakeTool("PlacingTool").Concat(new[]
@@ -175,15 +175,22 @@ public class VRTests
         }).Concat(LetGo).Concat(TakeTool("InspectionTool")).Concat(new[]
         {
             "VRInput.AimAt Right Miner", "frames 2", "vr InteractUI RightHand press", "frames 30",
-        }).Concat(LetGo).Concat(TakeTool("MenuTool")).Concat(new[]
+        }).ToArray());
+
+        ulong id = r.save.freeObjects.Values.Single(o => o.item == miner.type).id;
+        Assert.Contains("[START] VR RightHand holds InspectionTool", r.output);
+        Assert.Contains("[START] VR RightHand aims at Miner " + id, r.output);
+        Assert.Contains("[START] MenuBox: Inventory", r.output);   // the miner's panel
+    }
+
+    [Fact]
+    public void TheMenuToolSummonsTheMenuAndItsLaserSwitchesPages()
+    {
+        Result r = Play(new string[0], TakeTool("MenuTool").Concat(new[]
         {
             "frames 30", "VRInput.AimAt Right Library", "frames 2", "vr InteractUI RightHand press", "frames 10",
         }).ToArray());
 
-        ulong id = r.save.freeObjects.Values.Single(o => o.item == miner.type).id;
-        Assert.Contains("[START] VR RightHand aims at Miner " + id, r.output);
-        Assert.Contains("[START] VR RightHand holds InspectionTool", r.output);
-        Assert.Contains("[START] MenuBox: Inventory", r.output);   // the miner's panel
         Assert.Contains("[START] VR RightHand holds MenuTool", r.output);
         Assert.Contains("[START] MenuBox: Library", r.output);     // the laser's click on the Library tab
     }
