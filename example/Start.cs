@@ -19,6 +19,7 @@
 //                             would; args are converted to the parameter types (int, float, bool,
 //                             string, enum by name); a last string parameter takes the rest of the line;
 //                             `Type.Property value` sets a property
+//   VRInput.Pose/Turn/Hover/AimAt ...   (with `vrmode vive`) pose a VR hand, point it at an object; see VR.cs
 //   # comment                 ignored
 // Commands log nothing of their own except errors. The start reports each scene it loads, and after each
 // frame the item database once the title screen is up, and every change of MainMenu's state and of the shown OptionWindow's page ("[START] ..." lines).
