@@ -19,6 +19,7 @@
 //                             would; args are converted to the parameter types (int, float, bool,
 //                             string, enum by name); a last string parameter takes the rest of the line;
 //                             `Type.Property value` sets a property
+//   VRInput.Pose/Turn/Hover/AimAt ...   (with `vrmode vive`) pose a VR hand, point it at an object; see VR.cs
 //   # comment                 ignored
 // Commands log nothing of their own except errors. The start reports each scene it loads, and after each
 // frame the item database once the title screen is up, and every change of MainMenu's state (with the error text on ErrorPopup) and of the shown OptionWindow's page ("[START] ..." lines).
@@ -132,6 +133,7 @@ public static partial class Start
                 Debug.Log("[START] Item database " + db.name + " " + db.version + " loaded: " + (db.database?.Length ?? 0) + " items, "
                     + (db.research?.Length ?? 0) + " research nodes, " + (db.changelogs?.Count ?? 0) + " changelogs");
         }
+        VRInput.Watch();
         if (s_Menu != null && s_Menu.currentState != s_MenuState)
         {
             s_MenuState = s_Menu.currentState;
@@ -250,7 +252,7 @@ public static partial class Start
     static Type FindType(string name)
     {
         if (s_Types.TryGetValue(name, out Type t)) return t;
-        foreach (Assembly a in new[] { typeof(MainMenu).Assembly, typeof(Object).Assembly })
+        foreach (Assembly a in new[] { typeof(MainMenu).Assembly, typeof(Object).Assembly, typeof(Start).Assembly })
         {
             t = a.GetType(name) ?? a.GetTypes().FirstOrDefault(x => x.Name == name || x.FullName == name);
             if (t != null) break;
