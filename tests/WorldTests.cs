@@ -138,7 +138,9 @@ public class WorldTests : System.IDisposable
         var client = ClientObjects;
         ulong player = Controller.localPlayerSubscription.objectID;
         var local = Wiring.Get<System.Collections.IList>(Controller, "clients")[0];
-        var sent = Wiring.Get<HashSet<Vector2i>>(local, "sentSectors").SelectMany(s => Manager.GetSectorFreeObjects(s)).ToList();
+        List<FreeObject> Sent() => Wiring.Get<HashSet<Vector2i>>(local, "sentSectors").SelectMany(s => Manager.GetSectorFreeObjects(s)).ToList();
+        run.Until(() => Sent().Select(o => o.GetID()).ToHashSet().SetEquals(client.Keys), 60);
+        var sent = Sent();
         Assert.Contains(sent, o => o.item == ItemDatabase.singleton.elevatorItem);
         Assert.Equal(sent.Select(o => o.GetID()).OrderBy(i => i), client.Keys.OrderBy(i => i));
         foreach (FreeObject obj in sent.Where(o => o.GetID() != player))
