@@ -168,10 +168,6 @@ public static partial class GameScene
         tetra.loadingTransform = Wiring.Child<RectTransform>(hud, "LoadingBar");
         var build = Wiring.Child<BuildAnim>(hud, "BuildUI");
         build.canvas = hud;
-        build.buttonPrefab = Engine.NewPrefab("BuildButtonPrefab", typeof(RectTransform));
-        ((RectTransform)build.buttonPrefab.transform).sizeDelta = new Vector2(100, 100);
-        build.buttonPrefab.AddComponent<Image>();
-        build.buttonPrefab.AddComponent<Button>();
         tetra.buildUI = build;
         Prefabs.Register(build);
         tetra.fadeCurve = AnimationCurve.Linear(0, 0, 0.5f, 1);
@@ -201,6 +197,7 @@ public static partial class GameScene
 
         foreach (var c in p.GetComponentsInChildren<MonoBehaviour>(true).Where(c => c.GetType().Assembly == typeof(Item).Assembly).ToArray())
             Prefabs.Link(c, 2);
+        BuildMenu(build);   // example/Building.cs
         return p;
     }
 

@@ -42,7 +42,7 @@ public static partial class Prefabs
         // plain assets settings blocks point at: an empty object, a UI element, particles, a line
         ["Blank"] = p => { },
         ["UIElement"] = p => { Wiring.Fill(p.AddComponent<Image>()); },
-        ["Particles"] = p => { p.AddComponent<ParticleSystem>(); },
+        ["Particles"] = p => { p.AddComponent<ParticleSystem>(); p.AddComponent<DelayParticles>(); },   // placement poofs play them delayed
         ["Line"] = p => { Wiring.Fill(p.AddComponent<LineRenderer>()); },
         // the remote player's body (the local one is the flat/VR player in GameScene)
         ["Player"] = p => { Viewer<PlayerViewer>(p, 0.5f); },
