@@ -18,7 +18,8 @@ namespace UnityEngine
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>The world-space box around the collider's shape.</summary>
-        public Bounds bounds => PlainBounds.ToWorld(transform, LocalBox());
+        public Bounds bounds => WorldBox();
+        internal virtual Bounds WorldBox() => PlainBounds.ToWorld(transform, LocalBox());
         internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
@@ -77,6 +78,9 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public Vector3 velocity { get; private set; }
         internal override Bounds LocalBox() => CapsuleCollider.CapsuleBox(center, radius, height, 1);
+        // The controller's capsule stays upright whatever the transform's rotation (a first-person body
+        // pitched with the view does not tilt it).
+        internal override Bounds WorldBox() => new Bounds(transform.position + center, LocalBox().size);
         public CollisionFlags Move(Vector3 motion)
         {
             transform.position = transform.position + motion;
