@@ -61,7 +61,14 @@ public static partial class Prefabs
             for (int i = 0; i < v.animatorKeyPairs.Length; i++) v.animatorKeyPairs[i].pairs = new PetViewer.AnimatorKeyPair[0];
         },
         ["Fence"] = p => { Viewer<FenceViewer>(p, 0.2f); },
-        ["Pipe"] = p => { Viewer<PipeViewer>(p, 0.2f); },
+        ["Pipe"] = p =>
+        {
+            // the tube's ring size (its mesh, the colliders along it) and the connect animation
+            var v = Viewer<PipeViewer>(p, 0.2f);
+            v.vertexCount = 8; v.radius = 0.3f;
+            v.manualBuildConnectTime = 0.5f;
+            v.endConnectParticles = Get("Particles/PipeConnect");
+        },
         ["Box"] = p => { Viewer<BoxViewer>(p, 1f); Port(p, 0, IO.Both, new Vector3(0, 0.5f, 1f), Vector3.forward); Port(p, 1, IO.Stack, new Vector3(0, 1f, 0), Vector3.up); },
         ["Hopper"] = p => { Viewer<BoxViewer>(p, 1f); Port(p, 0, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },
         ["Miner"] = p => { Viewer<MinerViewer>(p, 1f); Port(p, 0, IO.Output, new Vector3(0, 0.5f, 1f), Vector3.forward); },

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's physics (Collider kinds, CharacterController, Rigidbody, RaycastHit, Physics):
 // no simulation. Casts and overlaps test the world-space bounding box of every enabled collider on an
-// active GameObject, honouring layer masks; Rigidbody calls change only what they directly set.
+// active GameObject (a ray tests a BoxCollider's own turned box), honouring layer masks; Rigidbody calls
+// change only what they directly set.
 using System;
 using System.Collections.Generic;
 
@@ -168,8 +169,33 @@ namespace UnityEngine
         /// </summary>
         internal static bool SweepOne(Collider c, Vector3 origin, Vector3 direction, Vector3 expand, float maxDistance, bool includeStart, out RaycastHit hit)
         {
+            // A ray against a box collider tests the box itself, in the collider's own space, as Unity
+            // does (a turned machine's box is not its larger world bounds).
+            if (c is BoxCollider && expand == Vector3.zero && direction != Vector3.zero)
+            {
+                var t = c.transform;
+                Vector3 o = t.InverseTransformPoint(origin), d = t.InverseTransformDirection(direction.normalized);
+                var b0 = c.LocalBox();
+                bool inside0 = o.x >= b0.min.x && o.x <= b0.max.x && o.y >= b0.min.y && o.y <= b0.max.y && o.z >= b0.min.z && o.z <= b0.max.z;
+                if (inside0 && !includeStart) { hit = default; return false; }
+                if (!inside0)
+                {
+                    Vector3 ls = t.lossyScale;
+                    Vector3 dl = new Vector3(d.x / ls.x, d.y / ls.y, d.z / ls.z);
+                    if (!SweepBox(b0, o, dl, Vector3.zero, float.PositiveInfinity, false, c, out hit)) return false;
+                    Vector3 p = t.TransformPoint(hit.point);
+                    float dist = (p - origin).magnitude;
+                    if (dist > maxDistance) { hit = default; return false; }
+                    hit = new RaycastHit { m_Collider = c, m_TriangleIndex = -1, point = p, normal = t.TransformDirection(hit.normal).normalized, distance = dist };
+                    return true;
+                }
+            }
+            return SweepBox(c.bounds, origin, direction, expand, maxDistance, includeStart, c, out hit);
+        }
+
+        static bool SweepBox(Bounds b, Vector3 origin, Vector3 direction, Vector3 expand, float maxDistance, bool includeStart, Collider c, out RaycastHit hit)
+        {
             hit = default;
-            var b = c.bounds;
             b.extents += expand;
             var dir = direction.normalized;
             Vector3 min = b.min, max = b.max;
