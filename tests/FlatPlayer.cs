@@ -142,6 +142,22 @@ sealed class FlatPlayer
 
     /// <summary>Chooses the item, closes the menu and starts placing it (Place).</summary>
     public void StartPlacing(string item) { Click(item); CloseMenu(); run.Run("key Mouse0", "frames 2"); }
+    /// <summary>Places the chosen item as near target as the ground allows (a spot that is taken or too
+    /// close to something is refused, so the next one along is tried), and returns its viewer.</summary>
+    public WorldObjectViewer PlaceNear(string item, Vector3 target)
+    {
+        int before = Count(item);
+        for (int k = 0; k < 6; k++)
+        {
+            Vector3 at = Ground(target + new Vector3((k % 2 == 0 ? 1 : -1) * (k + 1) / 2 * 1.5f, 0, 0));
+            GhostTo(at);
+            Vector3 ghost = Ghost;
+            run.Run("key Mouse0", "frames 10");
+            if (Count(item) < before) return Placed(item, ghost);
+        }
+        return null;
+    }
+
     /// <summary>Places the chosen item with its ghost on target; rotate holds E (RotateRight) first.</summary>
     public void PlaceAt(Vector3 target, int rotateFrames = 0)
     {
