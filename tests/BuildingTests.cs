@@ -113,6 +113,14 @@ public class BuildingTests
         Assert.True(rotation > 30f);
         Quaternion turned = ghost.ghostParent.transform.rotation;
         p.Run("key Mouse0", "frames 20");
+        for (int k = 1; k < 6 && p.Count("Smelter") > 0; k++)   // ground that is taken or too near something: the next spot along
+        {
+            spot = Ahead(p, 5f, (k % 2 == 0 ? 1 : -1) * (k + 1) / 2 * 1.5f);
+            p.GhostTo(spot);
+            turned = ghost.ghostParent.transform.rotation;
+            p.Run("key Mouse0", "frames 20");
+        }
+        spot = (Vector3)FlatPlayer.Manager.GetNearbyObjects(new v3(spot), 1f, w => w.item == FlatPlayer.Item("Smelter")).Single().GetPos();
         Assert.Equal(0, p.Count("Smelter"));
         Assert.Equal("Moving", p.State);   // the last one placed ends placing
 
