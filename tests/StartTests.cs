@@ -12,7 +12,7 @@ public class StartTests
         var run = new GameRun();
         run.Run("frames 60");
         Assert.True(run.Logged("[START] MainMenu: AnyKey"));
-        Assert.True(run.Logged("VR enabled: False"));
+        Assert.False(GlobalVREnabler.enabled);   // (its "VR enabled" line is logged once a process, by whichever test boots first)
 
         run.NewWorld();
         PlayerSave save = Overlord.main.save;
