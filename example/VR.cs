@@ -85,7 +85,7 @@ public static partial class GameScene
     static void VRSceneParts(Canvas canvas, MenuBoxUIMachine menuBox)
     {
         canvas.renderMode = RenderMode.WorldSpace;
-        canvas.gameObject.AddComponent<GraphicRaycaster>();   // the UI lasers' raycasts
+        // (the canvas's GraphicRaycaster, which the UI lasers' raycasts go through, comes with GameScene.Tools)
         var follow = menuBox.gameObject.AddComponent<PhysicsTowardsTransform>();
         follow.force = 10f; follow.torque = 5f; follow.targetDistance = 0.5f; follow.maxDistance = 2f;
         follow.minRotationTrackDistance = 0.1f; follow.disableDistance = 10f;

@@ -201,7 +201,24 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public Camera worldCamera { get; set; }
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
+        /// <summary>A nested canvas renders as its root canvas does: it reports the root's mode.</summary>
+        public RenderMode renderMode { get => isRootCanvas ? m_RenderMode : rootCanvas.m_RenderMode; set => m_RenderMode = value; }
+        /// <summary>The outermost canvas among this one and its parents.</summary>
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (Transform t = transform.parent; t != null; t = t.parent)
+                {
+                    Canvas c = t.GetComponent<Canvas>();
+                    if (c != null) root = c;
+                }
+                return root;
+            }
+        }
+        public bool isRootCanvas => rootCanvas == this;
         public int sortingOrder { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public float planeDistance { get; set; } = 100f;
