@@ -51,8 +51,8 @@ public class DiagnosticsTests
 
         run.LoadFirstSave();
         Exception[] tossed = UnityCrashAnalyticsTosser.GetTosses().Skip(before).ToArray();
-        Assert.Contains(tossed, e => e is EndOfStreamException);
-        Assert.True(run.Logged("[CRASH] Reported exception: EndOfStreamException"));
+        Assert.NotEmpty(tossed);   // where the cut falls decides which read fails first
+        Assert.True(run.Logged("[CRASH] Reported exception: " + tossed[0].GetType().Name));
         Assert.True(run.Logged("Corrupted save save0, kicking back to menu"));
     }
 

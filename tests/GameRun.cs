@@ -15,6 +15,7 @@ sealed class GameRun
     public GameRun(string dataPath = null)
     {
         Engine.Reset();
+        UnityEngine.Random.InitState(3);   // the same new world in every run
         GameData.Reload();
         // GlobalVREnabler reads the command line once per process: each run boots as a new process.
         typeof(GlobalVREnabler).GetField("setup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);

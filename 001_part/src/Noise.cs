@@ -48,11 +48,12 @@ public static class Noise
     }
 
     /// <summary>
-    /// Makes a new random permutation of 0..255, starts using it, and returns it for saving.
+    /// Makes a new random permutation of 0..255 (seeded from the engine's random numbers, so a run
+    /// that seeds them makes the same world), starts using it, and returns it for saving.
     /// </summary>
     public static int[] RegenerateHash()
     {
-        int[] hash = Permutation(new System.Random(Guid.NewGuid().GetHashCode()));
+        int[] hash = Permutation(new System.Random(UnityEngine.Random.Range(int.MinValue, int.MaxValue)));
         SetHash(hash);
         return hash;
     }
