@@ -255,8 +255,16 @@ public class MachineTests
         Assert.True(ui.countParent.activeSelf);
         Assert.Equal("0", ui.filterCount.text);
 
-        Engine.frameTime = 0.1f;
-        try { run.Run("frames 600"); }
+        // The robot wanders (the world's random turns) and brings its load home when its 30 s trip is up:
+        // up to 80 s of play for the carrot to reach the base. Frames of 0.04 s at most: the robot docks
+        // only when a step (moveSpeed 4 × dt) ends within 0.1 of the base, so longer frames can have it
+        // hop back and forth over the base without docking.
+        Engine.frameTime = 0.04f;
+        try
+        {
+            for (int i = 0; i < 20 && !(carrot.deleteFlag && station.crateInv.ItemCount(ItemNamed("Carrot").inventoryItem) >= 1); i++)
+                run.Run("frames 100");
+        }
         finally { Engine.frameTime = 1f / 60f; }
         Assert.True(carrot.deleteFlag);
         Assert.True(station.crateInv.ItemCount(ItemNamed("Carrot").inventoryItem) >= 1);   // (and any carrot the world grew nearby)
