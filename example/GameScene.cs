@@ -32,6 +32,7 @@ public static partial class GameScene
 
         var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
         MenuBoxUIMachine menuBox = MenuBox(canvas);
+        Tools(canvas, eventSystem);   // before the VR layout, which scales the canvas's panels (the FPS display too)
         if (GlobalVREnabler.enabled) VRSceneParts(canvas, menuBox);
         var chatCamera = Wiring.Child<Camera>(canvas, "ChatCamera");
         chatCamera.gameObject.AddComponent<ChatUICameraHookup>();
@@ -39,7 +40,6 @@ public static partial class GameScene
 
         var bindings = canvas.gameObject.AddComponent<ZenjectBinding>();
         bindings.Components = new Component[] { canvas, menuBox, canvas.GetComponentInChildren<ItemTooltip>(true), canvas.GetComponentInChildren<SelectCountUI>(true) };
-        Tools(canvas, eventSystem);
 
         // The SceneContext with its installers. PlayerInstaller sits beside it as in the scene, but
         // is not listed: its `construction` (a plain PlayerConstruction class) can't be set from a
