@@ -51,8 +51,10 @@ public class DiagnosticsTests
 
         run.LoadFirstSave();
         Exception[] tossed = UnityCrashAnalyticsTosser.GetTosses().Skip(before).ToArray();
-        Assert.Contains(tossed, e => e is EndOfStreamException);
-        Assert.True(run.Logged("[CRASH] Reported exception: EndOfStreamException"));
+        // The reader fails where the cut falls in the (random) world's data: mostly at the end of the
+        // stream, sometimes on a count or key read from the cut part first.
+        Assert.NotEmpty(tossed);
+        foreach (Exception e in tossed) Assert.True(run.Logged("[CRASH] Reported exception: " + e.GetType().Name));
         Assert.True(run.Logged("Corrupted save save0, kicking back to menu"));
     }
 
