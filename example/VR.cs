@@ -183,6 +183,8 @@ public static partial class Prefabs
 ///                                  object name; "none" lets go
 ///   VRInput.AimAt HAND WHAT        turn the hand to point at an active object by name (a UI button), or
 ///                                  at the nearest world object of an item (logs its object id)
+///   VRInput.Touch HAND ITEM        put the hand on the nearest world object of an item (logs its object id)
+///   VRInput.Upgrade NAME           the request an upgrade screen sends: the VR player takes the upgrade
 /// </summary>
 public static class VRInput
 {
@@ -224,6 +226,24 @@ public static class VRInput
             Debug.Log("[START] VR " + h.handType + " aims at " + what + " " + viewer.objectID);
         }
         h.transform.rotation = Quaternion.LookRotation(target - h.transform.position);
+    }
+
+    public static void Touch(string hand, string item)
+    {
+        Hand h = FindHand(hand);
+        WorldObjectViewer viewer = Object.FindObjectsOfType<WorldObjectViewer>()
+            .Where(v => v.isActiveAndEnabled && v.item != null && (v.item.name == item || v.item.name.EndsWith("/" + item)) && v.GetComponent<Collider>() != null)
+            .OrderBy(v => (v.transform.position - h.transform.position).sqrMagnitude).FirstOrDefault();
+        if (viewer == null) throw new ArgumentException("nothing to touch named " + item);
+        h.transform.position = viewer.GetComponent<Collider>().bounds.center;
+        Debug.Log("[START] VR " + h.handType + " touches " + item + " " + viewer.objectID);
+    }
+
+    public static void Upgrade(string name)
+    {
+        var player = Object.FindObjectOfType<VRPlayerInteraction>();
+        var requests = Object.FindObjectOfType<Zenject.SceneContext>().Container.Resolve<PlayerRequestDispatcher>();
+        requests.RequestUpgradeChange(player.playerSubscription.objectID, GameData.Get<PlayerUpgrade>(name).id, true);
     }
 
     // ---- [START] lines ---------------------------------------------------------------------------

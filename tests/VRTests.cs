@@ -194,4 +194,16 @@ public class VRTests
         Assert.Contains("[START] VR RightHand holds MenuTool", r.output);
         Assert.Contains("[START] MenuBox: Library", r.output);     // the laser's click on the Library tab
     }
+
+    [Fact]
+    public void AHandHeldOnABlobPetsIt()
+    {
+        // With the petting upgrade the hand's overlap with a pet counts up; held on for the trigger time
+        // (0.5 s) it asks the server to interact. A Blob takes no petting in a world's first 15 s.
+        var touch = Enumerable.Repeat(new[] { "VRInput.Touch Right Blob", "frames 6" }, 10).SelectMany(l => l);
+        Result r = Play(new string[0], new[] { "VRInput.Upgrade PettingUpgrade", "frames 720" }.Concat(touch).ToArray());
+
+        Assert.Contains("[START] VR RightHand touches Blob", r.output);
+        Assert.Equal("1", r.save.GetKey("PetPetted"));
+    }
 }
