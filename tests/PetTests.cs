@@ -181,6 +181,33 @@ public class PetTests
         Assert.False(pet.currentActionIsInterruptible);
     }
 
+    [Fact]
+    public void AComfortableBlobSettlesIntoAPetBoxItSeesAndSleepsThere()
+    {
+        var run = World();
+        // A Blob restored with comfort 10 (above its box threshold of 5; petting instead sets it
+        // following the player until the player has stood still 1000 times, ~17 min), facing a pet
+        // box 3 units ahead.
+        var box = (PetBox)Spawn("PetBox", 0f, 8f);
+        v3 p = LocalPlayer.GetPos() + new v3(0f, 0f, 5f);
+        p.y = TetraConstruct.HeightFuncSafe(p);
+        var blob = (BasicPet)Manager.AddNewFreeObject(GameData.Get<Item>("Blob").type, p, quat.identity,
+            new Dictionary<string, object> { [BasicPet.comfortStr] = 10f });
+
+        // The box's collision holds the Blob about 1.4 units from its centre, short of the 1 unit
+        // it walks for, so its walk runs to the 10 s limit; it takes the box all the same.
+        float t0 = Manager.time;
+        run.Until(() => box.HasPet(), 1200);
+        Assert.InRange(Manager.time - t0, 9.5f, 11f);
+        Assert.InRange((blob.GetPos() - box.GetPos()).magnitude, 1f, 1.6f);
+        Assert.Equal(blob.GetID(), box.GetPet());
+        Assert.True(Get<bool>(blob, "inPetbox"));
+        v3 at = blob.GetPos();
+        run.Run("frames 30");
+        Assert.Equal(at, blob.GetPos());
+        Assert.True(blob.GetCurrentSubscription().TryGetStructKey("PetViewerAnim", out byte anim) && anim == (byte)PetViewer.AnimStates.Sleeping);
+    }
+
     // ---- job 35 ------------------------------------------------------------------------------------
     [Fact]
     public void TrackingAnExportedPetFromThePetsPageShowsItOnTheHud()
