@@ -317,6 +317,28 @@ public class BuildingTests
         Assert.Equal(1, p.Count("PetBox"));
     }
 
+    [Fact]
+    public void DeconstructingAPetBoxWithItsPetReturnsThePetNotTheBox()
+    {
+        var (run, p) = World();
+        var m = FlatPlayer.Manager;
+        // A box with a sleeping Blob in it (as a save restores one), the Blob just behind the box.
+        Vector3 at = Ahead(p, 5f), behind = Ahead(p, 6.5f);
+        var box = (PetBox)m.AddNewFreeObject(FlatPlayer.Item("PetBox").type, new v3(at), quat.identity);
+        var blob = m.AddNewFreeObject(FlatPlayer.Item("Blob").type, new v3(behind), quat.identity,
+            new Dictionary<string, object> { [BasicPet.inBoxStr] = true });
+        box.AddPet(blob);
+        run.Until(() => FlatPlayer.Viewers<WorldObjectViewer>("PetBox").Any(v => v.objectID == box.GetID()));
+
+        p.WalkTo(at, 3f, 3.6f);
+        p.Aim(at + Vector3.up * 0.5f);
+        p.Run("hold Mouse1", "frames 60", "release Mouse1", "frames 10");
+        Assert.Null(m.GetWorldObject(box.GetID()));
+        Assert.Null(m.GetWorldObject(blob.GetID()));
+        Assert.Equal(1, p.Count("Blob"));
+        Assert.Equal(0, p.Count("PetBox"));
+    }
+
     // ---- job 25 ----------------------------------------------------------------------------------
     [Fact]
     public void DeconstructingADepositScattersItsDropsAndWalkingOverThemGathersThem()
