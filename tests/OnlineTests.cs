@@ -131,6 +131,19 @@ public partial class OnlineTests
     /// <summary>Input lines of a left click at a screen point.</summary>
     static string[] ClickAt(int x, int y) => new[] { $"mouse {x} {y}", "frames 2", "mousebutton 0 1", "frames 1", "mousebutton 0 0", "frames 2" };
 
+    /// <summary>A guest's flat player builds one of its two starting boxes, blind (its state is in
+    /// another process): down to the ground (LeftControl), the build menu (Z), a click on the Box button
+    /// (the third structure button: Miner, Smelter, Box..., laid out by example/Building.cs), Z again,
+    /// a click to start placing, the view tilted to the ground a few metres ahead, then clicks that
+    /// place it, turning between them in case a spot is taken; Mouse1 ends placing.</summary>
+    static readonly string[] BuildABox = new[]
+    {
+        "hold LeftControl", "frames 60", "release LeftControl", "frames 5",
+        "key Z", "frames 30", "mouse 1010 670", "frames 2", "key Mouse0", "frames 2", "key Z", "frames 20",
+        "key Mouse0", "frames 2", "axis Mouse Y -22", "frames 1", "axis Mouse Y 0", "frames 5",
+    }.Concat(Enumerable.Range(0, 4).SelectMany(_ => new[] { "key Mouse0", "wait 0.5", "axis Mouse X 40", "frames 1", "axis Mouse X 0", "frames 5" }))
+     .Concat(new[] { "key Mouse1", "frames 5", "wait 1" }).ToArray();
+
     /// <summary>The host's save, as its Steam stand-in keeps it in remote storage.</summary>
     static PlayerSave HostSave(string steamDir)
     {
@@ -140,7 +153,8 @@ public partial class OnlineTests
     }
 
     // Job 11: the host makes a lobby from the Online page and invites; a guest who connects gets a
-    // player of its own that moves as the guest walks; the guest leaving drops it.
+    // player of its own that moves as the guest walks and builds what the guest builds (the guest's
+    // requests go to the host over P2P); the guest leaving drops it.
     [Fact]
     public void HostMakesALobbyServesAGuestAndDropsItWhenItLeaves()
     {
@@ -150,7 +164,7 @@ public partial class OnlineTests
 
         using (var guest = new Peer(steam, 1002, "Guesty", "connect_lobby", lobby))
         {
-            guest.Send("frames 30", "wait 3").Send(ThroughTheOpeningChat).Send("hold W", "wait 1", "release W", "wait 1");
+            guest.Send("frames 30", "wait 3").Send(ThroughTheOpeningChat).Send("hold W", "wait 1", "release W", "wait 1").Send(BuildABox);
             host.WaitFor("User 1002 connection accepted");
             host.WaitFor("New player request from 1002");
             host.WaitFor("to client 1002");
@@ -163,6 +177,13 @@ public partial class OnlineTests
         PlayerSave.FreeObjectInfo Body(string client) => save.freeObjects[save.previousClients.Single(c => c.clientID == client).playerIDs[0]];
         Vector3 hostPos = Body("local").pos, guestPos = Body("1002").pos;
         Assert.True(Vector3.Distance(hostPos, guestPos) > 1f, "the guest's player should have walked away from the host's: " + hostPos + " " + guestPos);
+
+        // The box the guest placed stands in the host's world, near the guest, and left its inventory.
+        Item box = GameData.Get<Item>("Box");
+        ItemDatabase.SetDatabase(GameData.LoadDatabase());   // the saved inventory's items are looked up in it
+        Inventory guestItems = Body("1002").nodeDictionary.Values.OfType<Inventory>().Single();
+        Assert.True(guestItems.ItemCount(box.inventoryItem) < 2, "the guest still has both its boxes");
+        Assert.Contains(save.freeObjects.Values, o => o.item == box.type && Vector3.Distance((Vector3)o.pos, guestPos) < 15f);
     }
 
     // Job 12: the guest's lobby browser lists the friend's lobby; a click joins it, the game scene
