@@ -38,10 +38,12 @@ public class SaveTests : IDisposable
         save.exportedItemsInventory.PushItem(items.ore.inventoryItem, 5);
         var crate = new CrateInventory(2, 10);
         crate.PushItem(items.coal.inventoryItem, 4);
+        var smelter = new SmelterInventory(1, 1, 5, 5);
+        smelter.PushItem(items.ore.inventoryItem, 2);
         save.freeObjects = new Dictionary<ulong, PlayerSave.FreeObjectInfo>
         {
             [8] = new PlayerSave.FreeObjectInfo(new v3(1f, 2f, 3f), new quat(0f, 0.6f, 0f, 0.8f), items.furnace.type, 8, null,
-                new Dictionary<string, object> { ["count"] = 3, ["target"] = new v3(4f, 5f, 6f), ["crate"] = crate }),
+                new Dictionary<string, object> { ["count"] = 3, ["target"] = new v3(4f, 5f, 6f), ["crate"] = crate, ["smelter"] = smelter }),
         };
         return save;
     }
@@ -65,6 +67,7 @@ public class SaveTests : IDisposable
         Assert.Equal(3, free.nodeDictionary["count"]);
         Assert.Equal(new v3(4f, 5f, 6f), free.nodeDictionary["target"]);
         Assert.Equal(4, ((CrateInventory)free.nodeDictionary["crate"]).ItemCount(items.coal.inventoryItem));
+        Assert.Equal(2, ((SmelterInventory)free.nodeDictionary["smelter"]).ItemCount(items.ore.inventoryItem));
     }
 
     [Fact]

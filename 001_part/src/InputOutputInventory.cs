@@ -11,6 +11,7 @@ using UnityEngine;
 /// taking and only inputs for putting. Players can reach both.
 /// </summary>
 [ProtoContract]
+[ProtoInclude(100, typeof(SmelterInventory))]
 [System.Serializable]
 public class InputOutputInventory : Inventory
 {

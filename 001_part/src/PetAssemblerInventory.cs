@@ -1,5 +1,6 @@
 /* Pet Assembler restricts inputs to only 'Part' items.
  */
+[ProtoBuf.ProtoContract(IgnoreListHandling = true)]
 [System.Serializable]
 public class PetAssemblerInventory : SmelterInventory
 {

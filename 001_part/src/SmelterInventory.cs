@@ -2,6 +2,8 @@ using UnityEngine;
 
 /* Smelter restricts stacks to only accept a single item type through the push method.
  */
+[ProtoBuf.ProtoContract(IgnoreListHandling = true)]
+[ProtoBuf.ProtoInclude(100, typeof(PetAssemblerInventory))]
 [System.Serializable]
 public class SmelterInventory : InputOutputInventory
 {

@@ -1614,6 +1614,8 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
 		typeof(Vector3i),
 		typeof(Vector2i),
 		typeof(FreeMovementNode.SavedConnection[]),
+		typeof(SmelterInventory),
+		typeof(PetAssemblerInventory),
 		
 		
 		//Don't forget to add any new serialized types to the listing in Version.cs!
