@@ -35,13 +35,6 @@ namespace I2.Loc
             return translation;
         }
 
-        public static bool TryGetTranslation(string Term, out string Translation, bool FixForRTL = true, int maxLineLengthForRTL = 0,
-            bool ignoreRTLnumbers = true, bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null)
-        {
-            Translation = GetTranslation(Term, FixForRTL, maxLineLengthForRTL, ignoreRTLnumbers, applyParameters, localParametersRoot, overrideLanguage);
-            return !string.IsNullOrEmpty(Term);
-        }
-
         // Replaces each "{[NAME]}" whose value a manager knows (managers on localParametersRoot first, then the
         // global ParamManagers); unknown parameters stay as written.
         public static void ApplyLocalizationParams(ref string translation, GameObject localParametersRoot = null, bool allowLocalizedParameters = true)

@@ -16,8 +16,6 @@ public class UserReportingScript : MonoBehaviour
     /// <summary>The report being written, or null when none is.</summary>
     public UserReport CurrentUserReport { get; private set; }
 
-    public bool IsCreatingUserReport => CurrentUserReport != null;
-
     /// <summary>Starts a new report, replacing any unsent one.</summary>
     public void CreateUserReport()
     {

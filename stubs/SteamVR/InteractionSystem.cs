@@ -248,11 +248,6 @@ namespace Valve.VR.InteractionSystem
             hints[action.fullPath] = text;
         }
 
-        public static void HideTextHint(Hand hand, ISteamVR_Action_In action)
-        {
-            if (hand != null && action != null && textHints.TryGetValue(hand, out var hints)) hints.Remove(action.fullPath);
-        }
-
         public static void HideAllTextHints(Hand hand)
         {
             if (hand is object) textHints.Remove(hand);
@@ -260,9 +255,5 @@ namespace Valve.VR.InteractionSystem
 
         /// <summary>Button highlights are not kept, so there is nothing to hide.</summary>
         public static void HideAllButtonHints(Hand hand) { }
-
-        /// <summary>The text shown beside the action's button on that hand, or null.</summary>
-        public static string GetActiveHintText(Hand hand, ISteamVR_Action_In action)
-            => hand != null && action != null && textHints.TryGetValue(hand, out var hints) && hints.TryGetValue(action.fullPath, out var t) ? t : null;
     }
 }

@@ -123,13 +123,6 @@ namespace Valve.VR
             return actionsByPath.Values.OfType<T>().FirstOrDefault(a => string.Equals(a.GetShortName(), actionName, cmp));
         }
 
-        /// <summary>Stand-in only: every action back to idle and its pulses forgotten (for a test after
-        /// Engine.Reset, which restarts the frame count the states are kept by).</summary>
-        public static void ResetInputState()
-        {
-            foreach (var action in actions ?? Array.Empty<SteamVR_Action>()) action.data.state = action.NewState();
-        }
-
         public static SteamVR_ActionSet GetActionSet(string actionSetName)
         {
             Initialize();
@@ -248,7 +241,6 @@ namespace Valve.VR
         public bool GetStateUp(SteamVR_Input_Sources inputSource) => !GetState(inputSource) && GetLastState(inputSource);
         public bool state => GetState(SteamVR_Input_Sources.Any);
         public bool stateDown => GetStateDown(SteamVR_Input_Sources.Any);
-        public bool stateUp => GetStateUp(SteamVR_Input_Sources.Any);
 
         /// <summary>Stand-in only: the button is held (or released) from the next frame on.</summary>
         public void SetState(SteamVR_Input_Sources inputSource, bool held) => Timeline.Set(inputSource, held, NextFrame);
@@ -302,9 +294,6 @@ namespace Valve.VR
         }
 
         internal override object NewState() => new List<Pulse>();
-
-        /// <summary>Stand-in only: the pulses triggered so far (the last 64), oldest first.</summary>
-        public IReadOnlyList<Pulse> pulses => (List<Pulse>)data.state;
 
         public void Execute(float secondsFromNow, float durationSeconds, float frequency, float amplitude, SteamVR_Input_Sources inputSource)
         {

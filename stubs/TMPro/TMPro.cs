@@ -17,10 +17,8 @@ namespace TMPro
     public abstract class TMP_Text : MaskableGraphic
     {
         [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected float m_fontSize = 36f;
         [SerializeField] protected int m_maxVisibleCharacters = 99999;
         [SerializeField] protected Vector4 m_margin = new Vector4(0f, 0f, 0f, 0f);
-        [SerializeField] protected bool m_isRichText = true;
 
         public virtual string text
         {
@@ -38,10 +36,8 @@ namespace TMPro
         // syncTextInputBox only matters for an input field that owns this text; there is none here.
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
 
-        public float fontSize { get => m_fontSize; set { if (m_fontSize == value) return; m_fontSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
         public int maxVisibleCharacters { get => m_maxVisibleCharacters; set { if (m_maxVisibleCharacters == value) return; m_maxVisibleCharacters = value; SetVerticesDirty(); } }
         public virtual Vector4 margin { get => m_margin; set { if (m_margin == value) return; m_margin = value; SetVerticesDirty(); } }
-        public bool richText { get => m_isRichText; set { if (m_isRichText == value) return; m_isRichText = value; SetVerticesDirty(); } }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -71,8 +67,6 @@ namespace TMPro
         [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] private DropdownEvent m_OnValueChanged = new DropdownEvent();
 
-        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
@@ -173,20 +167,6 @@ namespace TMPro
                 if (!m_UnicodeLookup.ContainsKey((uint)s.unicode)) m_UnicodeLookup[(uint)s.unicode] = i;
             }
         }
-
-        public int GetSpriteIndexFromHashcode(int hashCode)
-        {
-            if (m_NameLookup == null) UpdateLookupTables();
-            return m_NameLookup.TryGetValue(hashCode, out int i) ? i : -1;
-        }
-
-        public int GetSpriteIndexFromUnicode(uint unicode)
-        {
-            if (m_UnicodeLookup == null) UpdateLookupTables();
-            return m_UnicodeLookup.TryGetValue(unicode, out int i) ? i : -1;
-        }
-
-        public int GetSpriteIndexFromName(string name) => GetSpriteIndexFromHashcode(TMP_TextUtilities.GetSimpleHashCode(name));
     }
 
     public static class TMP_TextUtilities

@@ -6,7 +6,6 @@ namespace Unity.Jobs
 {
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;

@@ -110,8 +110,6 @@ namespace Zenject
         static ProjectContext instance;
         internal static readonly List<SceneContext> liveScenes = new List<SceneContext>();
 
-        public static bool HasInstance => instance != null;
-
         /// <summary>The project context, installed; an empty one is made if none exists.</summary>
         public static ProjectContext Instance
         {

@@ -318,9 +318,7 @@ namespace Zenject
 
         public object Resolve(Type contractType) => ResolveCore(contractType, null, false, null, null);
 
-        public TContract TryResolve<TContract>() where TContract : class => (TContract)TryResolve(typeof(TContract));
 
-        public object TryResolve(Type contractType) => ResolveCore(contractType, null, true, null, null);
 
         internal Binding FindBinding(Type contract, object id, Type target)
         {

@@ -124,7 +124,6 @@ namespace Unity.Collections
         Data D => m_Data ?? throw new ObjectDisposedException("NativeList");
 
         public int Length => D.length;
-        public int Capacity => D.items.Length;
         public bool IsCreated => m_Data != null;
 
         public T this[int index]

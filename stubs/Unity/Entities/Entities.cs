@@ -116,18 +116,6 @@ namespace Unity.Entities
 
         public void DestroyEntity(Entity e) { Get(e); entities.Remove(e.Index); }
 
-        public int EntityCount => entities.Count;
-
-        public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp)
-        {
-            var all = new NativeArray<Entity>(entities.Count, allocator);
-            int i = 0;
-            foreach (var kv in entities) all[i++] = new Entity { Index = kv.Key, Version = kv.Value.version };
-            return all;
-        }
-
-        public bool HasComponent<T>(Entity e) => HasComponent(e, typeof(T));
-        public bool HasComponent(Entity e, ComponentType type) => Exists(e) && entities[e.Index].components.ContainsKey(type.Type);
 
         /// <summary>Adds the component with its default value; adding one that is there already changes nothing.</summary>
         public bool AddComponent(Entity e, ComponentType type)
@@ -146,9 +134,7 @@ namespace Unity.Entities
         public void AddComponentData<T>(Entity e, T componentData) where T : struct, IComponentData => Get(e).components[typeof(T)] = componentData;
         public void SetComponentData<T>(Entity e, T componentData) where T : struct, IComponentData => Set(e, typeof(T), componentData);
         public T GetComponentData<T>(Entity e) where T : struct, IComponentData => (T)GetBoxed(e, typeof(T));
-        public void AddSharedComponentData<T>(Entity e, T componentData) where T : struct, ISharedComponentData => Get(e).components[typeof(T)] = componentData;
         public void SetSharedComponentData<T>(Entity e, T componentData) where T : struct, ISharedComponentData => Set(e, typeof(T), componentData);
-        public T GetSharedComponentData<T>(Entity e) where T : struct, ISharedComponentData => (T)GetBoxed(e, typeof(T));
 
         void Set(Entity e, Type t, object value)
         {
@@ -188,8 +174,6 @@ namespace Unity.Entities
         public EntityManager EntityManager { get; }
         public bool IsCreated { get; private set; }
         public IReadOnlyList<ComponentSystemBase> Systems => systems;
-
-        public T GetExistingSystem<T>() where T : ComponentSystemBase => (T)systems.FirstOrDefault(s => s.GetType() == typeof(T));
 
         public T GetOrCreateSystem<T>() where T : ComponentSystemBase => (T)GetOrCreateSystem(typeof(T));
 
@@ -323,7 +307,6 @@ namespace Unity.Entities
         public void DestroyEntity(Entity e) => R.commands.Add((em, made) => em.DestroyEntity(Resolve(e, made)));
         public void AddComponent<T>(Entity e, T component) where T : struct, IComponentData => R.commands.Add((em, made) => em.AddComponentData(Resolve(e, made), component));
         public void AddComponent<T>(Entity e) where T : struct, IComponentData => R.commands.Add((em, made) => em.AddComponent<T>(Resolve(e, made)));
-        public void SetComponent<T>(Entity e, T component) where T : struct, IComponentData => R.commands.Add((em, made) => em.SetComponentData(Resolve(e, made), component));
         public void RemoveComponent<T>(Entity e) => R.commands.Add((em, made) => em.RemoveComponent<T>(Resolve(e, made)));
 
         /// <summary>Runs the recorded commands, in the order recorded.</summary>
@@ -347,7 +330,6 @@ namespace Unity.Entities
             public void DestroyEntity(int jobIndex, Entity e) => buffer.DestroyEntity(e);
             public void AddComponent<T>(int jobIndex, Entity e, T component) where T : struct, IComponentData => buffer.AddComponent(e, component);
             public void AddComponent<T>(int jobIndex, Entity e) where T : struct, IComponentData => buffer.AddComponent<T>(e);
-            public void SetComponent<T>(int jobIndex, Entity e, T component) where T : struct, IComponentData => buffer.SetComponent(e, component);
             public void RemoveComponent<T>(int jobIndex, Entity e) => buffer.RemoveComponent<T>(e);
         }
     }

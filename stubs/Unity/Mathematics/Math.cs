@@ -45,12 +45,9 @@ namespace Unity.Mathematics
         public static float3 max(float3 a, float3 b) => new float3(max(a.x, b.x), max(a.y, b.y), max(a.z, b.z));
         public static int clamp(int x, int a, int b) => max(a, min(b, x));
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
-        public static float saturate(float x) => clamp(x, 0f, 1f);
         public static float floor(float x) => (float)Math.Floor(x);
         public static float2 floor(float2 v) => new float2(floor(v.x), floor(v.y));
         public static float3 floor(float3 v) => new float3(floor(v.x), floor(v.y), floor(v.z));
-        public static float ceil(float x) => (float)Math.Ceiling(x);
-        public static float frac(float x) => x - floor(x);
         /// <summary>Remainder of x / y with the sign of x (C fmod).</summary>
         public static float fmod(float x, float y) => x % y;
         public static float2 fmod(float2 x, float2 y) => new float2(x.x % y.x, x.y % y.y);
@@ -77,7 +74,6 @@ namespace Unity.Mathematics
         public static float distancesq(float3 a, float3 b) => lengthsq(b - a);
         public static float distance(float2 a, float2 b) => length(b - a);
         public static float distance(float3 a, float3 b) => length(b - a);
-        public static float3 normalize(float3 v) => v / length(v);
 
         // products: a row vector times a column vector is their dot product
         public static float mul(float a, float b) => a * b;
@@ -260,7 +256,6 @@ namespace Unity.Mathematics
             return t;
         }
 
-        public bool NextBool() => (NextState() & 1) == 1;
         public int NextInt() => (int)NextState() ^ int.MinValue;
         /// <summary>Uniform in [0, max).</summary>
         public int NextInt(int max) => (int)((NextState() * (ulong)max) >> 32);

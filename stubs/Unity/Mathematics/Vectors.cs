@@ -13,7 +13,6 @@ namespace Unity.Mathematics
         public float2(float x, float y) { this.x = x; this.y = y; }
         public float2(float v) { x = v; y = v; }
         public float2 xy => new float2(x, y);
-        public float2 yx => new float2(y, x);
         public float this[int i]
         {
             get { switch (i) { case 0: return x; case 1: return y; default: throw new ArgumentOutOfRangeException(nameof(i)); } }

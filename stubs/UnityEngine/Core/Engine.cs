@@ -109,7 +109,6 @@ namespace UnityEngine
         }
 
         internal static void QueueSceneLoad(string name, LoadSceneMode mode) => s_PendingLoads.Add((name, mode));
-        internal static int SceneIndex(string name) => s_SceneBuilders.TryGetValue(name, out var b) ? b.index : -1;
         internal static string SceneName(int index)
         {
             foreach (var kv in s_SceneBuilders) if (kv.Value.index == index) return kv.Key;
@@ -467,11 +466,6 @@ namespace UnityEngine
         {
             foreach (InvokeEntry e in s_Invokes) if (e.mb == (object)mb && (name == null || e.name == name)) e.dead = true;
         }
-        internal static bool IsInvoking(MonoBehaviour mb, string name)
-        {
-            foreach (InvokeEntry e in s_Invokes) if (!e.dead && e.mb == (object)mb && (name == null || e.name == name)) return true;
-            return false;
-        }
         static void ProcessInvokes()
         {
             int n = s_Invokes.Count;
@@ -633,7 +627,6 @@ namespace UnityEngine
         public static void SetAxis(string axis, float value) => Input.s_Axes[axis] = value;
         public static void SetMousePosition(Vector3 position) => Input.s_MousePosition = position;
         public static void SetMouseButton(int button, bool held) => Input.Feed(KeyCode.Mouse0 + button, held, false);
-        public static void SetScrollDelta(Vector2 delta) => Input.s_PendingScroll = delta;
     }
 
     internal enum Wait { Frame, Seconds, EndOfFrame, Fixed, Coroutine }
@@ -661,42 +654,6 @@ namespace UnityEngine
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_Until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_Until < 0) m_Until = Engine.s_UnscaledTime + waitTime;
-                if (Engine.s_UnscaledTime < m_Until) return true;
-                m_Until = -1;
-                return false;
-            }
-        }
-    }
 }
 
 namespace UnityEngine.SceneManagement
@@ -721,7 +678,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Data?.handle ?? 0;
         public string path => m_Data == null ? "" : "Assets/Scenes/" + m_Data.name + ".unity";
         public bool IsValid() => m_Data != null;
-        public int rootCount => m_Data == null ? 0 : Engine.RootsOf(m_Data).Count;
         public GameObject[] GetRootGameObjects() => m_Data == null ? new GameObject[0] : Engine.RootsOf(m_Data).ToArray();
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); if (m_Data != null) rootGameObjects.AddRange(Engine.RootsOf(m_Data)); }
         public bool Equals(Scene other) => m_Data == other.m_Data;
@@ -733,15 +689,7 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static int sceneCount => Engine.s_Scenes.Count;
         public static Scene GetActiveScene() => new Scene(Engine.s_ActiveScene);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (scene.m_Data == null || !scene.m_Data.isLoaded) return false;
-            Engine.s_ActiveScene = scene.m_Data;
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(Engine.s_Scenes[index]);
         public static Scene GetSceneByName(string name)
         {
             foreach (SceneData s in Engine.s_Scenes) if (s.name == name) return new Scene(s);

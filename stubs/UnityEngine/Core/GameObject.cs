@@ -52,7 +52,6 @@ namespace UnityEngine
         }
         public int layer { get => m_Layer; set => m_Layer = value; }
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_Tag == tag;
         public Scene scene => new Scene(m_Scene);
         public bool isStatic { get; set; }
 
@@ -199,13 +198,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GO.activeInHierarchy) { var tmp = new List<T>(); t.m_GO.GetComponents(tmp); l.AddRange(tmp); }
-            return l.ToArray();
-        }
 
         // ---- messages ------------------------------------------------------------------------
         public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
@@ -237,7 +229,6 @@ namespace UnityEngine
         internal override string GetName() => m_GO != null ? m_GO.name : m_Name;
         internal override void SetName(string value) { if (m_GO != null) m_GO.name = value; else m_Name = value ?? ""; }
         public string tag { get => m_GO.tag; set => m_GO.tag = value; }
-        public bool CompareTag(string tag) => m_GO.CompareTag(tag);
 
         public T GetComponent<T>() => m_GO.GetComponent<T>();
         public Component GetComponent(Type type) => m_GO.GetComponent(type);
@@ -258,7 +249,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => m_GO.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GO.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type) => m_GO.GetComponentInParent(type, false);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GO.GetComponentsInParent<T>(includeInactive);
 
         public void SendMessage(string methodName) => m_GO.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => m_GO.SendMessage(methodName, value);

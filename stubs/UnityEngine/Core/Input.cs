@@ -382,7 +382,6 @@ namespace UnityEngine
         public static float GetAxisRaw(string axisName) => GetAxis(axisName); // no smoothing is stood in
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta => s_Scroll;
-        public static bool anyKey => s_Held.Count > 0;
         public static bool anyKeyDown => s_Down.Count > 0;
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum StackTraceLogType { None = 0, ScriptOnly = 1, Full = 2 }
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
 
     public interface ISerializationCallbackReceiver
     {
@@ -22,16 +21,9 @@ namespace UnityEngine
     public static class Time
     {
         public static float time => (float)(Engine.s_InFixed ? Engine.s_FixedTime : Engine.s_Time);
-        public static double timeAsDouble => Engine.s_InFixed ? Engine.s_FixedTime : Engine.s_Time;
         public static float deltaTime => Engine.s_InFixed ? Engine.s_FixedDeltaTime : Engine.s_DeltaTime;
-        public static float unscaledDeltaTime => Engine.s_UnscaledDeltaTime;
         public static float unscaledTime => (float)Engine.s_UnscaledTime;
-        public static float fixedTime => (float)Engine.s_FixedTime;
         public static float fixedDeltaTime { get => Engine.s_FixedDeltaTime; set => Engine.s_FixedDeltaTime = value; }
-        public static float fixedUnscaledDeltaTime => Engine.s_FixedDeltaTime;
-        public static float smoothDeltaTime => Engine.s_DeltaTime;
-        /// <summary>The virtual clock's unscaled time (the stand-in has no wall clock).</summary>
-        public static float realtimeSinceStartup => (float)Engine.s_UnscaledTime;
         public static float timeScale
         {
             get => Engine.s_TimeScale;
@@ -39,14 +31,11 @@ namespace UnityEngine
         }
         public static int frameCount => Engine.s_FrameCount;
         public static int renderedFrameCount => Engine.s_RenderedFrameCount;
-        public static float timeSinceLevelLoad => (float)(Engine.s_Time - Engine.s_LevelLoadTime);
-        public static bool inFixedTimeStep => Engine.s_InFixed;
     }
 
     public static class Debug
     {
         static readonly object s_Lock = new object();
-        public static bool isDebugBuild => false;
 
         static void Write(LogType type, string text)
         {
@@ -65,14 +54,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, Str(message));
         public static void Log(object message, Object context) => Write(LogType.Log, Str(message));
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, Str(message));
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, Str(message));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, Str(message));
         public static void LogError(object message, Object context) => Write(LogType.Error, Str(message));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
         {
@@ -85,10 +70,6 @@ namespace UnityEngine
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, Str(message)); }
         public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
         public static void Break() { }
     }
 
@@ -103,7 +84,6 @@ namespace UnityEngine
         public static float GetFloat(string key, float defaultValue = 0f) => s_Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => s_Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static bool HasKey(string key) => s_Values.ContainsKey(key);
-        public static void DeleteKey(string key) => s_Values.Remove(key);
         public static void DeleteAll() => s_Values.Clear();
         public static void Save() { }
     }
@@ -113,19 +93,13 @@ namespace UnityEngine
         static readonly Dictionary<LogType, StackTraceLogType> s_StackTrace = new Dictionary<LogType, StackTraceLogType>();
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static string persistentDataPath => Engine.persistentDataPath;
         public static string dataPath => System.IO.Path.Combine(AppContext.BaseDirectory, "Data");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
         public static string version => "1.0";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         /// <summary>Sets Engine.quitRequested; the start ends the run (Engine.Shutdown) when it sees it.</summary>
         public static void Quit() => Engine.quitRequested = true;
         public static void Quit(int exitCode) => Engine.quitRequested = true;
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => s_StackTrace[logType] = stackTraceType;
-        public static StackTraceLogType GetStackTraceLogType(LogType logType) => s_StackTrace.TryGetValue(logType, out var v) ? v : StackTraceLogType.ScriptOnly;
     }
 
     public static class Screen
@@ -141,7 +115,6 @@ namespace UnityEngine
         static Resolution Res(int w, int h) => new Resolution { width = w, height = h, refreshRate = 60 };
         public static int width => s_Width;
         public static int height => s_Height;
-        public static float dpi => 96f;
         public static bool fullScreen { get => s_FullScreen; set => s_FullScreen = value; }
         public static FullScreenMode fullScreenMode { get => s_Mode; set { s_Mode = value; s_FullScreen = value != FullScreenMode.Windowed; } }
         /// <summary>The display's own resolution (the stand-in display is 1920x1080).</summary>
@@ -197,9 +170,6 @@ namespace UnityEngine
         public static bool supportsComputeShaders => false;
         public static bool supportsInstancing => false;
         public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static string graphicsDeviceName => "Null Device";
     }
 }
 
@@ -208,10 +178,6 @@ namespace UnityEngine.Profiling
     public static class Profiler
     {
         public static bool enabled { get; set; }
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, UnityEngine.Object targetObject) { }
-        public static void EndSample() { }
-        public static void BeginThreadProfiling(string threadGroupName, string threadName) { }
         public static void EndThreadProfiling() { }
     }
 }

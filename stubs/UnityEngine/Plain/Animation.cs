@@ -8,16 +8,11 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_Hash;
         internal float m_NormalizedTime;
-        public int fullPathHash => m_Hash;
-        public int shortNameHash => m_Hash;
-        public int nameHash => m_Hash;
         public float normalizedTime => m_NormalizedTime;
         public float length => 0f;
         public float speed => 1f;
         public bool loop => false;
-        public bool IsName(string name) => Animator.StringToHash(name) == m_Hash;
     }
 
     /// <summary>Keeps bool/float/int parameters (a trigger is a bool that SetTrigger sets and ResetTrigger clears) and the last state played.</summary>
@@ -30,8 +25,6 @@ namespace UnityEngine
         float m_StateTime;
 
         public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public bool applyRootMotion { get; set; }
 
         /// <summary>A stable hash of the name (FNV-1a), the same in every run.</summary>
         public static int StringToHash(string name)
@@ -50,8 +43,6 @@ namespace UnityEngine
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out var v) && v;
         public void SetTrigger(string name) => SetBool(name, true);
         public void SetTrigger(int id) => SetBool(id, true);
-        public void ResetTrigger(string name) => SetBool(name, false);
-        public void ResetTrigger(int id) => SetBool(id, false);
         public void SetFloat(string name, float value) => m_Floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => m_Floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
@@ -67,16 +58,13 @@ namespace UnityEngine
             m_State = stateNameHash;
             m_StateTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
         }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { m_Hash = m_State, m_NormalizedTime = m_StateTime };
     }
 
     /// <summary>Play marks it playing (the clip name is kept) until Stop.</summary>
     public sealed class Animation : Behaviour
     {
         string m_Playing;
-        public bool playAutomatically { get; set; } = true;
         public bool isPlaying => m_Playing != null;
-        public bool IsPlaying(string name) => m_Playing == name;
         public bool Play() { m_Playing = m_Playing ?? ""; return true; }
         public bool Play(string animation) { m_Playing = animation ?? ""; return true; }
         public void Stop() => m_Playing = null;
@@ -87,10 +75,6 @@ namespace UnityEngine
     {
         public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
         public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateMove(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateIK(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateMachineEnter(Animator animator, int stateMachinePathHash) { }
         public virtual void OnStateMachineExit(Animator animator, int stateMachinePathHash) { }
     }
 
@@ -100,8 +84,6 @@ namespace UnityEngine
         bool m_Playing;
         int m_Count;
         public bool isPlaying => m_Playing;
-        public bool isStopped => !m_Playing;
-        public int particleCount => m_Count;
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
         public void Play() => Play(true);
@@ -110,7 +92,6 @@ namespace UnityEngine
         public void Stop(bool withChildren) { foreach (var p in Systems(withChildren)) p.m_Playing = false; }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var p in Systems(withChildren)) p.m_Count = 0; }
-        public void Emit(int count) => m_Count += count;
         public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) { foreach (var p in Systems(withChildren)) if (p.m_Playing || p.m_Count > 0) return true; return false; }
     }

@@ -35,21 +35,7 @@ namespace UnityEngine
             set { m_SubMeshes = new List<int[]> { Copy(value) }; RecalculateBounds(); }
         }
 
-        public int subMeshCount
-        {
-            get => m_SubMeshes.Count;
-            set { while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]); if (value >= 0 && m_SubMeshes.Count > value) m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value); }
-        }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
-        {
-            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
-            m_SubMeshes[submesh] = Copy(triangles);
-            if (calculateBounds) RecalculateBounds();
-        }
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-        public int[] GetTriangles(int submesh) => Copy(m_SubMeshes[submesh]);
 
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
         public uint GetIndexStart(int submesh) { uint s = 0; for (int i = 0; i < submesh; i++) s += (uint)m_SubMeshes[i].Length; return s; }
@@ -137,10 +123,8 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => s_Globals.Set(nameID, value);
-        public static float GetGlobalFloat(string name) => s_Globals.Get<float>(PropertyToID(name));
         public static void SetGlobalVector(string name, Vector4 value) => s_Globals.Set(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
-        public static Vector4 GetGlobalVector(string name) => s_Globals.Get<Vector4>(PropertyToID(name));
     }
 
     public class Material : Object
@@ -167,10 +151,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor(s_Color); set => SetColor(s_Color, value); }
         public Texture mainTexture { get => GetTexture(s_MainTex); set => SetTexture(s_MainTex, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset(s_MainTex); set => SetTextureOffset(s_MainTex, value); }
 
-        public bool HasProperty(string name) => m_Values.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Values.Has(nameID);
         public void SetColor(string name, Color value) => m_Values.Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Values.Set(nameID, value);
         public Color GetColor(string name) => m_Values.Get<Color>(Shader.PropertyToID(name));
@@ -193,22 +174,14 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => m_Values.Get<Texture>(nameID);
         public void SetTextureOffset(string name, Vector2 value) => m_Offsets[Shader.PropertyToID(name)] = value;
         public void SetTextureOffset(int nameID, Vector2 value) => m_Offsets[nameID] = value;
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
-        public Vector2 GetTextureOffset(int nameID) => m_Offsets.TryGetValue(nameID, out var v) ? v : Vector2.zero;
-        public void SetTextureScale(string name, Vector2 value) => m_Scales[Shader.PropertyToID(name)] = value;
-        public Vector2 GetTextureScale(string name) => m_Scales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.one;
         public void SetBuffer(string name, ComputeBuffer value) => m_Values.Set(Shader.PropertyToID(name), value);
         public void SetBuffer(int nameID, ComputeBuffer value) => m_Values.Set(nameID, value);
         public ComputeBuffer GetBuffer(string name) => m_Values.Get<ComputeBuffer>(Shader.PropertyToID(name));
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal ShaderValues m_Values = new ShaderValues();
-        public bool isEmpty => m_Values.values.Count == 0;
         public void Clear() => m_Values.values.Clear();
         public void SetFloat(string name, float value) => m_Values.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Values.Set(nameID, value);
@@ -239,7 +212,6 @@ namespace UnityEngine
         public virtual int height { get => m_Height; set => m_Height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
 
         internal Color[] Element(int element) => m_Pixels[element] ??= new Color[m_Width * m_Height];
         internal void SetElement(Color[] colors, int element)
@@ -262,9 +234,6 @@ namespace UnityEngine
         public TextureFormat format { get; }
         public void SetPixels(Color[] colors) => SetElement(colors, 0);
         public void SetPixels(Color[] colors, int miplevel) { if (miplevel == 0) SetElement(colors, 0); }
-        public Color[] GetPixels() => (Color[])Element(0).Clone();
-        public void SetPixel(int x, int y, Color color) => Element(0)[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => Element(0)[Index(x, y)];
         int Index(int x, int y)
         {
             if (wrapMode == TextureWrapMode.Repeat) { x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height; }
@@ -287,7 +256,6 @@ namespace UnityEngine
         public int depth { get; }
         public TextureFormat format { get; }
         public void SetPixels(Color[] colors, int arrayElement) => SetElement(colors, arrayElement);
-        public Color[] GetPixels(int arrayElement) => (Color[])Element(arrayElement).Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -300,7 +268,6 @@ namespace UnityEngine
         /// <summary>In pixels from the rect's bottom-left corner (Create takes it relative to the rect's size).</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Rect textureRect => rect;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
@@ -342,11 +309,6 @@ namespace UnityEngine
             for (int i = 0; i < a.Length; i++) a[i] = data[i];
             SetData(a);
         }
-        public void GetData(Array data)
-        {
-            if (m_Data == null) return;
-            Array.Copy(m_Data, data, Math.Min(m_Data.Length, data.Length));
-        }
     }
 
     /// <summary>Keeps the kernels asked for and the values set; Dispatch runs nothing.</summary>
@@ -361,7 +323,6 @@ namespace UnityEngine
             if (!m_Kernels.TryGetValue(name, out int k)) { k = m_Kernels.Count; m_Kernels[name] = k; }
             return k;
         }
-        public bool HasKernel(string name) => m_Kernels.ContainsKey(name);
         public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => m_Buffers[(kernelIndex, Shader.PropertyToID(name))] = buffer;
         public void SetBuffer(int kernelIndex, int nameID, ComputeBuffer buffer) => m_Buffers[(kernelIndex, nameID)] = buffer;
         public void SetFloat(string name, float val) => m_Values.Set(Shader.PropertyToID(name), val);
@@ -398,6 +359,5 @@ namespace UnityEngine
         public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs,
             int argsOffset = 0, MaterialPropertyBlock properties = null, Rendering.ShadowCastingMode castShadows = Rendering.ShadowCastingMode.On,
             bool receiveShadows = true, int layer = 0, Camera camera = null) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
     }
 }

@@ -39,7 +39,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float time { get; set; }
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }
@@ -54,11 +53,8 @@ namespace UnityEngine
         public void PlayDelayed(float delay) => Play();
         public void PlayScheduled(double time) => Play();
         public void SetScheduledEndTime(double time) => m_End = time;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { m_Playing = false; m_Paused = false; }
         public void Pause() { if (m_Playing) { m_Playing = false; m_Paused = true; } }
-        public void UnPause() { if (m_Paused) { m_Playing = true; m_Paused = false; } }
     }
 }
 
@@ -70,7 +66,6 @@ namespace UnityEngine.Audio
         readonly Dictionary<string, float> m_Values = new Dictionary<string, float>();
         public bool SetFloat(string name, float value) { m_Values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => m_Values.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => m_Values.Remove(name);
     }
 
     /// <summary>Stand-in only: audioMixer is settable, for placeholders.</summary>

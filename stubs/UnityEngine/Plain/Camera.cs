@@ -20,7 +20,6 @@ namespace UnityEngine
         public int pixelHeight => Screen.height;
         /// <summary>Width over height of the screen unless set.</summary>
         public float aspect { get => m_Aspect > 0 ? m_Aspect : (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
 
         /// <summary>The first enabled camera on an active GameObject.</summary>
         public static Camera main
@@ -38,9 +37,6 @@ namespace UnityEngine
             if (!m_Buffers.TryGetValue(evt, out var l)) m_Buffers[evt] = l = new List<CommandBuffer>();
             l.Add(buffer);
         }
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (m_Buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => m_Buffers.TryGetValue(evt, out var l) ? l.ToArray() : new CommandBuffer[0];
-        public int commandBufferCount { get { int n = 0; foreach (var l in m_Buffers.Values) n += l.Count; return n; } }
 
         float TanHalfFov => (float)Math.Tan(fieldOfView * Math.PI / 360.0);
 
@@ -94,31 +90,13 @@ namespace UnityEngine
             planes[4] = new Plane(f, pos + f * camera.nearClipPlane);
             planes[5] = new Plane(-f, pos + f * camera.farClipPlane);
         }
-
-        /// <summary>False when the box lies wholly behind any plane.</summary>
-        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
-        {
-            Vector3 c = bounds.center, e = bounds.extents;
-            foreach (var p in planes)
-            {
-                var n = p.normal;
-                float reach = Math.Abs(n.x) * e.x + Math.Abs(n.y) * e.y + Math.Abs(n.z) * e.z;
-                if (p.GetDistanceToPoint(c) + reach < 0) return false;
-            }
-            return true;
-        }
     }
 
     public struct CullingGroupEvent
     {
         internal int m_Index;
-        internal bool m_IsVisible, m_WasVisible;
         internal int m_Current, m_Previous;
         public int index => m_Index;
-        public bool isVisible => m_IsVisible;
-        public bool wasVisible => m_WasVisible;
-        public bool hasBecomeVisible => m_IsVisible && !m_WasVisible;
-        public bool hasBecomeInvisible => !m_IsVisible && m_WasVisible;
         public int currentDistance => m_Current;
         public int previousDistance => m_Previous;
     }

@@ -23,7 +23,6 @@ namespace UnityEngine
         internal virtual Bounds WorldBox() => PlainBounds.ToWorld(transform, LocalBox());
         internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -65,7 +64,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBox() => sharedMesh != null ? sharedMesh.bounds : base.LocalBox();
     }
 
@@ -75,8 +73,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
         public Vector3 velocity { get; private set; }
         internal override Bounds LocalBox() => CapsuleCollider.CapsuleBox(center, radius, height, 1);
         // The controller's capsule stays upright whatever the transform's rotation (a first-person body
@@ -99,7 +95,6 @@ namespace UnityEngine
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 

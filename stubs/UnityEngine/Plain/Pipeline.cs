@@ -20,7 +20,6 @@ namespace UnityEngine.Rendering
     {
         readonly List<(Renderer renderer, Material material)> m_Draws = new List<(Renderer, Material)>();
         public string name { get; set; } = "";
-        public int drawCount => m_Draws.Count;
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) => m_Draws.Add((renderer, material));
         public void Clear() => m_Draws.Clear();
         public void Release() => m_Draws.Clear();
@@ -33,7 +32,6 @@ namespace UnityEngine.Rendering
         public bool overrideState { get; set; }
         public virtual T value { get => m_Value; set => m_Value = value; }
         protected VolumeParameter(T value, bool overrideState) { m_Value = value; this.overrideState = overrideState; }
-        public void Override(T x) { overrideState = true; value = x; }
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -121,7 +119,6 @@ namespace UnityEngine.XR
         public static string[] supportedDevices => new[] { "OpenVR" };
         public static string loadedDeviceName { get; private set; } = "";
         public static bool enabled { get => s_Enabled && loadedDeviceName != ""; set => s_Enabled = value && loadedDeviceName != ""; }
-        public static bool isDeviceActive => enabled;
 
         public static void LoadDeviceByName(string deviceName) => LoadDeviceByName(new[] { deviceName });
         /// <summary>Loads the first name that is a supported device; "" or "None" unloads.</summary>

@@ -28,7 +28,6 @@ namespace UnityEngine
         [NonSerialized] MaterialPropertyBlock m_Block;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
 
@@ -63,12 +62,6 @@ namespace UnityEngine
         {
             m_Block = properties == null ? null : new MaterialPropertyBlock { m_Values = properties.m_Values.Copy() };
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            if (m_Block != null) foreach (var kv in m_Block.m_Values.values) dest.m_Values.values[kv.Key] = kv.Value;
-        }
-        public bool HasPropertyBlock() => m_Block != null;
 
         /// <summary>World-space bounds; subclasses give their local box, or none (a point at the position).</summary>
         public Bounds bounds => WorldBounds();
@@ -124,17 +117,10 @@ namespace UnityEngine
         [SerializeField] Vector3[] m_Positions = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public int positionCount { get => m_Positions.Length; set { var p = m_Positions; Array.Resize(ref p, Math.Max(0, value)); m_Positions = p; } }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
         /// <summary>Sets the first positionCount positions (the count is not changed).</summary>
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length));
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
 
         internal override Bounds WorldBounds()
         {
@@ -174,10 +160,8 @@ namespace UnityEngine
         public bool animateCrossFading { get; set; }
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
-        public int lodCount => m_LODs.Length;
         public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
         public void SetLODS(LOD[] lods) => SetLODs(lods);
-        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
 
         public void RecalculateBounds()
         {
@@ -220,8 +204,6 @@ namespace UnityEngine
         }
         public bool isRootCanvas => rootCanvas == this;
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public float planeDistance { get; set; } = 100f;
     }
 
     public sealed class CanvasGroup : Behaviour

@@ -36,9 +36,6 @@ namespace UnityEngine.UI
 
         public VertexHelper() { }
 
-        public int currentVertCount => m_Verts.Count;
-        public int currentIndexCount => m_Indices.Count;
-
         public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, (Vector4)uv0);
@@ -57,15 +54,7 @@ namespace UnityEngine.UI
             m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2);
         }
 
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => m_Verts[i] = vertex;
-
         // One vertex per triangle corner, in index order.
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int i in m_Indices) stream.Add(m_Verts[i]);
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -93,7 +82,6 @@ namespace UnityEngine.UI
             get => m_Material != null ? m_Material : defaultMaterial;
             set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); }
         }
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => null;
 
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -101,11 +89,7 @@ namespace UnityEngine.UI
         public int depth => -1;
 
         // Stand-in only: the geometry of the last PreRender rebuild (null before the first).
-        public VertexHelper populatedMesh => m_VertexHelper;
         // Stand-in only: whether a rebuild is pending.
-        public bool verticesDirty => m_VertsDirty;
-        public bool materialDirty => m_MaterialDirty;
-        public bool layoutDirty => m_LayoutDirty;
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetLayoutDirty() { m_LayoutDirty = true; }
@@ -168,8 +152,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set { if (m_Maskable == value) return; m_Maskable = value; SetMaterialDirty(); } }
     }
 
     public class Image : MaskableGraphic
@@ -178,8 +160,6 @@ namespace UnityEngine.UI
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
-        [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private float m_FillAmount = 1f;
         private Sprite m_OverrideSprite;
 
         public Sprite sprite
@@ -193,12 +173,6 @@ namespace UnityEngine.UI
             set { if (m_OverrideSprite == value) return; m_OverrideSprite = value; SetAllDirty(); }
         }
         public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
-        public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect == value) return; m_PreserveAspect = value; SetVerticesDirty(); } }
-        public float fillAmount
-        {
-            get => m_FillAmount;
-            set { float v = Mathf.Clamp01(value); if (m_FillAmount == v) return; m_FillAmount = v; SetVerticesDirty(); }
-        }
 
         public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
     }
@@ -224,7 +198,6 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private int m_FontSize = 14;
 
         public virtual string text
         {
@@ -242,11 +215,6 @@ namespace UnityEngine.UI
                 SetLayoutDirty();
             }
         }
-        public int fontSize
-        {
-            get => m_FontSize;
-            set { if (m_FontSize == value) return; m_FontSize = value; SetVerticesDirty(); SetLayoutDirty(); }
-        }
     }
 }
 
@@ -258,8 +226,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public bool ignoreReversedGraphics { get; set; } = true;
-
         public override Camera eventCamera
         {
             get

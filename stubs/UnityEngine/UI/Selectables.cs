@@ -123,10 +123,7 @@ namespace UnityEngine.UI
             es.SetSelectedGameObject(gameObject);
         }
 
-        protected bool IsHighlighted() => isPointerInside && !isPointerDown && !hasSelection;
-        protected bool IsPressed() => IsActive() && isPointerInside && isPointerDown;
         // Stand-in only: whether this object is the event system's selection (OnSelect came and no OnDeselect yet).
-        public bool isSelected => hasSelection;
 
         protected override void OnDisable()
         {
@@ -269,15 +266,6 @@ namespace UnityEngine.UI
         }
 
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray()) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-            m_AllowSwitchOff = old;
-        }
     }
 
     public class Slider : Selectable
@@ -299,12 +287,6 @@ namespace UnityEngine.UI
 
         public virtual float value { get => wholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
-        }
 
         private float ClampValue(float input)
         {
@@ -332,43 +314,15 @@ namespace UnityEngine.UI
         [SerializeField] private RectTransform m_Viewport;
         [SerializeField] private bool m_Horizontal = true;
         [SerializeField] private bool m_Vertical = true;
-        [SerializeField] private float m_ScrollSensitivity = 1f;
         [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
-        private Vector2 m_NormalizedPosition = new Vector2(0f, 1f);
         private Vector2 m_Velocity;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
-
-        public Vector2 normalizedPosition
-        {
-            get => m_NormalizedPosition;
-            set
-            {
-                var v = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
-                if (v == m_NormalizedPosition) return;
-                m_NormalizedPosition = v;
-                m_OnValueChanged.Invoke(v);
-            }
-        }
-        public float horizontalNormalizedPosition
-        {
-            get => m_NormalizedPosition.x;
-            set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y);
-        }
-        public float verticalNormalizedPosition
-        {
-            get => m_NormalizedPosition.y;
-            set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value);
-        }
-
-        public void StopMovement() { m_Velocity = Vector2.zero; }
     }
 
     public class InputField : Selectable
@@ -383,10 +337,8 @@ namespace UnityEngine.UI
 
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
 
         public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         private void SetText(string value, bool sendCallback)
         {
@@ -398,6 +350,5 @@ namespace UnityEngine.UI
         }
 
         // Leaving the field ends the edit: onEndEdit gets the text.
-        public void DeactivateInputField() => m_OnEndEdit.Invoke(m_Text);
     }
 }
