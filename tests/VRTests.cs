@@ -15,9 +15,10 @@ public class VRTests
         "frames 60", "vr InteractUI Any press", "frames 10",
         "MainMenu.ShowOptions", "frames 2", "OptionWindow.SwitchToControls", "frames 2",
     };
+    // The world is made from a fixed seed (as GameRun does), so what stands near the spawn is the same.
     static readonly string[] LoadNew =
     {
-        "MainMenu.ShowSaves", "wait 0.3", "MainMenu.SwitchState NewSave", "MainMenu.set_newSaveName VR World",
+        "UnityEngine.Random.InitState 3", "MainMenu.ShowSaves", "wait 0.3", "MainMenu.SwitchState NewSave", "MainMenu.set_newSaveName VR World",
         "MainMenu.LoadNew", "frames 300",
     };
 
