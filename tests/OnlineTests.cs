@@ -113,7 +113,7 @@ public partial class OnlineTests
     static readonly string[] NewWorld =
     {
         "frames 30", "key Space", "frames 10", "MainMenu.ShowSaves", "wait 0.3", "MainMenu.SwitchState NewSave",
-        "MainMenu.set_newSaveName Shared World", "MainMenu.LoadNew", "frames 300",
+        "UnityEngine.Random.InitState 3", "MainMenu.set_newSaveName Shared World", "MainMenu.LoadNew", "frames 300",
     };
 
     /// <summary>Return presses that take a player who just came in through the opening chat.</summary>
