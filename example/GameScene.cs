@@ -74,6 +74,10 @@ public static partial class GameScene
         menuBox.researchPicker = Prefabs.Register(Page("ResearchPicker").AddComponent<ResearchPicker>());
         menuBox.researchPicker.researchPrefab = UIPrefab<ResearchDisplay>("ResearchDisplayPrefab", typeof(Button));
         menuBox.researchDisplay = Prefabs.Register(Wiring.Child<ResearchDisplay>(menuBox.researchPicker, "CurrentResearch"));
+        // Each research's cost rows: an ItemDisplay per cost item ("have/needed").
+        GameObject costRow = UIPrefab<ItemDisplay>("CostRowPrefab");
+        menuBox.researchPicker.researchPrefab.GetComponent<ResearchDisplay>().requirementPrefab = costRow;
+        menuBox.researchDisplay.requirementPrefab = costRow;
         OnlinePage(menuBox, Page("Online"));
         menuBox.chatWindow = Prefabs.Register(Page("Chat").AddComponent<ChatUI>());
         menuBox.chatWindow.nextButton = Wiring.Child<Image>(menuBox.chatWindow, "NextButton");

@@ -44,6 +44,8 @@ public static partial class Prefabs
         ["UIElement"] = p => { Wiring.Fill(p.AddComponent<Image>()); },
         ["Particles"] = p => { p.AddComponent<ParticleSystem>(); p.AddComponent<DelayParticles>(); },   // placement poofs play them delayed
         ["Line"] = p => { Wiring.Fill(p.AddComponent<LineRenderer>()); },
+        // an item riding a pipe (ItemDatabase.automationPrefab): PipeViewer sets its material
+        ["Automation"] = p => { p.AddComponent<MeshFilter>().sharedMesh = (Mesh)Wiring.Blank(typeof(Mesh), p.name); p.AddComponent<RendererReference>().target = p.AddComponent<MeshRenderer>(); },
         ["VR"] = VRPrefab,   // VR tools and build bar (VR.cs)
         // the remote player's body (the local one is the flat/VR player in GameScene)
         ["Player"] = p => { Viewer<PlayerViewer>(p, 0.5f); },
@@ -93,6 +95,7 @@ public static partial class Prefabs
         ["Builder"] = p =>
         {
             var v = Viewer<BuilderViewer>(p, 1f);
+            v.demoPosViewer.AddComponent<MeshFilter>(); v.demoPosViewer.AddComponent<MeshRenderer>();   // the aim's ghost mesh
             Port(p, 0, IO.Input, new Vector3(0, 0.5f, -1f), Vector3.back);
             var panel = Wiring.Child<TargetingControlPanelViewer>(p, "ControlPanel");
             Panel(panel);

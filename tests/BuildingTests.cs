@@ -55,8 +55,10 @@ public class BuildingTests
 
         p.Hover("Box");
         Assert.Equal(FlatPlayer.Item("Box"), FlatPlayer.Field(p.tc.buildUI, "currentlyInspected"));
-        p.Run("key Mouse0", "frames 2");
+        p.Run("key Mouse0", "frames 2");   // owned: chosen, and placing starts
         Assert.Equal(FlatPlayer.Item("Box"), p.Construction.CurrentItem());
+        Assert.Equal("Placing", p.State);
+        Assert.Equal(2, p.Count("Box"));   // the click placed nothing
 
         p.Click("Smelter");   // none owned: a click crafts one, the chosen item stays
         Assert.Equal(FlatPlayer.Item("Box"), p.Construction.CurrentItem());
@@ -83,15 +85,24 @@ public class BuildingTests
         Assert.Equal(1, p.Count("PetBox"));
         Assert.Equal(0, p.Count("Fence"));
 
-        // Smelters take 8 stone each: two are queued, the third is refused with the error.
-        p.Craft("Smelter", 3);
+        // With one fence owned, only the missing fence is crafted.
+        p.Craft("Fence");
+        p.WaitFor("Fence", 1);
+        p.Craft("PetBox");
+        p.WaitFor("PetBox", 2);
+        Assert.Equal(2, p.Count("PetBox"));
+        Assert.Equal(12, p.Count("Stone"));
+        Assert.False(run.Logged("Tried to pop"));
+
+        // Smelters take 8 stone each: one is queued, the second is refused with the error.
+        p.Craft("Smelter", 2);
         var error = GameRun.Find<ErrorViewer>();
         Assert.Equal("Errors/CantBuild", error.errorText.text);
         Assert.Equal("Items/Stone", error.errorItemTitle.text);
-        p.WaitFor("Smelter", 2);
+        p.WaitFor("Smelter", 1);
         p.Run("frames 300");
-        Assert.Equal(2, p.Count("Smelter"));
-        Assert.Equal(0, p.Count("Stone"));
+        Assert.Equal(1, p.Count("Smelter"));
+        Assert.Equal(4, p.Count("Stone"));
     }
 
     // ---- job 20 ----------------------------------------------------------------------------------
@@ -270,14 +281,19 @@ public class BuildingTests
         var stone = FlatPlayer.Item("Stone").inventoryItem;
         var crate = (FreeMovementNode)FlatPlayer.Manager.GetWorldObject(box.objectID);
         WorldManager m = FlatPlayer.Manager;
+        PipeViewer pipeViewer = FlatPlayer.Viewers<PipeViewer>("Pipe").Single(v => v.objectID == pipe.GetID());
         float entered = -1, arrived = -1;
+        bool shown = false;   // an item riding the pipe is drawn on it
         for (int i = 0; i < 2400 && arrived < 0; i++)
         {
             run.Run("frames 1");
             if (entered < 0 && pipe.inventory.ItemCount(stone) > 0) entered = m.time;
             if (arrived < 0 && crate.inventory.ItemCount(stone) > 0) arrived = m.time;
+            shown |= pipeViewer.GetComponentsInChildren<RendererReference>().Length > 0;
         }
         Assert.True(entered > 0 && arrived > 0);
+        Assert.True(shown);
+        Assert.False(run.Logged("Exception"));
         float travel = ((v3[])FlatPlayer.Field(pipe, "positions")).Length / (float)FlatPlayer.Field(pipe, "speedMultiplier");
         Assert.InRange(arrived - entered, travel - 0.4f, travel + 0.4f);   // the world ticks at 10 Hz
     }

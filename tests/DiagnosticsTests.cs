@@ -40,6 +40,19 @@ public class DiagnosticsTests
     }
 
     [Fact]
+    public void F10OverAnObjectShowsItsDebugValuesFromTheServer()
+    {
+        var run = MachineTests.NewWorld();
+        var box = MachineTests.Put<Crate>("Box", MachineTests.Ahead(3));
+        run.Run("frames 20");
+        MachineTests.Aim(run, (Vector3)box.GetPos() + Vector3.up);
+        run.Run("key F10", "frames 30");
+        TetraConstruct tetra = GameRun.Find<TetraConstruct>();
+        Assert.True(tetra.debugPanel.activeSelf);
+        Assert.StartsWith("Crate\n", tetra.debugText.text);
+    }
+
+    [Fact]
     public void ACorruptSaveIsTossedToCrashAnalyticsAndLogged()
     {
         var run = new GameRun();

@@ -140,8 +140,8 @@ sealed class FlatPlayer
         for (int i = 0; i < frames / 10 && Count(item) < count; i++) run.Run("frames 10");
     }
 
-    /// <summary>Chooses the item, closes the menu and starts placing it (Place).</summary>
-    public void StartPlacing(string item) { Click(item); CloseMenu(); run.Run("key Mouse0", "frames 2"); }
+    /// <summary>Chooses the owned item: the click starts placing it.</summary>
+    public void StartPlacing(string item) { Click(item); }
     /// <summary>Places the chosen item as near target as the ground allows (a spot that is taken or too
     /// close to something is refused, so the next one along is tried), and returns its viewer.</summary>
     public WorldObjectViewer PlaceNear(string item, Vector3 target)

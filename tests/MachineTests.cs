@@ -19,10 +19,10 @@ public class MachineTests
 
     static v3 Ground(float x, float z) => new v3(x, TetraConstruct.HeightFuncSafe(new v3(x, 0, z)), z);
     /// <summary>A ground spot `ahead` units in front of the player (who faces +z in a new world).</summary>
-    static v3 Ahead(float ahead, float side = 0) { v3 p = LocalPlayer.GetPos(); return Ground(p.x + side, p.z + ahead); }
+    internal static v3 Ahead(float ahead, float side = 0) { v3 p = LocalPlayer.GetPos(); return Ground(p.x + side, p.z + ahead); }
 
     /// <summary>A new world with the opening chat read through (Confirm), walking.</summary>
-    static GameRun NewWorld()
+    internal static GameRun NewWorld()
     {
         var run = new GameRun();
         run.NewWorld();
@@ -33,7 +33,7 @@ public class MachineTests
     }
 
     /// <summary>Turns the camera (Mouse Y) until it looks at the target, as a player does.</summary>
-    static void Aim(GameRun run, Vector3 target)
+    internal static void Aim(GameRun run, Vector3 target)
     {
         Transform cam = GameRun.Find<TetraConstruct>().targetCamera.transform;
         for (int i = 0; i < 400; i++)
@@ -103,7 +103,7 @@ public class MachineTests
         run.Run("release LeftShift", "frames 5");
     }
 
-    static T Put<T>(string item, v3 pos) where T : WorldObject => (T)(WorldObject)Manager.AddNewFreeObject(ItemNamed(item).type, pos, new quat(0, 0, 0, 1));
+    internal static T Put<T>(string item, v3 pos) where T : WorldObject => (T)(WorldObject)Manager.AddNewFreeObject(ItemNamed(item).type, pos, new quat(0, 0, 0, 1));
 
     // ---- job 27 ---------------------------------------------------------------------------------
     [Fact]
@@ -339,5 +339,35 @@ public class MachineTests
         Assert.True((robot.GetPos() - start).magnitude > 1f);
         run.Run("key Escape", "frames 5");   // OpenMenu leaves the panel
         Assert.Equal("Moving", Wiring.Get<object>(tetra, "currentState").ToString());
+    }
+
+    [Fact]
+    public void ABuilderIsInspectedThenDrivenAndLaunchesAnItemFromItsCrateWhereItAims()
+    {
+        var run = NewWorld();
+        var builder = Put<Builder>("Builder", Ahead(4));
+        run.Run("frames 20");
+        Inspect(run, builder);
+        var ui = GameRun.Find<CrateInspector>();
+        Assert.True(ui != null && ui.isActiveAndEnabled);
+        run.Run("key Escape", "frames 20");
+
+        Aim(run, (Vector3)builder.GetPos() + new Vector3(0, 1f, -1.3f));
+        run.Run("key F", "frames 5");
+        var tetra = GameRun.Find<TetraConstruct>();
+        Assert.Equal("Driving", Wiring.Get<object>(tetra, "currentState").ToString());
+        run.Run("hold W", "frames 60", "release W", "frames 5");
+        builder.crateInv.PushItem(ItemNamed("Box").inventoryItem, 1, true);
+        run.Run("frames 30");
+        Assert.Equal(1, Count(builder.crateInv, "Box"));   // a driven builder waits for Interact
+        var aim = Wiring.Get<MBox<v2>>(builder, "playerControl").value;
+        Assert.True(aim.y > 0.5f);
+
+        run.Run("key F", "frames 30");
+        Assert.Equal(0, Count(builder.crateInv, "Box"));
+        var bp = (BuilderParameters)ItemNamed("Builder").buildParameters;
+        v3 target = Builder.BuildPosControlled(builder.GetPos(), builder.GetRotation(), bp.buildOffset, bp.buildDistance, bp.buildWidth, aim);
+        Assert.Single(Manager.GetNearbyObjects(target, 0.5f, o => o.item == ItemNamed("Box")));
+        Assert.False(run.Logged("NullReferenceException"));
     }
 }

@@ -133,14 +133,13 @@ public partial class OnlineTests
 
     /// <summary>A guest's flat player builds one of its two starting boxes, blind (its state is in
     /// another process): down to the ground (LeftControl), the build menu (Z), a click on the Box button
-    /// (the third structure button: Miner, Smelter, Box..., laid out by example/Building.cs), Z again,
-    /// a click to start placing, the view tilted to the ground a few metres ahead, then clicks that
+    /// (the third structure button: Miner, Smelter, Box..., laid out by example/Building.cs), which
+    /// starts placing, the view tilted to the ground a few metres ahead, then clicks that
     /// place it, turning between them in case a spot is taken; Mouse1 ends placing.</summary>
     static readonly string[] BuildABox = new[]
     {
         "hold LeftControl", "frames 60", "release LeftControl", "frames 5",
-        "key Z", "frames 30", "mouse 1010 670", "frames 2", "key Mouse0", "frames 2", "key Z", "frames 20",
-        "key Mouse0", "frames 2", "axis Mouse Y -22", "frames 1", "axis Mouse Y 0", "frames 5",
+        "key Z", "frames 30", "mouse 1010 670", "frames 2", "key Mouse0", "frames 2", "axis Mouse Y -22", "frames 1", "axis Mouse Y 0", "frames 5",
     }.Concat(Enumerable.Range(0, 4).SelectMany(_ => new[] { "key Mouse0", "wait 0.5", "axis Mouse X 40", "frames 1", "axis Mouse X 0", "frames 5" }))
      .Concat(new[] { "key Mouse1", "frames 5", "wait 1" }).ToArray();
 

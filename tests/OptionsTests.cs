@@ -32,6 +32,7 @@ public class OptionsTests
         Assert.True(Options.thirdPerson);
         run.Run("click Countdown/Keep", "frames 2");
         Assert.Equal(OptionWindow.State.Graphics, window.currentState);
+        Assert.Equal(1, QualitySettings.vSyncCount);   // VSync, on by default, was not touched
         Engine.Shutdown();
         Assert.Contains("\"MasterVolume\"", File.ReadAllText(Path.Combine(run.dataPath, "options.optionssave")));
 

@@ -213,21 +213,23 @@ public class PetTests
     public void TrackingAnExportedPetFromThePetsPageShowsItOnTheHud()
     {
         var run = World();
-        Item blob = GameData.Get<Item>("Blob");
+        Item blob = GameData.Get<Item>("Blob"), critter = GameData.Get<Item>("Critter");
         Overlord.main.save.AddToExported(blob, 1);   // as a Blob beamed into an elevator is counted
+        Overlord.main.save.AddToExported(critter, 1);
         run.Run("frames 10", "key Tab", "frames 2", "MenuBoxUIMachine.SwitchToPets", "frames 2");
 
         var menu = GameRun.Find<MenuBoxUIMachine>();
+        Assert.Equal(MenuBoxUIMachine.State.Pets, menu.currentState);
         var buttons = Get<List<GameObject>>(menu, "petWindowList").Where(b => b.activeSelf).ToList();
-        Assert.Single(buttons);
-        buttons[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.Equal(2, buttons.Count);
+        buttons.Single(b => Get<Item>(b.GetComponent<PetWindowSelection>(), "pet") == critter).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         run.Run("frames 10");
 
         Assert.True(LocalPlayer.GetCurrentSubscription().TryGetStructKey(Player.TrackingStr, out int tracked));
-        Assert.Equal(blob.type, tracked);
+        Assert.Equal(critter.type, tracked);
         var hud = GameRun.Find<TetraConstruct>().trackedPetUI;
         Assert.True(hud.trackedParent.activeSelf);
-        Assert.Equal(blob.displayName, hud.petTitle.text);
+        Assert.Equal(critter.displayName, hud.petTitle.text);
         Assert.Equal("1", hud.exportCount.text);
     }
 

@@ -110,9 +110,12 @@ public class ProgressTests
         var menu = GameRun.Find<MenuBoxUIMachine>();
         // Offered: unresearched nodes with their requirements researched and an export cost.
         Assert.Equal(new[] { "Automation", "Petting" }, menu.researchPicker.researchList.GetComponentsInChildren<ResearchDisplay>().Select(d => d.research.name));
+        string[] Costs(ResearchDisplay d) => d.requirementParent.GetComponentsInChildren<ItemDisplay>().Select(i => i.title.text + " " + i.num.text).ToArray();
+        Assert.Equal(new[] { "Items/Stone 0/10", "Items/MetalBar 0/5" }, Costs(menu.researchPicker.researchList.GetComponentsInChildren<ResearchDisplay>()[0]));
 
         ChooseResearch(run, "Petting");
         Assert.Equal(GameData.Get<ResearchNode>("Petting"), save.currentResearchTarget);
+        Assert.Equal(new[] { "Items/Ore 0/5" }, Costs(menu.researchDisplay));
         Assert.False(run.Logged("Items/IndustrialPetter UI/Researched"));
 
         Give("Ore", 5);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -90,6 +91,12 @@ public class TitleTests
         for (int i = 0; i < ug.startingItems.Length; i++)
             Assert.Equal(ug.startingItemCounts[i], inventory.ItemCount(ug.startingItems[i]));
         Assert.False(File.Exists(Path.Combine(run.dataPath, "save0.save")));   // written at the first save
+
+        // A second new world in the same run counts only its own play time.
+        run.Run("frames 600", "MenuBoxUIMachine.QuitToMenu", "frames 10");
+        float left = Time.time;
+        run.NewWorld("Second").Run("MenuBoxUIMachine.QuitToMenu", "frames 10");
+        Assert.InRange(PlayerSave.LoadHeader("save1.save", "save1").timePlayed, 1, Time.time - left);
     }
 
     [Fact]
@@ -133,8 +140,11 @@ public class TitleTests
         MainMenu menu = GameRun.Find<MainMenu>();
         Assert.Equal(MainMenu.State.ErrorPopup, menu.currentState);
         Assert.Equal("Errors/CorruptSave", menu.errorText.text);
-        Engine.Shutdown();   // the program ends: nothing is written over the broken file
+        // A new world started after it is saved when the program ends; the broken file is left alone.
+        run.Run("MainMenu.ShowTopLevel").NewWorld("After");
+        Engine.Shutdown();
         Assert.Equal(broken, File.ReadAllBytes(file));
+        Assert.NotNull(PlayerSave.Load("save1"));
     }
 
     [Fact]
@@ -157,6 +167,35 @@ public class TitleTests
     }
 
     [Fact]
+    public void UnderSteamTheChosenRowsSaveIsDeleted()
+    {
+        string steam = Directory.CreateTempSubdirectory("steam").FullName, dir = Directory.CreateTempSubdirectory("game").FullName;
+        Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "1001");
+        Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", steam);
+        try
+        {
+            // The last run played save1: it is the first row, though Steam lists save0 first.
+            File.WriteAllText(Path.Combine(dir, "options.optionssave"), "{\"stringStrings\":[\"LastSave\"],\"stringValues\":[\"save1\"]}");
+            var run = new GameRun(dir).Run("frames 30");
+            Assert.True(SteamManager.Initialized);
+            WriteSave("save0", "Keep", 10);
+            WriteSave("save1", "Remove", 20);
+
+            run.Run("key Space", "frames 2", "MainMenu.ShowSaves", "wait 0.3", "MainMenu.ShowSave 0");
+            Assert.Equal("Remove", GameRun.Find<MainMenu>().saveName.text);
+            run.Run("MainMenu.ShowDeleteConfirmation", "MainMenu.ActuallyDelete", "wait 0.3");
+            Assert.True(File.Exists(Path.Combine(steam, "1001", "remote", "save0.save")));
+            Assert.False(File.Exists(Path.Combine(steam, "1001", "remote", "save1.save")));
+        }
+        finally
+        {
+            Engine.Shutdown();   // signs the stand-in out
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null);
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", null);
+        }
+    }
+
+    [Fact]
     public void TheWorldIsSavedEveryFiveMinutesAndTheFileLoadsBack()
     {
         var run = new GameRun().NewWorld();
@@ -170,7 +209,7 @@ public class TitleTests
         Assert.True(File.Exists(file));
         PlayerSave.Header header = PlayerSave.LoadHeader("save0.save", "save0");
         Assert.Equal("Test World", header.visibleSaveName);
-        Assert.True(header.timePlayed >= 300);
+        Assert.True(header.timePlayed >= 290);   // the clock's five minutes, less the title screen's seconds
         Assert.NotNull(PlayerSave.Load("save0"));
         System.Threading.Thread.Sleep(200);   // VerifyLoadable runs on a task
         Assert.False(run.Logged("Failed to deserialize"));
@@ -186,9 +225,13 @@ public class TitleTests
         Engine.Shutdown();     // what the program does when the game asks to quit
         Assert.NotNull(PlayerSave.Load("save0"));
 
-        run = new GameRun(run.dataPath).Run("frames 30", "key Space", "frames 2");
+        // Back on the title screen, the world left is not saved again: its deleted save stays deleted.
+        run = new GameRun(run.dataPath).LoadFirstSave().Run("MenuBoxUIMachine.QuitToMenu", "frames 10", "key Space", "frames 2",
+            "MainMenu.ShowSaves", "wait 0.3", "MainMenu.ShowSave 0", "MainMenu.ShowDeleteConfirmation", "MainMenu.ActuallyDelete", "wait 0.3");
         Assert.False(Engine.quitRequested);
         run.Run("MainMenu.Quit");
         Assert.True(Engine.quitRequested);
+        Engine.Shutdown();
+        Assert.False(File.Exists(Path.Combine(run.dataPath, "save0.save")));
     }
 }

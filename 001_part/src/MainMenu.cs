@@ -348,13 +348,11 @@ public class MainMenu : MonoBehaviour
 
     public void ActuallyDelete()
     {
-        // The header is read before the file listing is touched; with Steam, the file is picked by
-        // currentIndex in Steam's own file order.
+        // The chosen row's header names the file to delete, with Steam as without.
         PlayerSave.Header header = loadedHeaders[currentIndex];
         if (SteamManager.Initialized)
         {
-            string name = SteamRemoteStorage.GetFileNameAndSize(currentIndex, out int size);
-            SteamRemoteStorage.FileDelete(name);
+            SteamRemoteStorage.FileDelete(header.saveName + ".save");
         }
         else
         {

@@ -61,7 +61,7 @@ public class OptionWindow : MonoBehaviour
         prevResolution = options.GetInt("ResolutionIndex");
         prevFullscreen = options.GetBool("Fullscreen");
         prevgreebles = options.GetBool("Greebles");
-        prevvsync = options.GetBool("VSync");
+        prevvsync = options.GetInt("VSync") != 0;
         prevQuality = options.GetInt("GraphicsQuality");
     }
 
@@ -331,7 +331,7 @@ public class OptionWindow : MonoBehaviour
 		prevgreebles = greebles;
 		greeblesToggle.isOn = greebles;
 
-		vsync = options.GetBool("VSync");
+		vsync = options.GetInt("VSync") != 0;
 		prevvsync = vsync;
 		vsyncToggle.isOn = vsync;
 		

@@ -176,6 +176,7 @@ public class Overlord : IInitializable, IDisposable, ITickable
     {
         Debug.Log("[OVERLORD] Starting Local Game");
         nextSetup = NextSetup.Server;
+        saveOnExit = true;
         if (controller != null)
             controller.Disconnect();
 
@@ -268,6 +269,7 @@ public class Overlord : IInitializable, IDisposable, ITickable
         Save();
         if (controller != null)
             controller.Disconnect();
+        controller = null;
         Debug.Log("[OVERLORD] Manual quit to title screen");
         SceneManager.LoadScene("TitleScreen", LoadSceneMode.Single);
     }

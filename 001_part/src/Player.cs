@@ -416,9 +416,9 @@ public class Player : FreeObject, IInventoryHolder, IUpdateRequester
 				needed -= inPlayerUse;
 			}
 			
-			if (inPlayerInventory < needed)
+			if (needed > 0)
 			{
-				int still = needed - inPlayerInventory;
+				int still = needed;
 				while (still > 0)
 				{
 					QueueBuildItemInternal(item.buildItems[i].inventoryItem, treeIndex, true);

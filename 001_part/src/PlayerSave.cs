@@ -921,7 +921,7 @@ public class PlayerSave{
             researched.Add(ug.startingResearch[i].id);
 
         objectIDCounter = 1;
-
+        currentLoadStartTime = applicationTime;
 
     }
 

@@ -264,6 +264,7 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
         container.BindInstance(buildUI);
         buildUI.SetSubscription(playerSubscription);
         buildUI.SetErrorViewer(errorViewer);
+        buildUI.SetCallback(this);
 
         defaultGhost = container.Instantiate<GhostRendererGroup>();
         defaultGhost.Setup();

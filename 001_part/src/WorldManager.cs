@@ -554,6 +554,7 @@ public class WorldManager : IJobManager
 				break;
 			}
 			case PlayerCommand.PlayerRequestDebug: {
+				debugTarget = request.ReadUInt64();
 				break;
 			}
 			case PlayerCommand.PlayerInteract: {
