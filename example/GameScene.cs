@@ -63,7 +63,7 @@ public static partial class GameScene
         menuBox.gameObject.AddComponent<Rigidbody>();
         menuBox.parentCanvas = canvas;
         Prefabs.Register(menuBox);
-        Prefabs.Register(Wiring.Child<ItemTooltip>(canvas, "ItemTooltip"));
+        Prefabs.Register(Wiring.Child<ItemTooltip>(canvas, "ItemTooltip")).gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;   // shown at the mouse, over the slot
         Prefabs.Register(Wiring.Child<SelectCountUI>(canvas, "SelectCountUI"));
 
         menuBox.uiStateMachine = Wiring.Child<UIStateMachine>(menuBox, "Pages");

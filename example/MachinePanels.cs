@@ -1,7 +1,10 @@
 // The machine inspectors' parts that a scene file gives them (GameScene.MenuBox calls MachinePanels before
 // linking the menu box): the item slot prefab (an ItemButton with its picture and count) the smelter and
-// crate panels fill their grids with, the recipe/filter pickers with their entry prefab, the pages the
-// factory, collector and count window switch between by name, and the count window's slider.
+// crate panels fill their grids with, those grids (GridLayoutGroup: the crate's or the smelter's inputs
+// from screen point 700,800 and the player's or the outputs from 700,550, so the first slot's centre is
+// at 750,750 or 750,500 and the next 110 pixels right, five to a row), the recipe/filter pickers with
+// their entry prefab, the pages the factory, collector and count window switch between by name, and the
+// count window's slider.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -28,6 +31,10 @@ public static partial class GameScene
 
         menuBox.smelterUI.inventoryButton = itemSlotPrefab;
         menuBox.crateUI.inventoryButton = itemSlotPrefab;
+        menuBox.smelterUI.inputInventoryParent = SlotGrid(menuBox.smelterUI, "inputInventoryParent", new Vector2(700, 800));
+        menuBox.smelterUI.outputInventoryParent = SlotGrid(menuBox.smelterUI, "outputInventoryParent", new Vector2(700, 550));
+        menuBox.crateUI.crateInventoryParent = SlotGrid(menuBox.crateUI, "crateInventoryParent", new Vector2(700, 800));
+        menuBox.crateUI.playerInventoryParent = SlotGrid(menuBox.crateUI, "playerInventoryParent", new Vector2(700, 550));
 
         // Factory: its own page and the recipe picker page.
         menuBox.factoryUI.uiStateMachine = Pages(menuBox.factoryUI, "Factory", "RecipePicker");
@@ -46,6 +53,19 @@ public static partial class GameScene
         Button ok = Wiring.Child<Image>(page, "Confirm").gameObject.AddComponent<Button>();
         ok.onClick.AddPersistentListener(counts, nameof(SelectCountUI.OnClick));
         counts.buttonLabel = Wiring.Child<TMPro.TextMeshProUGUI>(ok, "Label");
+    }
+
+    /// <summary>A grid the panel fills with item slots: 100-pixel cells 10 apart, five to a row, its upper left
+    /// corner at that screen point (the menu box, shown, has its origin at the screen's).</summary>
+    static Transform SlotGrid(Component panel, string name, Vector2 corner)
+    {
+        var grid = Wiring.Child<GridLayoutGroup>(panel, name);
+        grid.spacing = new Vector2(10, 10);
+        var rect = (RectTransform)grid.transform;
+        rect.pivot = new Vector2(0, 1);
+        rect.sizeDelta = new Vector2(540, 320);
+        rect.anchoredPosition = corner;
+        return rect;
     }
 
     static UIStateMachine Pages(Component owner, params string[] names)

@@ -3,7 +3,8 @@
 //   reference chunks, item description, inventory count, recipe row of smelt inputs and builders, back
 //   and build buttons), and beside it the item list (ItemPurchaseUI: discovered items with their recipes,
 //   each row an ItemUIInfo whose smelter icon carries a SimpleItemTooltip) with its "Items" button;
-// - the menu box as a canvas of its own with a GraphicRaycaster (the mouse reaches its pages), the shared
+// - the menu box as a canvas of its own with a GraphicRaycaster (the mouse reaches its pages) and the item
+//   slots' two drag icons (DraggingIconReference: a HexagonSprite with a DragAnimator and a count), the shared
 //   hover tooltip (TooltipInfo + TooltipText) on the scene canvas, EventSystemManualSelectionOverride on
 //   the EventSystem (mouse vs keys);
 // - the UserReporting page: the UserReportingScript, the object hidden while a report is created, the
@@ -29,8 +30,23 @@ public static partial class GameScene
         // raycaster so the mouse reaches its pages.
         menuBox.gameObject.AddComponent<Canvas>();
         menuBox.gameObject.AddComponent<GraphicRaycaster>();
+        // The item slots' drag icons: the stack dragged and the one it is merged or swapped with.
+        var dragIcons = menuBox.gameObject.AddComponent<DraggingIconReference>();
+        dragIcons.draggingIcon = DragIcon(menuBox, "DraggingIcon");
+        dragIcons.draggingIcon2 = DragIcon(menuBox, "DraggingIcon2");
         LibraryPage(menuBox);
         BugReportPage(menuBox, menuBox.uiStateMachine.transform.Find("UserReporting").gameObject);
+    }
+
+    static GameObject DragIcon(Component menuBox, string name)
+    {
+        var icon = Wiring.Child<HexagonSprite>(menuBox, name);
+        icon.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;   // the drop is found under it
+        var animator = Wiring.Fill(icon.gameObject.AddComponent<DragAnimator>());
+        animator.zoomTime = animator.unzoomTime = animator.snaptoTime = animator.snapbackTime = 0.15f;
+        Label(icon.gameObject, "Count");
+        icon.gameObject.SetActive(false);
+        return icon.gameObject;
     }
 
     /// <summary>Scene objects beside the menu: the canvas' raycaster and tooltip, the event system's

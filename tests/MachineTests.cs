@@ -96,12 +96,19 @@ public class MachineTests
     }
 
     /// <summary>A pointer press on a UI element with Shift held (ItemButton moves its whole stack across).</summary>
-    static void ShiftClick(GameRun run, Component target)
+    /// <summary>The mouse on a slot, where the README has it: the crate's (or smelter's inputs') row from 750,750
+    /// and the player's (or the outputs') from 750,500, 110 pixels apart, five to a row.</summary>
+    static string MouseOn(ItemButton slot)
     {
-        run.Run("hold LeftShift", "frames 1");
-        UnityEngine.EventSystems.ExecuteEvents.Execute(target.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
-        run.Run("release LeftShift", "frames 5");
+        int i = slot.transform.GetSiblingIndex();
+        int top = slot.transform.parent.name == "crateInventoryParent" ? 750 : 500;
+        return FormattableString.Invariant($"mouse {750 + 110 * (i % 5)} {top - 110 * (i / 5)}");
     }
+
+    static void ShiftClick(GameRun run, ItemButton slot) => run.Run(MouseOn(slot), "frames 2", "hold LeftShift", "key Mouse0", "release LeftShift", "frames 5");
+
+    /// <summary>Presses on a slot, moves the held mouse to the target point and lets go there.</summary>
+    static void Drag(GameRun run, ItemButton slot, string to) => run.Run(MouseOn(slot), "frames 2", "hold Mouse0", "frames 2", to, "frames 2", "release Mouse0", "frames 20");
 
     internal static T Put<T>(string item, v3 pos) where T : WorldObject => (T)(WorldObject)Manager.AddNewFreeObject(ItemNamed(item).type, pos, new quat(0, 0, 0, 1));
 
@@ -305,20 +312,26 @@ public class MachineTests
         run.Run("frames 20");
         Assert.Equal(5, Count(LocalPlayer.inventory, "Stone"));
         string pipeStack = UnboundedInventory.StackStringFromSubscriptionForItem(playerSub, ItemNamed("Pipe").inventoryItem);
-        Requests.RequestInventoryMove(PlayerID, PlayerID, box.GetID(), pipeStack, ids[1]);
-        run.Run("frames 20");
+        Drag(run, ui.playerInventoryParent.GetComponentsInChildren<ItemButton>().Single(b => Wiring.Get<string>(b, "stackID") == pipeStack), MouseOn(boxSlots[1]));
         Assert.Equal(0, Count(LocalPlayer.inventory, "Pipe"));
         Assert.Equal("2/2", ui.stackCountText.text);
-        Requests.RequestInventoryMove(PlayerID, box.GetID(), box.GetID(), ids[0], ids[1]);
-        run.Run("frames 20");
+        Drag(run, boxSlots[0], MouseOn(boxSlots[1]));
         var stacks = ((CrateInventory)box.GetInventory()).stacks;
         Assert.Equal(ItemNamed("Pipe"), stacks[0].item.item);
         Assert.Equal(ItemNamed("Stone"), stacks[1].item.item);
         Assert.Equal("10", boxSlots[0].texts[0].text);
         Assert.Equal("15", boxSlots[1].texts[0].text);
+
+        // a drop on no slot moves nothing; a drop on the player's side brings the stack back
+        Drag(run, boxSlots[1], "mouse 300 300");
+        Assert.Equal(15, Count(box.GetInventory(), "Stone"));
+        Drag(run, boxSlots[1], MouseOn(ui.playerInventoryParent.GetComponentsInChildren<ItemButton>()[0]));
+        Assert.Equal(20, Count(LocalPlayer.inventory, "Stone"));
+        Assert.Equal("1/2", ui.stackCountText.text);
+        Assert.False(run.Logged("Exception") || run.Logged("Used backup end drag"));
     }
 
-    // ---- job 38 ---------------------------------------------------------------------------------
+    // ---- jobs 38, 29 ------------------------------------------------------------------------
     [Fact]
     public void DrivingTheCollectorFromItsControlPanelMovesItsRobot()
     {
@@ -342,23 +355,37 @@ public class MachineTests
     }
 
     [Fact]
-    public void ABuilderIsInspectedThenDrivenAndLaunchesAnItemFromItsCrateWhereItAims()
+    public void ABuilderLaunchesWhatItsCrateIsGivenAtRandomOrWhereItsDriverAims()
     {
         var run = NewWorld();
+        LocalPlayer.inventory.PushItem(ItemNamed("Smelter").inventoryItem, 1, true);
         var builder = Put<Builder>("Builder", Ahead(4));
         run.Run("frames 20");
         Inspect(run, builder);
         var ui = GameRun.Find<CrateInspector>();
         Assert.True(ui != null && ui.isActiveAndEnabled);
+        ItemButton Slot(string item) => ui.playerInventoryParent.GetComponentsInChildren<ItemButton>().Single(b => Wiring.Get<string>(b, "stackID")
+            == UnboundedInventory.StackStringFromSubscriptionForItem(Overlord.main.controller.localPlayerSubscription, ItemNamed(item).inventoryItem));
+
+        // nobody drives: what goes into the crate (shift-click) is launched at once onto the ground nearby
+        ShiftClick(run, Slot("Smelter"));
+        run.Run("frames 30");
+        Assert.Equal(0, Count(LocalPlayer.inventory, "Smelter"));
+        Assert.Single(Manager.GetNearbyObjects(builder.GetPos(), 25f, o => o.item == ItemNamed("Smelter")));
         run.Run("key Escape", "frames 20");
 
+        // driven (its control point, W aims it far), then left for a moment to drag a box into its crate
         Aim(run, (Vector3)builder.GetPos() + new Vector3(0, 1f, -1.3f));
         run.Run("key F", "frames 5");
         var tetra = GameRun.Find<TetraConstruct>();
         Assert.Equal("Driving", Wiring.Get<object>(tetra, "currentState").ToString());
-        run.Run("hold W", "frames 60", "release W", "frames 5");
-        builder.crateInv.PushItem(ItemNamed("Box").inventoryItem, 1, true);
-        run.Run("frames 30");
+        run.Run("hold W", "frames 60", "release W", "frames 5", "key Escape", "frames 5");
+        Inspect(run, builder);
+        Drag(run, Slot("Box"), "mouse 750 750");
+        run.Run("key Escape", "frames 5", "hold S", "frames 24", "release S", "frames 2");
+        Aim(run, (Vector3)builder.GetPos() + new Vector3(0, 1f, -1.3f));
+        run.Run("key F", "frames 30");
+        Assert.Equal("Driving", Wiring.Get<object>(tetra, "currentState").ToString());
         Assert.Equal(1, Count(builder.crateInv, "Box"));   // a driven builder waits for Interact
         var aim = Wiring.Get<MBox<v2>>(builder, "playerControl").value;
         Assert.True(aim.y > 0.5f);
@@ -368,6 +395,6 @@ public class MachineTests
         var bp = (BuilderParameters)ItemNamed("Builder").buildParameters;
         v3 target = Builder.BuildPosControlled(builder.GetPos(), builder.GetRotation(), bp.buildOffset, bp.buildDistance, bp.buildWidth, aim);
         Assert.Single(Manager.GetNearbyObjects(target, 0.5f, o => o.item == ItemNamed("Box")));
-        Assert.False(run.Logged("NullReferenceException"));
+        Assert.False(run.Logged("Exception"));
     }
 }

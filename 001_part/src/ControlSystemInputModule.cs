@@ -7,7 +7,8 @@ using Zenject;
 /// <summary>
 /// The flat-screen UI input module. It reads the game's controls rather than raw devices: the
 /// mouse pointer (input.mousePosition) hovers and, with ClickMouse, presses and clicks what is
-/// under it; MenuUp/Down/Left/Right move the selection along the selected element's navigation
+/// under it, and drags what it pressed once it moves 10 pixels with the button held;
+/// MenuUp/Down/Left/Right move the selection along the selected element's navigation
 /// links, and Confirm submits the selected element. Without an injected control system it falls
 /// back to the left mouse button. In VR the hand lasers (SteamVRInputModule) drive the UI instead.
 /// </summary>
@@ -64,6 +65,7 @@ public class ControlSystemInputModule : BaseInputModule
         {
             UIPointerRouting.Release(pointerData, hit.gameObject);
         }
+        UIPointerRouting.Drag(pointerData, (pointerData.position - pointerData.pressPosition).sqrMagnitude >= UIPointerRouting.DragThreshold * UIPointerRouting.DragThreshold);
 
         // Buttons
         if (controlSystem == null)
@@ -93,11 +95,14 @@ public class ControlSystemInputModule : BaseInputModule
 }
 
 /// <summary>
-/// The pointer event steps shared by the UI input modules: hover enter and exit, press, and
-/// release with a click when it ends on what was pressed.
+/// The pointer event steps shared by the UI input modules: hover enter and exit, press, drag, and
+/// release with a click when it ends on what was pressed and the end of a drag.
 /// </summary>
 public static class UIPointerRouting
 {
+    /// <summary>How far, in pixels, a pressed mouse pointer moves before a drag begins (the event system's default).</summary>
+    public const float DragThreshold = 10f;
+
     public static void HandleEnterExit(PointerEventData data, GameObject target)
     {
         if (data.pointerEnter == target)
@@ -133,6 +138,7 @@ public static class UIPointerRouting
         }
         data.pointerPress = pressed;
         data.clickTime = Time.unscaledTime;
+        data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
 
         // Pressing something selectable selects it, as pointing and clicking does in Unity.
         GameObject selectHandler = ExecuteEvents.GetEventHandler<ISelectHandler>(target);
@@ -153,8 +159,35 @@ public static class UIPointerRouting
         {
             ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerClickHandler);
         }
+        if (data.pointerDrag != null && data.dragging)
+        {
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
+        }
         data.eligibleForClick = false;
         data.pointerPress = null;
         data.rawPointerPress = null;
+        data.pointerDrag = null;
+        data.dragging = false;
+    }
+
+    /// <summary>
+    /// Run each frame after the press and release: while what was pressed can be dragged, the drag
+    /// begins once the pointer has moved far enough, and each frame of it is a drag event.
+    /// </summary>
+    public static void Drag(PointerEventData data, bool pastThreshold)
+    {
+        if (data.pointerDrag == null)
+        {
+            return;
+        }
+        if (!data.dragging && pastThreshold)
+        {
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+            data.dragging = true;
+        }
+        if (data.dragging)
+        {
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+        }
     }
 }

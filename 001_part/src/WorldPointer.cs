@@ -8,7 +8,7 @@ using Valve.VR.InteractionSystem;
 /// <summary>
 /// A VR hand's UI laser. It points along the forward axis of its root (SetRoot; a tool's pointer
 /// tip) and, while enabled, SteamVRInputModule routes UI events through it: what the laser hits on
-/// a world-space canvas is hovered, and the hand's InteractUI action presses and clicks it. The
+/// a world-space canvas is hovered, and the hand's InteractUI action presses, drags and clicks it. The
 /// laser is drawn from the root to the hit, with the hit marker at the end; with nothing hit it is
 /// hidden unless alwaysShowLaser, when it runs maxDistance. The UI raycast is made through a small
 /// disabled camera put on the root, looking down the laser.
@@ -134,6 +134,8 @@ public class WorldPointer
             {
                 UIPointerRouting.Release(eventData, currentTarget);
             }
+            // The laser's event position stays the camera's centre, so a drag begins when the hit point moves.
+            UIPointerRouting.Drag(eventData, (eventData.pointerCurrentRaycast.worldPosition - eventData.pointerPressRaycast.worldPosition).sqrMagnitude > 1e-4f);
         }
 
         if (currentTarget != null)

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Transform, RectTransform and RectTransformUtility: a real parent/child
 // hierarchy with local/world position, rotation and scale; RectTransform keeps anchors, pivot,
-// anchoredPosition and sizeDelta with planar rect maths; no rendering or layout.
+// anchoredPosition and sizeDelta with planar rect maths; no rendering or layout. A root screen-space
+// overlay canvas ignores its parents' transforms, so its UI lies in screen pixels.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,18 +28,21 @@ namespace UnityEngine
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
+        // The transform whose space the local values are in: the parent, but for a screen-space canvas (RectTransform).
+        internal virtual Transform WorldParent => m_Parent;
+
         public Vector3 position
         {
-            get => m_Parent == null ? LocalPos : m_Parent.TransformPoint(LocalPos);
-            set => LocalPos = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
+            get => WorldParent is Transform p ? p.TransformPoint(LocalPos) : LocalPos;
+            set => LocalPos = WorldParent is Transform p ? p.InverseTransformPoint(value) : value;
         }
         public Quaternion rotation
         {
-            get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
-            set => m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
+            get => WorldParent is Transform p ? p.rotation * m_LocalRotation : m_LocalRotation;
+            set => m_LocalRotation = WorldParent is Transform p ? Quaternion.Inverse(p.rotation) * value : value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+        public Vector3 lossyScale => WorldParent is Transform p ? Vector3.Scale(p.lossyScale, m_LocalScale) : m_LocalScale;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -49,7 +53,7 @@ namespace UnityEngine
             get
             {
                 Matrix4x4 local = Matrix4x4.TRS(LocalPos, m_LocalRotation, m_LocalScale);
-                return m_Parent == null ? local : m_Parent.localToWorldMatrix * local;
+                return WorldParent is Transform p ? p.localToWorldMatrix * local : local;
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -191,6 +195,11 @@ namespace UnityEngine
         Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
 
         RectTransform() { }
+
+        /// <summary>A root canvas drawn as a screen-space overlay is not moved by its parents: its space is the
+        /// screen's, in pixels, wherever it hangs in the hierarchy.</summary>
+        internal override Transform WorldParent => m_Parent != null && m_GO.GetComponent<Canvas>() is Canvas c
+            && c.renderMode == RenderMode.ScreenSpaceOverlay && c.isRootCanvas ? null : m_Parent;
 
         public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }

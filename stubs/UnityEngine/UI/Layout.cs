@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI's layout components (LayoutElement, LayoutGroup, HorizontalOrVerticalLayoutGroup,
-// HorizontalLayoutGroup): they keep their settings; no layout is computed.
+// HorizontalLayoutGroup, GridLayoutGroup): they keep their settings; only the grid lays out its children.
 namespace UnityEngine.UI
 {
     public class LayoutElement : EventSystems.UIBehaviour
@@ -26,4 +26,31 @@ namespace UnityEngine.UI
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    /// <summary>Places its active children in cells of cellSize, spacing apart, left to right from the upper left
+    /// corner inside the padding, as many to a row as the rect's width holds (Unity's default, flexible
+    /// constraint). Unity does it when the canvas rebuilds its layout; here after the scripts' Update, each frame.</summary>
+    public class GridLayoutGroup : LayoutGroup
+    {
+        [SerializeField] private Vector2 m_CellSize = new Vector2(100f, 100f), m_Spacing;
+
+        public Vector2 cellSize { get => m_CellSize; set => m_CellSize = value; }
+        public Vector2 spacing { get => m_Spacing; set => m_Spacing = value; }
+
+        void LateUpdate()
+        {
+            Rect r = ((RectTransform)transform).rect;
+            int columns = Mathf.Max(1, Mathf.FloorToInt((r.width - padding.horizontal + m_Spacing.x) / (m_CellSize.x + m_Spacing.x)));
+            int n = 0;
+            foreach (Transform child in transform)
+            {
+                if (!child.gameObject.activeSelf || !(child is RectTransform cell)) continue;
+                cell.anchorMin = cell.anchorMax = new Vector2(0f, 1f);
+                cell.sizeDelta = m_CellSize;
+                Vector2 corner = new Vector2(padding.left + (n % columns) * (m_CellSize.x + m_Spacing.x), -padding.top - (n / columns) * (m_CellSize.y + m_Spacing.y));
+                cell.anchoredPosition = corner + new Vector2(m_CellSize.x * cell.pivot.x, -m_CellSize.y * (1f - cell.pivot.y));
+                n++;
+            }
+        }
+    }
 }
