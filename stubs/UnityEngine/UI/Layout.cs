@@ -27,14 +27,13 @@ namespace UnityEngine.UI
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
-    /// <summary>Places its active children in cells of cellSize, spacing apart, left to right from the upper left
+    /// <summary>Places its active children in 100-pixel cells, spacing apart, left to right from the upper left
     /// corner inside the padding, as many to a row as the rect's width holds (Unity's default, flexible
     /// constraint). Unity does it when the canvas rebuilds its layout; here after the scripts' Update, each frame.</summary>
     public class GridLayoutGroup : LayoutGroup
     {
         [SerializeField] private Vector2 m_CellSize = new Vector2(100f, 100f), m_Spacing;
 
-        public Vector2 cellSize { get => m_CellSize; set => m_CellSize = value; }
         public Vector2 spacing { get => m_Spacing; set => m_Spacing = value; }
 
         void LateUpdate()
