@@ -107,6 +107,13 @@ public class AsyncSectorLoader : IJobManager, ITickable
                         bgMeshMap.Remove(loadedSector);
                         bgMeshGroup.Remove(loadedSector);
                         for (int b = 0; b < mesh.Count; b++) {
+                            var usedMat = mesh[b].GetComponent<MeshRenderer>().sharedMaterial;
+                            if (usedMat != null) {
+                                var usedTex = usedMat.GetTexture("_SplatMap");
+                                if (usedTex != null)
+                                    GameObject.Destroy(usedTex);
+                                GameObject.Destroy(usedMat);
+                            }
                             mesh[b].SetActive(false);
                             backgroundMeshPool.GiveBackToPool(mesh[b]);
                         }
@@ -264,7 +271,7 @@ public class AsyncSectorLoader : IJobManager, ITickable
                 sectorMeshList.Add(newBGMesh);
             }
 
-            group.SetLODS(lodList.ToArray());
+            group.SetLODs(lodList.ToArray());
             group.RecalculateBounds();
         }
     }

@@ -161,7 +161,6 @@ namespace UnityEngine
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
         public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
-        public void SetLODS(LOD[] lods) => SetLODs(lods);
 
         public void RecalculateBounds()
         {
