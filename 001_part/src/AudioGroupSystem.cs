@@ -188,22 +188,24 @@ public class AudioGroupSystem : MonoBehaviour
     }
 
     IEnumerator FadeInRoutine(AudioSource source, float timeIn) {
+        float targetVolume = source.volume;
         float startTime = Time.time;
         float usingT = 0f;
         while (usingT < 1) {
             usingT = Mathf.Clamp01((Time.time - startTime) / timeIn);
-            // Fades up to full volume 1, ignoring the volume the caller requested.
-            source.volume = usingT;
+            // Fades up to the volume the caller requested.
+            source.volume = usingT * targetVolume;
             yield return new WaitForEndOfFrame();
         }
     }
 
     IEnumerator FadeOutRoutine(AudioSource source, float timeOut, int index) {
+        float startVolume = source.volume;
         float startTime = Time.time;
         float usingT = 0f;
         while (usingT < 1) {
             usingT = Mathf.Clamp01((Time.time - startTime) / timeOut);
-            source.volume = 1 - usingT;
+            source.volume = (1 - usingT) * startVolume;
             yield return new WaitForEndOfFrame();
         }
         source.Stop();
