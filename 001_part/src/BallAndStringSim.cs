@@ -27,9 +27,13 @@ public class BallAndStringSim : MonoBehaviour, IKillOnParentChange
 
     private void LateUpdate()
     {
+        if (Time.deltaTime <= 0f)
+        {
+            return;
+        }
         // calc force from fixed object.
         var targetPos = anchorTransform.position + (lastPos - anchorTransform.position).normalized * length;
-        // Divides by deltaTime, so a zero-length frame gives infinite velocity.
+        // Divides by deltaTime; zero-length frames are skipped above.
         var targetVelo = (targetPos - lastPos) / Time.deltaTime;
 
         var accel = targetVelo - velo;
@@ -51,7 +55,7 @@ public class BallAndStringSim : MonoBehaviour, IKillOnParentChange
             // Offsets by the StringParent's local pose so the child point at parent localPosition
             // lands on newPos.
             var invRot = Quaternion.Inverse(stringParent.localRotation);
-            transform.SetPositionAndRotation(newPos - invRot * stringParent.localPosition, dir * invRot);
+            transform.SetPositionAndRotation(newPos - dir * invRot * stringParent.localPosition, dir * invRot);
         }
         else
         {
