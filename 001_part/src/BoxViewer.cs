@@ -19,7 +19,10 @@ public class BoxViewer : FreeMovementNodeViewer
 
         if (subscription != null)
         {
-            subscription.TryGetStructKey("crateStack", out stack);
+            if (subscription.TryGetStructKey("crateStack", out int serverStack))
+            {
+                stack = serverStack;
+            }
         }
         return stack;
     }
