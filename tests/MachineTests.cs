@@ -393,6 +393,9 @@ public class MachineTests
         run.Run("key F", "frames 30");
         Assert.Equal(0, Count(builder.crateInv, "Box"));
         var bp = (BuilderParameters)ItemNamed("Builder").buildParameters;
+        // the aim's near edge lies the offset's length out from the builder, not twice that
+        v3 near = Builder.BuildPosForNormalizedTargetPosition(builder.GetPos(), builder.GetRotation(), bp.buildOffset, bp.buildDistance, bp.buildWidth, new v2(0.5f, 0f));
+        Assert.Equal(bp.buildOffset.magnitude, (near - builder.GetPos()).flatMagnitude, 2);
         v3 target = Builder.BuildPosControlled(builder.GetPos(), builder.GetRotation(), bp.buildOffset, bp.buildDistance, bp.buildWidth, aim);
         Assert.Single(Manager.GetNearbyObjects(target, 0.5f, o => o.item == ItemNamed("Box")));
         Assert.False(run.Logged("Exception"));

@@ -154,7 +154,7 @@ public class Builder : FreeMovementNode, IDrivable, IUpdateRequester
         // Flattening to the horizontal plane keeps the aim level when the node is tilted.
         startAngleRelativeToCore.y = 0;
         startAngleRelativeToCore = startAngleRelativeToCore.normalized;
-        v3 buildPos = startPos + startAngleRelativeToCore * buildOffsetX;
+        v3 buildPos = startPos;
 
         // Example: buildWidth 90 with x of 0 or 1 gives -45 or +45 degrees; x of 0.5 aims straight
         // ahead.
