@@ -135,6 +135,20 @@ public class BuilderViewer : FreeMovementNodeViewer, IHighlightable
                 triangleIndex += 6;
             }
 
+            //Make front up triangles
+            for (int i = 0; i < divides - 1; i++)
+            {
+                ghostMeshTriangles[triangleIndex] = divides + i;
+                ghostMeshTriangles[triangleIndex + 1] = divides + i + 1;
+                ghostMeshTriangles[triangleIndex + 2] = divides + i + 2 * divides;
+
+                ghostMeshTriangles[triangleIndex + 3] = divides + i + 2 * divides;
+                ghostMeshTriangles[triangleIndex + 4] = divides + i + 1;
+                ghostMeshTriangles[triangleIndex + 5] = divides + i + 1 + 2 * divides;
+
+                triangleIndex += 6;
+            }
+
             //Make side edge triangles
             int edgeIndex = 0;
 
