@@ -94,7 +94,10 @@ public class ChatUI : MonoBehaviour
             if (!audioPlayer.source.isPlaying)
             {
                 CharacterDefinition character = currentDef.characters[chatIndex];
-                audioPlayer.PlayAudioGroup(character.talking);
+                if (character != null)
+                {
+                    audioPlayer.PlayAudioGroup(character.talking);
+                }
             }
 
             if (d >= currentString.Length && nextButton != null)
@@ -164,7 +167,7 @@ public class ChatUI : MonoBehaviour
 
         // Audio restarts only when the speaker changes or the previous clip ended, so one
         // speaker's lines play on.
-        if (character != prevCharacter || !audioPlayer.source.isPlaying)
+        if (character != null && (character != prevCharacter || !audioPlayer.source.isPlaying))
         {
             audioPlayer.PlayAudioGroup(character.talking);
         }
