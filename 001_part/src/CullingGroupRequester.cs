@@ -41,6 +41,8 @@ public class CullingGroupRequester : MonoBehaviour {
                     staticGroup.SetBoundingSphereCount(highestUsed + 1);
                 }
 
+                staticSpheres[i].position = transform.position;
+                staticSpheres[i].radius = 0f;
                 ourIndex = i;
                 requesterMap[i] = this;
                 usedSpheres[i] = true;
