@@ -68,7 +68,7 @@ public class CustomItem : ISerializationCallbackReceiver, IEquatable<CustomItem>
 
     [NonSerialized] public List<ItemGraphNode> graph = new List<ItemGraphNode>();
     public string name = "New Pet";
-    private float[] rawColors;
+    [SerializeField] private float[] rawColors;
     [NonSerialized] public Color[] textureColors;
     [NonSerialized] private Texture2D texture;
     [NonSerialized] private Sprite _sprite;
@@ -334,7 +334,6 @@ public class CustomItem : ISerializationCallbackReceiver, IEquatable<CustomItem>
     /// <summary>
     /// The counts come from Dictionary.Values, so their order is not tied to buildItems. buildItems
     /// also lists duplicates, one entry per node, while this has one entry per distinct item.
-    /// GetItemCount pairs the two arrays by index.
     /// </summary>
     public int[] buildRequirements
     {
@@ -395,15 +394,16 @@ public class CustomItem : ISerializationCallbackReceiver, IEquatable<CustomItem>
 
     public int GetItemCount(Item item)
     {
+        int count = 0;
         for (int a = 0; a < buildItems.Length; ++a)
         {
             if (buildItems[a] == item)
             {
-                return buildRequirements[a];
+                count++;
             }
         }
 
-        return 0;
+        return count;
     }
 
     /// <summary>
