@@ -34,5 +34,6 @@ public class CustomResource : MonoBehaviour, IMapNodeData
     public void SetToItem(Item setTo, bool useFX = false)
     {
         item = setTo;
+        itemSet = true;
     }
 }
