@@ -240,7 +240,7 @@ public class FPSControl : MonoBehaviour, IViewObject
             {
                 controller.transform.position = startPos;
                 transform.localRotation = startRot;
-                euler.x = transform.localRotation.eulerAngles.x;
+                euler.x = Mathf.DeltaAngle(0, transform.localRotation.eulerAngles.x);
                 euler.y = transform.localRotation.eulerAngles.y;
                 currentHeight = transform.position.y - TetraConstruct.HeightFuncSafe(startPos);
                 targetHeight = currentHeight;
@@ -250,7 +250,7 @@ public class FPSControl : MonoBehaviour, IViewObject
             {
                 controller.transform.position = endPos;
                 transform.localRotation = endRot;
-                euler.x = transform.localRotation.eulerAngles.x;
+                euler.x = Mathf.DeltaAngle(0, transform.localRotation.eulerAngles.x);
                 euler.y = transform.localRotation.eulerAngles.y;
                 currentHeight = transform.position.y - TetraConstruct.HeightFuncSafe(endPos);
                 targetHeight = currentHeight;
@@ -289,7 +289,7 @@ public class FPSControl : MonoBehaviour, IViewObject
             var time = recordedAnimMovementCurve.Evaluate((Time.time - startTime) / totalTime);
             controller.transform.position = Vector3.Lerp(startPos, endPos, time);
             transform.localRotation = Quaternion.Slerp(startRot, endRot, time);
-            euler.x = transform.localRotation.eulerAngles.x;
+            euler.x = Mathf.DeltaAngle(0, transform.localRotation.eulerAngles.x);
             euler.y = transform.localRotation.eulerAngles.y;
             currentHeight = transform.position.y - TetraConstruct.HeightFuncSafe(controller.transform.position);
             targetHeight = currentHeight;
