@@ -103,7 +103,7 @@ public class FactoryUI : GridUI
 		// bit is set.
 		factorySubscription.TryGetStructKey("Factory_AdditionalFlags", out additionalFlags);
 		tooManyPetsNearbyUI.SetActive(FlagValid(additionalFlags, AdditionalFactoryFlags.TooManyPetsNearby));
-		if ((bool)producing)
+		if ((bool)producing && inputStrings.Count > 0 && outputStrings.Count > 0 && producing.inputCounts.Length > 0)
 		{
 			// The count reads against the recipe's required amount, e.g. " / 5" next to the stored
 			// count.
@@ -113,7 +113,7 @@ public class FactoryUI : GridUI
 			{
 				input1Buttons[i].SetActive(true);
 			}
-			if (inputStrings.Count > 1)
+			if (inputStrings.Count > 1 && producing.inputCounts.Length > 1)
 			{
 				string itemCountPostfix2 = " / " + producing.inputCounts[1];
 				for (int j = 0; j < input2Buttons.Length; j++)
