@@ -44,7 +44,7 @@ public class FactoryUI3D : MonoBehaviour, IViewObject
     {
         // The rest rotation is captured once, so progress spins are applied from the rest pose and
         // do not add up.
-        if (!initialSpinner.HasValue)
+        if (!initialSpinner.HasValue && progressSpinner != null)
         {
             initialSpinner = progressSpinner.transform.localRotation;
         }
