@@ -76,6 +76,7 @@ public abstract class FreeObject : WorldObject
             if (obj != null)
             {
                 obj.UnrequestDestructionNotice(GetID());
+                (obj as FreeObject)?.RemoveChild(this);
             }
         }
         else
@@ -120,9 +121,11 @@ public abstract class FreeObject : WorldObject
         parent.RemoveChild(this);
         //unconnect for saving
         v3 worldPos = GetPos();
+        quat worldRot = GetRotation();
         connected_To = 0;
         parent = null;
         this.SetPos(worldPos);
+        this.SetRot(worldRot);
 
         if (subscription != null)
         {
@@ -216,7 +219,7 @@ public abstract class FreeObject : WorldObject
         }
 
         quat csRot = parent.GetRotation();
-        return rotation * csRot;
+        return csRot * rotation;
     }
 
     /// <summary>
