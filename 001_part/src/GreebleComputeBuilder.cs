@@ -77,6 +77,8 @@ public class GreebleComputeBuilder : ILateTickable, IDisposable
     
     private bool flushRequired;
 
+    private int drawChunkCount;
+
     [Inject]
     public void Inject(Greeble greebleDefinition, Settings settings, Camera targetCamera,
         GenerationParametersRenderer renderer)
@@ -195,6 +197,7 @@ public class GreebleComputeBuilder : ILateTickable, IDisposable
                 // Uploading and the chunk tick run under the data lock, so the worker cannot
                 // change the queues or greebleData meanwhile.
                 FlushData();
+                drawChunkCount = chunkList.Length;
 
                 if (Time.time - lastChunkCheck > settings.chunkCheckInterval)
                 {
@@ -206,7 +209,7 @@ public class GreebleComputeBuilder : ILateTickable, IDisposable
             }
         }
 
-        if (chunkList.Length > 0)
+        if (drawChunkCount > 0)
         {
             GeometryUtility.CalculateFrustumPlanes(targetCamera, viewPlanes);
 
@@ -241,7 +244,7 @@ public class GreebleComputeBuilder : ILateTickable, IDisposable
             greebleComputer.SetBuffer(fillKernelId, cullId, cullBuffer);
             // Dispatches one thread group per loaded chunk. The fill kernel must run before the
             // copy, which reads its cull results.
-            greebleComputer.Dispatch(fillKernelId, chunkList.Length, 1, 1);
+            greebleComputer.Dispatch(fillKernelId, drawChunkCount, 1, 1);
 
             greebleComputer.SetBuffer(copyKernelId, positionId, positionsBuffer);
             greebleComputer.SetBuffer(copyKernelId, inversePositionId, inversePositionsBuffer);
@@ -249,7 +252,7 @@ public class GreebleComputeBuilder : ILateTickable, IDisposable
             greebleComputer.SetBuffer(copyKernelId, cullId, cullBuffer);
             greebleComputer.SetBuffer(copyKernelId, argsId, argsBuffer);
             // Limits the copy to the slots that loaded chunks occupy.
-            greebleComputer.SetInt("maxPositionCount", chunkList.Length * GREEBLE_CHUNK_TOTAL);
+            greebleComputer.SetInt("maxPositionCount", drawChunkCount * GREEBLE_CHUNK_TOTAL);
             greebleComputer.Dispatch(copyKernelId, 1, 1, 1);
 
             Mesh mesh = greebleDefinition.mesh;
