@@ -169,7 +169,7 @@ public class GreebleSystem : JobComponentSystem
     }
 
     protected override void OnCreate() {
-        commandBufferSystem = World.GetOrCreateSystem<EntityCommandBufferSystem>();
+        commandBufferSystem = World.GetOrCreateSystem<EndSimulationEntityCommandBufferSystem>();
 	}
 
 	/// <summary>

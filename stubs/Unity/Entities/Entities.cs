@@ -246,7 +246,7 @@ namespace Unity.Entities
     }
 
     /// <summary>Plays back (then drops) the command buffers made since its last update, in the order made.</summary>
-    public class EntityCommandBufferSystem : ComponentSystemBase
+    public abstract class EntityCommandBufferSystem : ComponentSystemBase
     {
         readonly List<EntityCommandBuffer> pending = new List<EntityCommandBuffer>();
 
@@ -269,6 +269,8 @@ namespace Unity.Entities
 
         public override void Update() { if (Enabled) OnUpdate(); }
     }
+
+    public class EndSimulationEntityCommandBufferSystem : EntityCommandBufferSystem { }
 
     public struct EntityCommandBuffer : IDisposable
     {
