@@ -44,9 +44,10 @@ public class HexagonSprite : MaskableGraphic
 
 	protected override void OnPopulateMesh(VertexHelper vh)
 	{
-		// With no sprite the previous geometry is left in the helper, because Clear is skipped.
+		// With no sprite the helper is cleared and no geometry is drawn.
 		if (sprite == null)
 		{
+			vh.Clear();
 			return;
 		}
 		vh.Clear();
