@@ -78,7 +78,8 @@ public class HighlightGroup
 		if (!(highlighted == prevHighlight))
 		{
 			prevHighlight = highlighted;
-			// Adds on top of any earlier draws, since the buffer is not cleared here.
+			// Replaces any earlier draws, since the buffer is cleared here.
+			currentBuffer.Clear();
 			AddHighlight(highlighted);
 		}
 	}
