@@ -63,8 +63,7 @@ public class InputOutputViewGroup : IInitializable, IDestructionRequester, ITick
         Debug.Log("Initializng InputOutputViewGroup");
 
         // Each call adds one marker of each kind, so the pool holds initialArrows of each; a part
-        // with more points of one kind than this would index past the end in
-        // SetGhostInputsOutputs.
+        // with more points of one kind than this grows the pool in SetGhostInputsOutputs.
         for (int i = 0; i < settings.initialArrows; i++)
         {
             AddInputOutput(settings.inputPrefab, settings.outputPrefab, settings.inputOutputPrefab);
@@ -148,6 +147,7 @@ public class InputOutputViewGroup : IInitializable, IDestructionRequester, ITick
             switch (ios[i].type)
             {
                 case InputOutputCollider.InputOutput.Input:
+                    if (inputCount >= inputs.Count) AddInputOutput(settings.inputPrefab, settings.outputPrefab, settings.inputOutputPrefab);
                     io = inputs[inputCount];
                     followObject = inputFollows[inputCount];
                     break;
@@ -155,10 +155,12 @@ public class InputOutputViewGroup : IInitializable, IDestructionRequester, ITick
                 // Stack points are drawn with the output marker and share the output pool and
                 // counter.
                 case InputOutputCollider.InputOutput.Stack:
+                    if (outputCount >= outputs.Count) AddInputOutput(settings.inputPrefab, settings.outputPrefab, settings.inputOutputPrefab);
                     io = outputs[outputCount];
                     followObject = outputFollows[outputCount];
                     break;
                 case InputOutputCollider.InputOutput.Both:
+                    if (inputOutputCount >= inputOutputs.Count) AddInputOutput(settings.inputPrefab, settings.outputPrefab, settings.inputOutputPrefab);
                     io = inputOutputs[inputOutputCount];
                     followObject = inputOutputFollows[inputOutputCount];
                     break;
