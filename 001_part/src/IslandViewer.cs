@@ -91,10 +91,10 @@ public class IslandGen
 				// Simplex1D at x*y gives every cell on the x or y axis the same input, 0.
 				erodibility[x, y] = 0.5f + Noise.Simplex1D(Vector3.right * x*y).value-0.5f;
 
-				// x and y are raw grid indices here, not 0..1, so x_*x_ + y_*y_ grows quickly away
-				// from the origin corner.
-				float x_ = x * 2 - 1;
-				float y_ = y * 2 - 1;
+				// x and y are scaled to 0..1 by the grid size, so x_ and y_ run from -1 to 1 and
+				// x_*x_ + y_*y_ grows away from the grid centre.
+				float x_ = 2f * x / width - 1;
+				float y_ = 2f * y / height - 1;
 
 				float xx = (float)x / 100.0f;
 				float yy = (float)y / 100.0f;
@@ -171,7 +171,7 @@ public class IslandGen
 	}
 
 	/// <summary>
-	/// min and max are multiplied by scale and clamped to 0..width and 0..height. With scale 0.5, a
+	/// min and max are multiplied by scale and clamped to 0..width-1 and 0..height-1. With scale 0.5, a
 	/// max of 250 reaches cell 125.
 	/// </summary>
 	public Mesh SubMesh(Vector2 min, Vector2 max)
@@ -181,10 +181,10 @@ public class IslandGen
 		int x_end = Mathf.FloorToInt(max.x * scale.x);
 		int y_end = Mathf.FloorToInt(max.y * scale.y);
 		
-		x_start = Mathf.Clamp(x_start, 0, width);
-		y_start = Mathf.Clamp(y_start, 0, height);
-		x_end = Mathf.Clamp(x_end, 0, width);
-		y_end = Mathf.Clamp(y_end, 0, height);
+		x_start = Mathf.Clamp(x_start, 0, width - 1);
+		y_start = Mathf.Clamp(y_start, 0, height - 1);
+		x_end = Mathf.Clamp(x_end, 0, width - 1);
+		y_end = Mathf.Clamp(y_end, 0, height - 1);
 		
 		int x_count = x_end - x_start;
 		int y_count = y_end - y_start;
