@@ -86,9 +86,9 @@ public class IsocelesImage : MaskableGraphic {
 			height = Mathf.Sqrt(0.75f * width * width);
 		}
 
-		// localpoint = sp - r.min as we don't want to worry about pivots
+		// localpoint = sp - the triangle's bottom-left vertex as we don't want to worry about pivots
 
-		float x = sp.x - r.x;
+		float x = sp.x - (r.x + 0.5f * r.width - width * 0.5f);
 		float y = sp.y - r.y;
 
 		// This mirrors the sizing in OnPopulateMesh; the two must stay the same or hits and
