@@ -8,6 +8,8 @@ public class ItemAnalysis
     public float maxConstructionTime;
     public float totalConstructionTime;
 
+    private static HashSet<Item> inProgress = new HashSet<Item>();
+
     /// <summary>
     /// Recurses into each ingredient. maxConstructionTime is the longest single path;
     /// totalConstructionTime sums every step times its count.
@@ -27,10 +29,18 @@ public class ItemAnalysis
 
         int[] smeltCounts = item.smeltCounts;
 
+        inProgress.Add(item);
         for(int i = 0;i < ingredients.Length; i++)
         {
             if(ingredients[i] == null)
             {
+                childAnalysises.Add(null);
+                continue;
+            }
+            if(inProgress.Contains(ingredients[i]))
+            {
+                Debug.Log("Looping smelt pair for item " + item.title + " with ingredient " + ingredients[i].title);
+                childAnalysises.Add(null);
                 continue;
             }
             try
@@ -40,16 +50,18 @@ public class ItemAnalysis
             catch(System.StackOverflowException )
             {
                 Debug.Log("Looping smelt pair for item " + item.title + " with ingredient " + ingredients[i].title);
+                childAnalysises.Add(null);
             }
 
         }
+        inProgress.Remove(item);
 
         totalConstructionTime = item.smeltTime;
         for(int i = 0;i < ingredients.Length; i++)
         {
-            // childAnalysises skips null ingredients, so from then on its indices no longer match
+            // childAnalysises holds null for null or looping ingredients, so its indices match
             // the ingredient indices.
-            if(i >= childAnalysises.Count)
+            if(i >= childAnalysises.Count || childAnalysises[i] == null)
             {
                 continue;
             }
@@ -59,7 +71,7 @@ public class ItemAnalysis
             maxTime = maxChange > maxTime ? maxChange : maxTime;
         }
 
-        maxTime = item.smeltTime > maxTime ? item.smeltTime : maxTime;
+        maxTime = item.smeltTime + maxTime;
 
 
         maxConstructionTime = maxTime;
