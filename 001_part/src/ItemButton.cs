@@ -162,6 +162,7 @@ public class ItemButton : Selectable, IBeginDragHandler, IDragHandler, IEndDragH
     /// </summary>
     protected override void OnEnable()
     {
+        base.OnEnable();
         if (subscription != null)
         {
             subscription.RequestViewUpdate(this);
@@ -431,11 +432,6 @@ public class ItemButton : Selectable, IBeginDragHandler, IDragHandler, IEndDragH
     public void OnEndDrag(PointerEventData eventData)
     {
 
-        ItemStack from = (ItemStack)subscription.GetKey(stackID);
-        if (from == null)
-        {
-            return;
-        }
         // Stops a second end drag, such as the backup poll running after the real event, from
         // sending a second move request or animation.
         if (!dragging)
@@ -443,6 +439,15 @@ public class ItemButton : Selectable, IBeginDragHandler, IDragHandler, IEndDragH
             return;
         }
         dragging = false;
+        ItemStack from = (ItemStack)subscription.GetKey(stackID);
+        if (from == null)
+        {
+            if (usedDragging != null)
+            {
+                usedDragging.SetActive(false);
+            }
+            return;
+        }
         List<RaycastResult> list = new List<RaycastResult>();
         EventSystem.current.RaycastAll(eventData, list);
         Vector3 animeTargetPos = transform.position;
