@@ -117,7 +117,7 @@ public class ItemStack : IEquatable<ItemStack> {
 	public bool MergeStacks(ItemStack other, bool automated = true) {
     	int accepting = other.Accepting(item, currentCount, automated);
     	if (accepting > 0) {
-    		other.Push(Pop(accepting), accepting, false);
+    		other.Push(Pop(accepting), accepting, automated);
     	}
     	return accepting > 0;
 	}
