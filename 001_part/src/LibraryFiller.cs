@@ -391,8 +391,8 @@ public class LibraryFiller : MonoBehaviour
 
         showingItems = allInfoItems;
 
-        // Falls back to the first pooled row. This needs at least one pooled row.
-        itemCategory = itemCategory == null ? referenceList[0] : itemCategory;
+        // Falls back to the first pooled row when one exists.
+        itemCategory = itemCategory == null && referenceList.Count > 0 ? referenceList[0] : itemCategory;
 
         SetListNavigation(libraryButton, null, null, true);
 
@@ -403,7 +403,10 @@ public class LibraryFiller : MonoBehaviour
         }
 
         EventSystemManualSelectionOverride.SetFirstSelection(itemCategory, true);
-        itemCategory.GetComponent<Selectable>().Select();
+        if (itemCategory != null)
+        {
+            itemCategory.GetComponent<Selectable>().Select();
+        }
     }
 
     Item lastItem;
