@@ -54,6 +54,9 @@ public class ManualMiningTool : FreeObject, IInteractable, IUpdateRequester
     /// </summary>
     public void Update(float dt)
     {
+        if (!isRunning)
+            return;
+
         var result = manager.VirtualRaycast(GetPos(), GetRotation() * v3.forward, miningSettings.miningDistance, out WorldObject res);
 
         if (result)
