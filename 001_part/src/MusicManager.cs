@@ -54,11 +54,13 @@ public class MusicManager : MonoBehaviour
 		for (int i = 0; i < currentSources.Length; i++)
 		{
 			currentSources[i].Stop();
+			nextSources[i].Stop();
 		}
 		if (queueRoutine != null)
 		{
 			StopCoroutine(queueRoutine);
 		}
+		currentArrangement = null;
 	}
 
 	public void ForcePlay(int index)
