@@ -176,7 +176,6 @@ public class Overlord : IInitializable, IDisposable, ITickable
     {
         Debug.Log("[OVERLORD] Starting Local Game");
         nextSetup = NextSetup.Server;
-        saveOnExit = true;
         if (controller != null)
             controller.Disconnect();
 
@@ -192,6 +191,7 @@ public class Overlord : IInitializable, IDisposable, ITickable
     public void RequestSetup(WorldController caller)
     {
         controller = caller;
+        saveOnExit = true;
         switch (nextSetup)
         {
             case NextSetup.Client:
