@@ -12,6 +12,11 @@ public class PetAudioOnStateChange : StateMachineBehaviour
     private static AudioGroupSystem sharedStateChangeSystem;
     public AudioMixerGroup defaultGroup;
 
+    public override void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
+    {
+        OnStateEnter(animator, stateInfo.fullPathHash);
+    }
+
     public void OnStateEnter(Animator animator, int stateMachinePathHash)
     {
         // The shared system is built once, by whichever instance enters a state first, using that

@@ -13,6 +13,7 @@ namespace UnityEngine
         public float length => 0f;
         public float speed => 1f;
         public bool loop => false;
+        public int fullPathHash => 0;
     }
 
     /// <summary>Keeps bool/float/int parameters (a trigger is a bool that SetTrigger sets and ResetTrigger clears) and the last state played.</summary>
