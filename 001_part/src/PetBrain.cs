@@ -147,11 +147,11 @@ public class PetBrain : FreeObject, IUpdateRequester, IInteractable
                 sensedFlat[i] = null;
             }
             //fill senses first here
+            var start = 0;
             for (var i = 0; i < senses.Count; i++)
             {
-                // start is reset to 0 for each sense, so every sense writes from the beginning of
-                // the shared array.
-                var start = 0;
+                // start carries on from the previous sense, so each sense writes after the ones
+                // before it in the shared array.
                 start = senses[i].FillIntoArray(sensedFlat, start);
             }
         }
@@ -194,7 +194,7 @@ public class PetBrain : FreeObject, IUpdateRequester, IInteractable
                 var pick = potentialActionList[manager.NextInt(potentialActionList.Count)];
                 AddAndClearStack(pick.GetAction(), false, pick.IsInterruptible(), bestScore, typeCache[pick.GetType()]);
             }
-            else if (!currentActionIsIdle)
+            else if (!currentActionIsIdle || actionStack.Count == 0)
             {
                 // Needs at least one idle action; with none, NextInt gets a count of zero.
                 var pick = idleActions[manager.NextInt(idleActions.Count)];
