@@ -97,7 +97,7 @@ public class PetGoLickSomeone : PetAction
 
             // Distance is measured flat, so height differences do not count.
             float distance = (sensed[i].GetPos() - pos).flatSqrMagnitude;
-            if (distance < closestDistance)
+            if (priority > closestPriority || distance < closestDistance)
             {
                 closestDistance = distance;
                 closestObj = sensed[i];
