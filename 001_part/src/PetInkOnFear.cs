@@ -68,7 +68,10 @@ public class PetInkOnFear : WorldObjectProperty, IUpdateRequester, IFearResponse
 	
 	public IEnumerator GetResponse(v3 pos)
 	{
-		Ink();
+		if (fear.fear > parameters.inkTriggerLevel && pet.manager.time - lastInk > parameters.inkingInterval)
+		{
+			Ink();
+		}
 		// Inking happens right away, and no coroutine is returned.
 		return null;
 	}
@@ -96,7 +99,7 @@ public class PetInkOnFear : WorldObjectProperty, IUpdateRequester, IFearResponse
 		for (int i = 0; i < numToInk; ++i)
 		{
             // The angle comes from a single random draw and is used as radians.
-            float angle = pet.manager.NextFloat();
+            float angle = pet.manager.NextFloat() * Mathf.PI * 2;
 			// Each blob is scattered at a random distance up to inkingArea.
 			v3 dir = pet.manager.NextFloat() * new v3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
 			v3 pos = pet.GetPos() + dir * parameters.inkingArea;
