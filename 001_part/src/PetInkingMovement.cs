@@ -62,7 +62,7 @@ public class PetInkingMovement : PetGroundMovement
         while (inkingSum >= parameters.inkingInterval)
         {
             inkingSum -= parameters.inkingInterval;
-            float angle = pet.manager.NextFloat();
+            float angle = pet.manager.NextFloat() * Mathf.PI * 2;
             v3 dir = pet.manager.NextFloat() * new v3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
             dir = pet.GetPos() + dir * parameters.inkingArea;
             NoiseSample sample = TetraConstruct.HeightFuncSafeFull(dir);
