@@ -41,7 +41,7 @@ public class NetworkTests
         var writer = new PettingWriter();
         writer.Write(true); writer.Write((byte)200); writer.Write((short)-3); writer.Write(-123456);
         writer.Write(long.MinValue); writer.Write(1.5f); writer.Write(-2.25); writer.Write((ushort)65000);
-        writer.Write(4000000000u); writer.Write(ulong.MaxValue); writer.Write("héllo");
+        writer.Write(4000000000u); writer.Write(ulong.MaxValue); writer.Write("héllo"); writer.Write('A');
         writer.Write(new Vector3(1f, 2f, 3f)); writer.Write(new Quaternion(0.1f, 0.2f, 0.3f, 0.9f));
         writer.WriteBytesAndSize(new byte[] { 9, 8, 7 }); writer.Write("after");
 
@@ -50,7 +50,7 @@ public class NetworkTests
         Assert.Equal(-123456, reader.ReadInt32()); Assert.Equal(long.MinValue, reader.ReadInt64());
         Assert.Equal(1.5f, reader.ReadSingle()); Assert.Equal(-2.25, reader.ReadDouble());
         Assert.Equal(65000, reader.ReadUInt16()); Assert.Equal(4000000000u, reader.ReadUInt32());
-        Assert.Equal(ulong.MaxValue, reader.ReadUInt64()); Assert.Equal("héllo", reader.ReadString());
+        Assert.Equal(ulong.MaxValue, reader.ReadUInt64()); Assert.Equal("héllo", reader.ReadString()); Assert.Equal('A', reader.ReadChar());
         Assert.Equal(new Vector3(1f, 2f, 3f), reader.ReadVector3());
         Assert.Equal(new Quaternion(0.1f, 0.2f, 0.3f, 0.9f), reader.ReadQuaternion());
         Assert.Equal(new byte[] { 9, 8, 7 }, reader.ReadBytesAndSize()); Assert.Equal("after", reader.ReadString());

@@ -45,7 +45,7 @@ public class PettingReader : IDisposable {
     }
 
     public byte[] ReadBytes(int count) { return backingStream.Position < backingStream.Length ? backingReader.ReadBytes(count) : null; }
-    public char ReadChar() { return backingStream.Position < backingStream.Length ? backingReader.ReadChar() : '\0'; }
+    public char ReadChar() { return backingStream.Position < backingStream.Length ? (char)backingReader.ReadUInt16() : '\0'; }
     public char[] ReadChars(int count) { return backingStream.Position < backingStream.Length ? backingReader.ReadChars(count) : null; }
     public decimal ReadDecimal() { return backingStream.Position < backingStream.Length ? backingReader.ReadDecimal() : decimal.Zero; }
     public double ReadDouble() { return backingStream.Position < backingStream.Length ? backingReader.ReadDouble() : 0; }
@@ -137,8 +137,7 @@ public class PettingWriter : IDisposable {
     /// </summary>
     public void Write(string val) { stringWriter.Seek((int)backingStream.Position, SeekOrigin.Begin); stringWriter.Write(val); }
     /// <summary>
-    /// A char goes out as 2 bytes, which matches BinaryReader.ReadChar only for characters below
-    /// 128.
+    /// A char goes out as 2 bytes, which PettingReader.ReadChar reads back.
     /// </summary>
     public void Write(char val) { Write((short)val); }
 
