@@ -88,7 +88,7 @@ public class PipeViewer : WorldObjectViewer
         {
             // Fades within gradationWidth of either end: t 0.055 gives floor(0.055*9/0.11) = 4,
             // dither 5/9.
-            int gradation = Mathf.FloorToInt(t*staticGradations/gradationWidth);
+            int gradation = Mathf.FloorToInt(Mathf.Max(t, 0f)*staticGradations/gradationWidth);
             return staticblocks[gradation];
         } else if(t > 1-gradationWidth)
         {
@@ -111,10 +111,12 @@ public class PipeViewer : WorldObjectViewer
             controller.GetLineManagerForSub(subscription).RemoveSegment(lineSegmentNode);
         }
         lineSegmentNode = null;
+        manualBuild = false;
         for(int i = 0; i < prefabs.Count; i++)
         {
             Destroy(prefabs[i]);
         }
+        prefabs.Clear();
     }
 
     public override void UpdateView()
