@@ -565,6 +565,7 @@ public class PlacementSystem
                 fenceFirstPostPlaced = true;
                 fence_startPos = sourcePosition;
 
+                AudioGroupSystem.fxSystem.EndFXGroupLooping(fenceLoopingIndex);
                 fenceLoopingIndex = AudioGroupSystem.fxSystem.PlayFXGroupLooping(settings.fence_drag, Vector3.zero, 0.05f, 1f);
                 fenceLoopingSource = AudioGroupSystem.fxSystem.fx3D[fenceLoopingIndex];
                 fenceLoopingSource.pitch = settings.fencePlacementStartPitch;
@@ -589,6 +590,7 @@ public class PlacementSystem
                 ghost3.Hide();
 
                 AudioGroupSystem.fxSystem.EndFXGroupLooping(fenceLoopingIndex);
+                fenceLoopingIndex = -1;
             }
             else
             {
@@ -841,8 +843,11 @@ public class PlacementSystem
             if (closestCollider != null) {
                 toHighlight = closestCollider;
                 lastPipeConnectionHighlight = toHighlight.highlightObject;
-                toHighlight.highlightObject.SetActive(true);
-                highlightGroup.SetHighlight(toHighlight.highlightObject);
+                if (toHighlight.highlightObject != null)
+                {
+                    toHighlight.highlightObject.SetActive(true);
+                    highlightGroup.SetHighlight(toHighlight.highlightObject);
+                }
             }
         }
 
