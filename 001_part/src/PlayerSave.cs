@@ -798,7 +798,7 @@ public class PlayerSave{
         {
             foreach (var info in freeObjects) {
                 writer.Write(info.Key);
-                writer.Write(info.Value.nodeDictionary.Count);
+                writer.Write(info.Value.nodeDictionary.Count(p => p.Value != null));
 
                 foreach (var pair in info.Value.nodeDictionary) {
                     if (pair.Value == null) {
