@@ -29,7 +29,8 @@ public class SimpleInventory : Inventory, IEnumerable
 
     public SimpleInventory()
     {
-
+        items = new List<InventoryItem>();
+        itemCounts = new List<int>();
     }
 
     public SimpleInventory(int maxItems)
