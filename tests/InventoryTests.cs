@@ -206,6 +206,9 @@ public class InventoryTests
         Assert.Empty(SmeltPair.Search(inputs, items.factory));
         inputs[1].Push(ingot, 1); // no recipe takes both
         Assert.Empty(SmeltPair.Search(inputs, items.furnace));
+        inputs.Add(new ItemStack(10));
+        inputs[2].Push(ore, 1); // nor all three
+        Assert.Empty(SmeltPair.Search(inputs, items.furnace));
     }
 
     [Fact]

@@ -110,14 +110,17 @@ public class SmeltPair : ScriptableObject
         
         _commonSmelts.Clear();
 
+        bool seenInput = false;
+
         for (int i = 0; i < inputs.Count; i++)
         {
             var item = inputs[i].item.item;
 
             if (item != null)
             {
-                if (_commonSmelts.Count == 0)
+                if (!seenInput)
                 {
+                    seenInput = true;
                     _commonSmelts.AddRange(item.smeltsInto);
                 }
                 else
