@@ -198,9 +198,9 @@ public class MachineTests
 
         run.Run("FactoryUI.AddInput 0", "frames 20");             // one gear fits: moved without the count window
         run.Run("FactoryUI.AddInput 1", "frames 2", "SelectCountUI.currentCount 2", "SelectCountUI.OnClick", "frames 20");
-        int pets = Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet).Count;
+        var pets = Manager.GetNearbyObjects(builder.GetPos(), 60, o => o is BasicPet).Select(o => o.GetID()).ToList();   // wild ones may wander near
         run.Run("frames 400");                                  // 5 s to build, then the pet walks out
-        Assert.Equal(pets + 1, Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet).Count);
+        Assert.Single(Manager.GetNearbyObjects(builder.GetPos(), 10, o => o is BasicPet && !pets.Contains(o.GetID())));
         Assert.Equal(0, builder.GetInventory().ItemCount(ItemNamed("Blob").inventoryItem));
     }
 

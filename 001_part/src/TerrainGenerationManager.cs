@@ -272,8 +272,8 @@ public class TerrainGenerationManager
 
             // One sample per world unit over a 100x100 grid. Each cell records the index of the
             // parameter with the highest Render value, and each parameter keeps a count of the
-            // cells it wins. If no parameter survives the filter, every cell keeps index 0 and the
-            // ratio increment fails.
+            // cells it wins. If no parameter survives the filter, every cell keeps index 0 and no
+            // ratio is counted.
             for (int z = 0; z < res; z++)
             {
                 for (int x = 0; x < res; x++)
@@ -296,7 +296,8 @@ public class TerrainGenerationManager
 
 
                     parameterMap[z * res + x] = biomeIndex;
-                    parameterRatios[biomeIndex] = parameterRatios[biomeIndex] + 1;
+                    if (parameterRatios.Length > 0)
+                        parameterRatios[biomeIndex] = parameterRatios[biomeIndex] + 1;
                 }
             }
 
@@ -437,7 +438,7 @@ public class TerrainGenerationManager
             for (int j = 0; j < gen.items.Length; j++)
             {
                 if (gen.staticGeneration[j])
-                    PlaceItems(random, gen, parameterRatios[i], j, sector, placementMatrix, parameterMap, i);
+                    PlaceItems(new Random(random.NextUInt(1, uint.MaxValue)), gen, parameterRatios[i], j, sector, placementMatrix, parameterMap, i);
             }
         }
 
@@ -448,7 +449,7 @@ public class TerrainGenerationManager
 
             for (int j = 0; j < gen.items.Length; j++)
             {
-                PlaceItems(random, gen, parameterRatios[i], j, sector, placementMatrix, parameterMap, i);
+                PlaceItems(new Random(random.NextUInt(1, uint.MaxValue)), gen, parameterRatios[i], j, sector, placementMatrix, parameterMap, i);
             }
         }
     }
