@@ -741,8 +741,8 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
                 {
                     // Place throws the pet forward at 10 units per second. Deconstruct just drops
                     // it.
-                    holdingBody.velocity = targetCamera.transform.forward * 10f;
                     SwitchState(InteractionState.Moving);
+                    holdingBody.velocity = targetCamera.transform.forward * 10f;
                 }
                 if(controlSystem.GetButtonDown(ControlType.Deconstruct))
                 {
@@ -1002,7 +1002,8 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
         // The camera's current angles are written back into the controller, so walking resumes
         // facing where the driving view looked.
         fps.SetEuler(fps.transform.eulerAngles);
-        currentlyDriving.StopDriving();
+        if (currentlyDriving != null)
+            currentlyDriving.StopDriving();
         EnableFPS();
     }
 
@@ -1236,6 +1237,7 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
                 StartCoroutine(ToolCleanupCheck(viewer));
             Destroy(toolPrediction.GetComponent<BallAndStringSim>());
         }
+        toolPrediction = null;
     }
 
     IEnumerator ToolCleanupCheck(WorldObjectViewer viewer)
@@ -1493,6 +1495,10 @@ public class TetraConstruct : MonoBehaviour, IViewObject, PlacementSystem.IContr
 
             case InteractionState.HoldingStick:
                 HoldingStickCleanup();
+                break;
+
+            case InteractionState.UsingTool:
+                ToolsCleanup();
                 break;
 
             case InteractionState.MenuBox:
