@@ -43,10 +43,11 @@ public class TypedInventory : Inventory, IEnumerable
             ItemStack stack = kvp.Value;
             if (stack.Count() > 0)
             {
-                other.PushItem(stack.item, stack.Count(), false);
-                // Everything is removed even if other accepted fewer, so the excess leaves both
-                // inventories.
-                stack.Pop(stack.Count(), false);
+                int accepted = other.AcceptingItem(stack.item, stack.Count(), false);
+                other.PushItem(stack.item, accepted, false);
+                // Only what other accepted is removed; the rest stays in this
+                // inventory.
+                stack.Pop(accepted, false);
             }
         }
     }
