@@ -31,7 +31,7 @@ public class VRToolFactory : IFactory<eVRTool, GameObject>
             // A later type with the same eVRTool silently replaces the earlier one.
             typeMap[type] = tool;
             Type settingsType = (Attribute.GetCustomAttribute(tool, typeof(SettingsAttribute)) as SettingsAttribute).settingsType;
-            IToolSettings settings = container.Resolve(settingsType) as IToolSettings;
+            IToolSettings settings = container.TryResolve(settingsType) as IToolSettings;
 
             // Tools whose settings are not bound are skipped, so Create later reports them instead
             // of failing here.

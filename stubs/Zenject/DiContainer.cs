@@ -318,6 +318,9 @@ namespace Zenject
 
         public object Resolve(Type contractType) => ResolveCore(contractType, null, false, null, null);
 
+        /// <summary>Null where nothing is bound.</summary>
+        public object TryResolve(Type contractType) => ResolveCore(contractType, null, true, null, null);
+
 
 
         internal Binding FindBinding(Type contract, object id, Type target)
