@@ -9,7 +9,7 @@ public class ValueMultiplier : StateMachineBehaviour
  	public string outputName;
  	public float multiplier;
  
- 	public void OnStateUpdate(Animator animator, int stateMachinePathHash)
+ 	public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
  	{
  		var val = animator.GetFloat(valueName);
  
