@@ -175,7 +175,7 @@ public class WorldTests : System.IDisposable
     }
 
     [Fact]
-    public void APredictionIsClaimedByTheCreateCarryingItsKeyAndAnUnclaimedOneTimesOut()
+    public void APredictionIsClaimedByTheCreateCarryingItsKeyAndAnUnclaimedOneTimesOutAsDoesAnUnconfirmedDestroy()
     {
         var run = Entered(new GameRun().NewWorld());
         var tetra = GameRun.Find<TetraConstruct>();
@@ -189,7 +189,11 @@ public class WorldTests : System.IDisposable
         Controller.AddPrediction(predicted, key);
         var unclaimed = new GameObject("Never built");
         Controller.AddPrediction(unclaimed, "0-999");
+        var unconfirmed = ClientObjects.Values.Select(s => s.representing == null ? null : s.representing.GetComponent<WorldObjectViewer>())
+            .First(v => v != null && v.gameObject.activeSelf && v.objectID != player);
+        Controller.RequestDestroyPrediction(unconfirmed);   // a destroy the server never confirms
         run.Run("frames 30");
+        Assert.False(unconfirmed.gameObject.activeSelf);
 
         ViewSubscription built = ClientObjects.Values.Single(s => s.TryGetObjectKey(WorldController.ClientPredictionIDKey, out string k) && k == key);
         Assert.Same(predicted, built.representing);
@@ -198,6 +202,8 @@ public class WorldTests : System.IDisposable
         Assert.Null(predicted.GetComponent<ClientPredictionTimeout>());
         Assert.True(unclaimed == null);
         Assert.True(run.Logged("Client prediction object 0-999 timed out"));
+        run.Run("frames 300");   // past the destroy prediction's 10 s
+        Assert.True(unconfirmed.gameObject.activeSelf);
     }
 
     // The rule world generation rests on: a sector's items come from the noise hash and its place.

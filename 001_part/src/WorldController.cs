@@ -560,13 +560,14 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
 	/// </summary>
 	/// <param name="viewer"> The viewer we are predicting a destroy for</param>
 	public void RequestDestroyPrediction(WorldObjectViewer viewer) {
-		// The pair is not added to predictedDestroys here, so the viewer is hidden but
-		// UpdateDestroyPredictions never restores it.
+		// The pair is added to predictedDestroys here, so the viewer is hidden and
+		// UpdateDestroyPredictions restores it if the destroy is never confirmed.
 		ViewerTimePair timePair = new ViewerTimePair() {
 			viewer = viewer,
 			destroyTime = Time.time
 		};
 		timePair.viewer.gameObject.SetActive(false);
+		predictedDestroys.Add(timePair);
 	}
 
 	/// <summary>
@@ -825,6 +826,7 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
                         }
                     }
                     cInfo.dirtyChecks.Clear();
+                    cInfo.forceReset = false;
 					
 					//Remove newly distant sectors
 					for (int s = 0; s < destroySectors.Count; s++) {
@@ -968,10 +970,10 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
 					}
 				}
                 
-                // Outside the editor the local list is handed to the coroutine, which returns it
+                // The local list is handed to the coroutine, which returns it
                 // and its commands to the pool itself; it must not be cleared here or the
                 // coroutine would read an empty list.
-                if(!Application.isEditor && (j == 0))
+                if(j == 0)
                 {
                     // Immediately deallocate the old command list from the local client's perspective
                     client.commandLists = ObjectPool<PoolableList<SubscriptionCommand>>.TakeOrNew(() => new PoolableList<SubscriptionCommand>());
@@ -1474,10 +1476,13 @@ public class WorldController : IInitializable, ITickable, IDirtyRequest, INetwor
 			if (messageStream == null) {
 				messageStream = new MemoryStream();
 			}
-			// One shared 65536-byte buffer is reused for every packet, and the stream is rewound
+			// One shared buffer, grown when a packet is larger, is reused for every packet, and the stream is rewound
 			// and truncated before each copy, so a command list built from it must be fully read
 			// before the next packet.
 			while (SteamNetworking.IsP2PPacketAvailable(out uint messageSize)) {
+				if (messageSize > rawMessage.Length) {
+					rawMessage = new byte[messageSize];
+				}
 				byte[] rawMessageBytes = rawMessage;
 				if (SteamNetworking.ReadP2PPacket(rawMessageBytes, messageSize, out messageSize, out CSteamID clientID)) {
 					messageStream.Seek(0, SeekOrigin.Begin);
