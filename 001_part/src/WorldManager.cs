@@ -386,6 +386,10 @@ public class WorldManager : IJobManager
 				} else if (buildMode == 2) {
 					FreeMovementNode stackParent = GetWorldObject(stackParentID) as FreeMovementNode;
 					Crate crate = stackParent as Crate;
+					if (crate == null) {
+						Console.WriteLine("[MANAGER] Bad pipe build: missing stack parent");
+						break;
+					}
 					if (crate != null && crate.IndexConnected(stackIndex)) {
 						Console.WriteLine("[MANAGER] Bad pipe build: box already has connection on top");
 						break;
@@ -1031,14 +1035,21 @@ public class WorldManager : IJobManager
 			DoSectorCleanse();
 		}
 		
-		lock (sectorsToLoad)
+		PlayerSave.SectorInfo info = null;
+		lock (completionDictionary)
 		{
 			if (sectorsToLoad.Count > 0)
 			{
 				int s = sectorsToLoad[0];
 				sectorsToLoad.RemoveAt(0);
-				PlayerSave.SectorInfo info = sectorDictionary[s];
-				LoadSectorFromInfo(info);
+				info = sectorDictionary[s];
+			}
+		}
+		if (info != null)
+		{
+			LoadSectorFromInfo(info);
+			lock (completionDictionary)
+			{
 				generatingPositions.Remove(info.nodeRepresented);
 			}
 		}
@@ -1817,7 +1828,7 @@ public class WorldManager : IJobManager
 			}
 		}
 
-		Vector4i min = openset.Aggregate((l, r) => fscore[l] < fscore[r] ? l : r);
+		Vector4i min = (openset.Count > 0 ? openset : closedset).Aggregate((l, r) => fscore[l] < fscore[r] ? l : r);
 		return reconstruct_path(came_from, min);
 	}
 
