@@ -150,7 +150,7 @@ public class BuildingTests
         // Saved on quitting, it is there when the world is loaded again.
         p.Run("key Mouse1", "frames 5", "MenuBoxUIMachine.QuitToMenu", "frames 60");
         run.LoadFirstSave();
-        Assert.Single(FlatPlayer.Manager.GetNearbyObjects(new v3(spot), 1f, w => w.item == FlatPlayer.Item("Smelter")));
+        Assert.True(FlatPlayer.Manager.GetNearbyObjects(new v3(spot), 1f, w => w.item == FlatPlayer.Item("Smelter")).Single().builtByPlayer);
     }
 
     // ---- job 21 ----------------------------------------------------------------------------------

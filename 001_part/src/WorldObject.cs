@@ -187,6 +187,7 @@ public abstract class WorldObject{
 		for(int i=0; i<properties.Count; i++){
 			properties[i].OnSave(data);
 		}
+		data[SKEY_BuiltByPlayer] = builtByPlayer;
 	}
 
 	public virtual void OnDestroy(bool cull, ulong byObject){
