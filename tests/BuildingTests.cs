@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 14: the build menu, hand crafting, placing, fences, pipes, item flow, deconstructing and
+// The build menu, hand crafting, placing, fences, pipes, item flow, deconstructing and
 // gathering, each run by the flat player as a person plays (tests/FlatPlayer.cs: keys, mouse moves,
 // the pointer on the build menu's buttons) in a new world. The world is generated anew each run, so
 // the tests find what they need (a deposit, free ground) where it is.
@@ -41,7 +41,6 @@ public class BuildingTests
         p.Aim(port + n * 0.15f);
     }
 
-    // ---- job 18 ----------------------------------------------------------------------------------
     [Fact]
     public void TheBuildMenuChoosesAnOwnedItemAndCraftsAnUnownedOne()
     {
@@ -69,7 +68,6 @@ public class BuildingTests
         Assert.Equal("Moving", p.State);
     }
 
-    // ---- job 19 ----------------------------------------------------------------------------------
     [Fact]
     public void HandCraftingQueuesTheIngredientTreeAndMissingIngredientsShowTheError()
     {
@@ -105,7 +103,6 @@ public class BuildingTests
         Assert.Equal(4, p.Count("Stone"));
     }
 
-    // ---- job 20 ----------------------------------------------------------------------------------
     [Fact]
     public void PlacingABuildingFollowsTheGhostRefusesATakenSpotRotatesAndIsSaved()
     {
@@ -153,7 +150,6 @@ public class BuildingTests
         Assert.True(FlatPlayer.Manager.GetNearbyObjects(new v3(spot), 1f, w => w.item == FlatPlayer.Item("Smelter")).Single().builtByPlayer);
     }
 
-    // ---- job 21 ----------------------------------------------------------------------------------
     [Fact]
     public void FenceSpansJoinAndStopAPetWalkingThrough()
     {
@@ -187,7 +183,6 @@ public class BuildingTests
         Assert.True(((Vector3)free - (Vector3)far).magnitude > 0.4f);
     }
 
-    // ---- job 22 ----------------------------------------------------------------------------------
     [Fact]
     public void PipesJoinAnOutputToAnInputRefuseLikePortsAndReverseWhenInteracted()
     {
@@ -248,7 +243,6 @@ public class BuildingTests
         Assert.Equal(box.objectID, reversed.objectB);
     }
 
-    // ---- jobs 23, 24, 25 --------------------------------------------------------------------------
     [Fact]
     public void AMinerFeedsABoxAlongAPipeAtThePipesSpeed()
     {
@@ -298,7 +292,6 @@ public class BuildingTests
         Assert.InRange(arrived - entered, travel - 0.4f, travel + 0.4f);   // the world ticks at 10 Hz
     }
 
-    // ---- job 24 ----------------------------------------------------------------------------------
     [Fact]
     public void HoldingDeconstructTakesAPlacedObjectBackIntoTheInventory()
     {
@@ -355,7 +348,6 @@ public class BuildingTests
         Assert.Equal(0, p.Count("PetBox"));
     }
 
-    // ---- job 25 ----------------------------------------------------------------------------------
     [Fact]
     public void DeconstructingADepositScattersItsDropsAndWalkingOverThemGathersThem()
     {

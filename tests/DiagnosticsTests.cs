@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 
-// Issue 18, job 43: bug reports, crash tossing, the `cinematic` developer tools, the FPS display.
+// Bug reports, crash tossing, the `cinematic` developer tools, the FPS display.
 public class DiagnosticsTests
 {
     static readonly string[] intro = { "key Space", "frames 30", "key Space", "frames 30", "key Space", "frames 30" };

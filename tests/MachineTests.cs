@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 15: miners, smelters, factories and the pet assembler, moving items, inspecting and driving
+// Miners, smelters, factories and the pet assembler, moving items, inspecting and driving
 // machines, the collector robot and farming, run from the title screen as the start joins them. The
 // player places what the job is about through its own requests (PlayerRequestDispatcher); what the job
 // only needs nearby is put in the world with the server's own WorldManager.AddNewFreeObject.
@@ -53,7 +53,6 @@ public class MachineTests
         run.Run("key F", "frames 10");
     }
 
-    // ---- job 26 ---------------------------------------------------------------------------------
     [Fact]
     public void AMinerByADepositFillsItsCrateUntilTheDepositIsReplacedAndTakeEmptiesIt()
     {
@@ -112,7 +111,6 @@ public class MachineTests
 
     internal static T Put<T>(string item, v3 pos) where T : WorldObject => (T)(WorldObject)Manager.AddNewFreeObject(ItemNamed(item).type, pos, new quat(0, 0, 0, 1));
 
-    // ---- job 27 ---------------------------------------------------------------------------------
     [Fact]
     public void ASmelterSmeltsOreIntoMetalBarsAndCountsTheBuiltItem()
     {
@@ -148,7 +146,6 @@ public class MachineTests
         Assert.Equal(0, smelter.inputOutput.inputs[0].Count());
     }
 
-    // ---- job 28 ---------------------------------------------------------------------------------
     [Fact]
     public void AFactorySetFromItsRecipePickerMakesGearsFromWhatThePlayerAdds()
     {
@@ -204,7 +201,6 @@ public class MachineTests
         Assert.Equal(0, builder.GetInventory().ItemCount(ItemNamed("Blob").inventoryItem));
     }
 
-    // ---- job 40 ---------------------------------------------------------------------------------
     [Fact]
     public void ASeedPlacesItsPlantOnAFreeSpotAndThePlantGrowsIntoACarrot()
     {
@@ -240,7 +236,6 @@ public class MachineTests
     static WorldObjectViewer FindViewer(WorldObject o) =>
         UnityEngine.Object.FindObjectsOfType<WorldObjectViewer>().FirstOrDefault(v => v.subscription != null && v.subscription.objectID == o.GetID());
 
-    // ---- job 39 ---------------------------------------------------------------------------------
     [Fact]
     public void TheCollectorsFilterSendsItsRobotForRipeCarrotsToItsBase()
     {
@@ -278,7 +273,6 @@ public class MachineTests
         Assert.Equal(station.crateInv.ItemCount(ItemNamed("Carrot").inventoryItem).ToString(), ui.filterCount.text);
     }
 
-    // ---- jobs 29, 30 ----------------------------------------------------------------------------
     [Fact]
     public void ItemsMoveBetweenThePlayerAndAPlacedBoxWhoseInspectorFollowsIt()
     {
@@ -331,7 +325,6 @@ public class MachineTests
         Assert.False(run.Logged("Exception") || run.Logged("Used backup end drag"));
     }
 
-    // ---- jobs 38, 29 ------------------------------------------------------------------------
     [Fact]
     public void DrivingTheCollectorFromItsControlPanelMovesItsRobot()
     {

@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// Issue 18, job 42: the in-game menu box and its pages, the library.
+// The in-game menu box and its pages, the library.
 public class MenuTests
 {
     /// <summary>A new world, through the intro call (three Confirms), then Tab opens the menu.</summary>

@@ -7,9 +7,9 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-// Issue 19: jobs 11 (host online) and 12 (join a friend), run as two processes of the program
+// Hosting online and joining a friend, run as two processes of the program
 // (Example.dll beside the tests) with their own Steam user ids and data folders on one shared
-// Steam stand-in folder, as ONLINE.md tells. Each process is fed input lines on stdin; its stdout
+// Steam stand-in folder. Each process is fed input lines on stdin; its stdout
 // is read back. Frames run faster than real time, so network exchanges use `wait S` lines.
 public partial class OnlineTests
 {
@@ -151,7 +151,7 @@ public partial class OnlineTests
             return PlayerSave.LoadFromStream(f);
     }
 
-    // Job 11: the host makes a lobby from the Online page and invites; a guest who connects gets a
+    // The host makes a lobby from the Online page and invites; a guest who connects gets a
     // player of its own that moves as the guest walks and builds what the guest builds (the guest's
     // requests go to the host over P2P); the guest leaving drops it.
     [Fact]
@@ -185,7 +185,7 @@ public partial class OnlineTests
         Assert.Contains(save.freeObjects.Values, o => o.item == box.type && Vector3.Distance((Vector3)o.pos, guestPos) < 15f);
     }
 
-    // Job 12: the guest's lobby browser lists the friend's lobby; a click joins it, the game scene
+    // The guest's lobby browser lists the friend's lobby; a click joins it, the game scene
     // loads as a client that is sent the host's world; the host quitting ends the guest's game with
     // the ServerShutdown error.
     [Fact]

@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// Issue 12, jobs 8-10: the OptionWindow's settings (kept in options.optionssave across runs), key
+// The OptionWindow's settings (kept in options.optionssave across runs), key
 // remapping, and the cosmetic hats; each through the program's input lines.
 public class OptionsTests
 {

@@ -5,7 +5,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// Issue 17: petting a pet (job 31), pets living by themselves (32), tracking a pet (35), emotes (41).
+// Petting a pet, pets living by themselves, tracking a pet, emotes.
 public class PetTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
@@ -60,7 +60,6 @@ public class PetTests
 
     static int Toggles(WorldObject pet) => pet.GetCurrentSubscription().TryGetStructKey("PetViewerToggles", out int t) ? t : 0;
 
-    // ---- job 31 ------------------------------------------------------------------------------------
     [Fact]
     public void PettingABlobSetsPetPettedAndOnlyWithTheUpgradeItFollows()
     {
@@ -101,7 +100,6 @@ public class PetTests
         Assert.True(body.velocity.magnitude > 9f);
     }
 
-    // ---- job 32 ------------------------------------------------------------------------------------
     [Fact]
     public void PetsSeeASpookAndFleeOrHideAndInk()
     {
@@ -208,7 +206,6 @@ public class PetTests
         Assert.True(blob.GetCurrentSubscription().TryGetStructKey("PetViewerAnim", out byte anim) && anim == (byte)PetViewer.AnimStates.Sleeping);
     }
 
-    // ---- job 35 ------------------------------------------------------------------------------------
     [Fact]
     public void TrackingAnExportedPetFromThePetsPageShowsItOnTheHud()
     {
@@ -233,7 +230,6 @@ public class PetTests
         Assert.Equal("1", hud.exportCount.text);
     }
 
-    // ---- job 41 ------------------------------------------------------------------------------------
     [Fact]
     public void TheGestureKeyPlaysTheEmoteOnThePlayerViewer()
     {

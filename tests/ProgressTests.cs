@@ -4,8 +4,8 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// Issue 16: the space elevator's exports and research payment (33), choosing research (34),
-// tutorials and tips (36), NPC dialogue (37), player upgrades (44).
+// The space elevator's exports and research payment, choosing research, tutorials and tips, NPC
+// dialogue, player upgrades.
 public class ProgressTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 11: the program from the title screen to a ticking world, saved and loaded back.
+// The program from the title screen to a ticking world, saved and loaded back.
 public class StartTests
 {
     [Fact]

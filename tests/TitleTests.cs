@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-// Issue 12, jobs 1-7: the title screen, the save list, new/load/delete, saving, quitting; each run
+// The title screen, the save list, new/load/delete, saving, quitting; each run
 // through the program's input lines as a player does them.
 public class TitleTests
 {

@@ -4,7 +4,8 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-// Issue 20: VR play on the SteamVR stand-in (jobs 16 and the VR sides of 20, 24, 30, 31, 42). VR is
+// VR play on the SteamVR stand-in, and the VR sides of placing, deconstructing, the inspector,
+// petting and the menu. VR is
 // read from the command line once per process, so each test runs the built program with `vrmode vive`
 // (WiringTests.RunProgram) and reads what it printed and the save it wrote on exit.
 public class VRTests

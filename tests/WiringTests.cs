@@ -8,9 +8,8 @@ using UnityEngine.UI;
 using Xunit;
 using Zenject;
 
-// How the program is put together: the installers' bindings (issue 3), the title screen driven
-// through its UI components (issue 4), the VR start (issue 6) and the game's added classes where
-// their callers expect them (issue 9).
+// How the program is put together: the installers' bindings, the title screen driven through its
+// UI components, the VR start and the game's added classes where their callers expect them.
 public class WiringTests
 {
     static object Field(object target, string name) =>

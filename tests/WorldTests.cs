@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 13: entering the world, walking, the world's generation and streaming around the player,
+// Entering the world, walking, the world's generation and streaming around the player,
 // and the replication of the server's objects to the local client's viewers.
 public class WorldTests : System.IDisposable
 {
@@ -35,7 +35,6 @@ public class WorldTests : System.IDisposable
         return run;
     }
 
-    // Job 14
     [Fact]
     public void EnteringSeedsTheNoiseFromTheSaveClearsTheLoadingScreenAndOpensTheChatUntilAPetIsPetted()
     {
@@ -58,7 +57,6 @@ public class WorldTests : System.IDisposable
         Assert.False(GameRun.Find<TetraConstruct>().introForeground.activeSelf);
     }
 
-    // Job 15
     [Fact]
     public void HoldingTheMoveKeysWalksOverTheTerrainAndTheServersPlayerFollowsIntoTheSave()
     {
@@ -93,7 +91,6 @@ public class WorldTests : System.IDisposable
         Assert.True(Vector3.Distance(end, GameRun.Find<FPSControl>().transform.position) < 0.05f);
     }
 
-    // Job 17
     [Fact]
     public void SectorsAreGeneratedAroundTheWalkingPlayerKeptInTheSaveAndCulledWhenFar()
     {
@@ -130,7 +127,6 @@ public class WorldTests : System.IDisposable
         Assert.All(chunks.Values, c => Assert.True(c.activeSelf && c.name.Contains("Particles")));
     }
 
-    // Job 13
     [Fact]
     public void EveryObjectSentToTheClientHasAViewerFromItsPrefabThatFollowsItAndGoesWithIt()
     {
