@@ -390,7 +390,7 @@ public class WorldManager : IJobManager
 						Console.WriteLine("[MANAGER] Bad pipe build: missing stack parent");
 						break;
 					}
-					if (crate != null && crate.IndexConnected(stackIndex)) {
+					if (crate.IndexConnected(stackIndex)) {
 						Console.WriteLine("[MANAGER] Bad pipe build: box already has connection on top");
 						break;
 					}
