@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using Xunit;
 
@@ -40,10 +41,13 @@ public class SaveTests : IDisposable
         crate.PushItem(items.coal.inventoryItem, 4);
         var smelter = new SmelterInventory(1, 1, 5, 5);
         smelter.PushItem(items.ore.inventoryItem, 2);
+        var pipe = new PipeInventory(4);
+        pipe.PushItemTime(items.ore.inventoryItem, 1f);
+        pipe.PushItemTime(items.coal.inventoryItem, 2f);
         save.freeObjects = new Dictionary<ulong, PlayerSave.FreeObjectInfo>
         {
             [8] = new PlayerSave.FreeObjectInfo(new v3(1f, 2f, 3f), new quat(0f, 0.6f, 0f, 0.8f), items.furnace.type, 8, null,
-                new Dictionary<string, object> { ["count"] = 3, ["target"] = new v3(4f, 5f, 6f), ["crate"] = crate, ["smelter"] = smelter }),
+                new Dictionary<string, object> { ["count"] = 3, ["target"] = new v3(4f, 5f, 6f), ["crate"] = crate, ["smelter"] = smelter, ["pipe"] = pipe }),
         };
         return save;
     }
@@ -51,7 +55,8 @@ public class SaveTests : IDisposable
     [Fact]
     public void ASaveReadsBackItsHeaderAndSections()
     {
-        NewSave().Save("save0");
+        PlayerSave save = NewSave();
+        save.Save("save0");
 
         PlayerSave.Header header = PlayerSave.LoadHeader("save0.save", "save0");
         PlayerSave loaded = PlayerSave.Load("save0");
@@ -68,6 +73,21 @@ public class SaveTests : IDisposable
         Assert.Equal(new v3(4f, 5f, 6f), free.nodeDictionary["target"]);
         Assert.Equal(4, ((CrateInventory)free.nodeDictionary["crate"]).ItemCount(items.coal.inventoryItem));
         Assert.Equal(2, ((SmelterInventory)free.nodeDictionary["smelter"]).ItemCount(items.ore.inventoryItem));
+        // A pipe keeps its items in the running world as well as in the file.
+        foreach (var info in new[] { save.freeObjects[8], free })
+        {
+            var pipe = (PipeInventory)info.nodeDictionary["pipe"];
+            Assert.Equal((1, 1), (pipe.ItemCount(items.ore.inventoryItem), pipe.ItemCount(items.coal.inventoryItem)));
+        }
+    }
+
+    /// <summary>An object of another type than the header, which notes whether it was made.</summary>
+    [Serializable]
+    public class NotAHeader
+    {
+        public static bool made;
+        [System.Runtime.Serialization.OnDeserialized]
+        void Made(System.Runtime.Serialization.StreamingContext context) => made = true;
     }
 
     [Fact]
@@ -83,6 +103,19 @@ public class SaveTests : IDisposable
         Assert.Null(PlayerSave.LoadHeader("save2.save", "save2"));
         Assert.Null(PlayerSave.Load("save2"));
         Assert.Null(PlayerSave.Load("save3")); // missing
+
+        // A file whose header is another type, followed by whole sections, is refused without
+        // making that type.
+        var rest = new MemoryStream(whole);
+        new BinaryFormatter().Deserialize(rest);
+        using (FileStream file = File.Create(Path.Combine(dir, "save4.save")))
+        {
+            new BinaryFormatter().Serialize(file, new NotAHeader());
+            rest.CopyTo(file);
+        }
+        Assert.Null(PlayerSave.LoadHeader("save4.save", "save4"));
+        Assert.Null(PlayerSave.Load("save4"));
+        Assert.False(NotAHeader.made);
     }
 
     [Fact]

@@ -34,22 +34,21 @@ public class PipeInventory : Inventory {
 
 
     /// <summary>
-    /// Drains both queues into the lists. After serializing, the live queues are empty until
-    /// OnDeserialized rebuilds them.
+    /// Copies both queues into the lists; the live queues keep their items.
     /// </summary>
     [OnSerializing()]
     private void OnSerializing()
     {
         serializingList = new List<InventoryItem>();
         serializingTimeList = new List<float>();
-        while (pipeQueue.Count > 0)
+        foreach (InventoryItem item in pipeQueue)
         {
-            serializingList.Add(pipeQueue.Dequeue());
+            serializingList.Add(item);
         }
 
-        while (pushTime.Count > 0)
+        foreach (MBox<float> time in pushTime)
         {
-            serializingTimeList.Add(pushTime.Dequeue().value);
+            serializingTimeList.Add(time.value);
         }
     }
 

@@ -712,7 +712,7 @@ public class PlayerSave{
 
     static PlayerSave.Header LoadHeaderFromStream(Stream stream, string defaultSaveName = "", bool allowInconsistencies = true) {
 
-        BinaryFormatter bf = new BinaryFormatter();
+        BinaryFormatter bf = new BinaryFormatter { Binder = new HeaderBinder() };
         Header header = null;
         try {
             header = bf.Deserialize(stream) as Header;
@@ -968,7 +968,7 @@ public class PlayerSave{
     }
 
     public static PlayerSave LoadFromStream(Stream stream) {
-        BinaryFormatter bf = new BinaryFormatter();
+        BinaryFormatter bf = new BinaryFormatter { Binder = new HeaderBinder() };
         PlayerSave playerSave = null;
         if (stream != null) {
             try {
@@ -1070,6 +1070,19 @@ public class PlayerSave{
         [ProtoMember(4)] public int coins;
         public Header() { }
 
+    }
+
+    /// <summary>
+    /// The header is the only object a save file holds for BinaryFormatter; any other type named in
+    /// the file is refused before it is made.
+    /// </summary>
+    class HeaderBinder : System.Runtime.Serialization.SerializationBinder {
+        public override Type BindToType(string assemblyName, string typeName) {
+            if (typeName == typeof(Header).FullName) {
+                return typeof(Header);
+            }
+            throw new System.Runtime.Serialization.SerializationException("Save header holds another type: " + typeName);
+        }
     }
 
 }
