@@ -46,4 +46,43 @@ public class EngineTests
         Assert.Equal(new[] { "Extra" }, built);
         Assert.True(SceneManager.GetSceneByName("First").isLoaded);
     }
+
+    [Fact]
+    public void ALooping2DSoundKeepsItsSourceUntilEndedWhileOtherSoundsGoRoundThePool()
+    {
+        AudioGroup Group(string clip)
+        {
+            var g = ScriptableObject.CreateInstance<AudioGroup>();
+            g.clips = new[] { AudioClip.Create(clip, 1, 1, 44100, false) };
+            return g;
+        }
+        var system = AudioGroupSystem.BuildSystem(3, 0, null).GetComponent<AudioGroupSystem>();
+        AudioGroup music = Group("music"), click = Group("click");
+
+        int loop = system.PlayFXGroup2DLooping(music);
+        for (int i = 0; i < 5; i++) system.PlayFXGroup2D(click);
+        Assert.True(system.fx2D[loop].loop && system.fx2D[loop].isPlaying);
+        Assert.Equal("music", system.fx2D[loop].clip.name);
+        Assert.NotEqual(loop, system.PlayFXGroup2DLooping(music));
+
+        system.End2DFXGroupLooping(loop);
+        Assert.False(system.fx2D[loop].isPlaying);
+        for (int i = 0; i < 3; i++) system.PlayFXGroup2D(click);
+        Assert.Equal("click", system.fx2D[loop].clip.name);   // the ended loop's source is free again
+    }
+
+    [Fact]
+    public void SkyboxScrollerAdvancesTheOffsetOfTheMaterialItIsGiven()
+    {
+        var go = new GameObject("sky");
+        go.AddComponent<Skybox>().material = new Material(Shader.Find("Sky"));
+        var scroller = go.AddComponent<SkyboxScroller>();
+        scroller.mat = new Material(Shader.Find("Sky"));
+        scroller.speed = 1f;
+        scroller.wraparound = 100f;
+
+        Engine.RunFrames(30);
+
+        Assert.Equal(30 * Time.deltaTime, scroller.mat.GetFloat("_Offset"), 3);
+    }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.Audio;
 
 /// <summary>
-/// Owns fixed pools of 2D and 3D sources that are reused round-robin; the 3D pool skips sources
+/// Owns fixed pools of 2D and 3D sources that are reused round-robin; each pool skips sources
 /// held by looping sounds.
 /// </summary>
 public class AudioGroupSystem : MonoBehaviour
@@ -114,10 +114,9 @@ public class AudioGroupSystem : MonoBehaviour
         if (!valid) {
             return;
         }
-        // The 2D pool has no reservation, so a looping 2D sound can be overwritten by a later 2D
-        // call.
-        fx2Dindex++;
-        fx2Dindex %= fx2D.Length;
+        if (!NextFree2DSlot()) {
+            return;
+        }
         fx2D[fx2Dindex].volume = volume * group.volumeMultiplier;
         fx2D[fx2Dindex].loop = false;
         fx2D[fx2Dindex].panStereo = group.panning;
@@ -137,8 +136,10 @@ public class AudioGroupSystem : MonoBehaviour
         if (!valid) {
             return -1;
         }
-        fx2Dindex++;
-        fx2Dindex %= fx2D.Length;
+        if (!NextFree2DSlot()) {
+            return -1;
+        }
+        looping2DIndices.Add(fx2Dindex);
         fx2D[fx2Dindex].volume = volume * group.volumeMultiplier;
         fx2D[fx2Dindex].loop = true;
         fx2D[fx2Dindex].panStereo = group.panning;
@@ -146,6 +147,22 @@ public class AudioGroupSystem : MonoBehaviour
         fx2D[fx2Dindex].pitch = group.pitchMultiplier;
         fx2D[fx2Dindex].PlayDelayed(delay);
         return fx2Dindex;
+    }
+
+    readonly List<int> looping2DIndices = new List<int>();
+
+    /// <summary>
+    /// Advances fx2Dindex to the next 2D slot that no looping sound holds; false when all are held.
+    /// </summary>
+    bool NextFree2DSlot() {
+        for (int tries = 0; tries < fx2D.Length; tries++) {
+            fx2Dindex++;
+            fx2Dindex %= fx2D.Length;
+            if (!looping2DIndices.Contains(fx2Dindex)) {
+                return true;
+            }
+        }
+        return false;
     }
 
     readonly List<int> looping3DIndices = new List<int>();
@@ -217,6 +234,7 @@ public class AudioGroupSystem : MonoBehaviour
         if (index < 0) {
             return;
         }
+        looping2DIndices.Remove(index);
         fx2D[index].Stop();
     }
 

@@ -20,7 +20,7 @@ public class SkyboxScroller : MonoBehaviour
         if (box == null)
         {
             box = GetComponent<Skybox>();
-            
+            id = Shader.PropertyToID("_Offset");
         }
         
         // When mat is null, the Skybox material is copied so the shared asset is not altered.
@@ -28,7 +28,6 @@ public class SkyboxScroller : MonoBehaviour
         {
             mat = new Material(box.material);
             box.material = mat;
-            id = Shader.PropertyToID("_Offset");
         }
 
         val += speed * Time.deltaTime;
