@@ -256,6 +256,12 @@ public class MachineTests
         Assert.Equal(ItemNamed("Carrot").type, station.itemFilter);
         Assert.True(ui.countParent.activeSelf);
         Assert.Equal("0", ui.filterCount.text);
+        // A view update that leaves the stored count as it was plays no sound.
+        ui.onItemAdded = ui.onItemRemoved = ScriptableObject.CreateInstance<AudioGroup>();
+        ui.onItemRemoved.clips = new[] { AudioClip.Create("stock", 1, 1, 44100, false) };
+        foreach (AudioSource source in AudioGroupSystem.fxSystem.fx2D) source.Stop();
+        ui.UpdateView();
+        Assert.DoesNotContain(AudioGroupSystem.fxSystem.fx2D, source => source.isPlaying);
 
         // The robot wanders (the world's random turns) and brings its load home when its 30 s trip is up:
         // up to 80 s of play for the carrot to reach the base. Frames of 0.04 s at most: the robot docks

@@ -42,12 +42,12 @@ public class UnbuilderUI : GridUI
 				count += stack.Count();
 			}
 		}
-		// Any update without an increase, even an unchanged count, plays the removed sound.
+		// An unchanged count plays neither sound.
 		if (count > this.lastCount)
 		{
 			AudioGroupSystem.fxSystem.PlayUIFXGroup(this.onItemAdded, base.transform);
 		}
-		else
+		else if (count < this.lastCount)
 		{
 			AudioGroupSystem.fxSystem.PlayUIFXGroup(this.onItemRemoved, base.transform);
 		}
