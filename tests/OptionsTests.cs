@@ -51,7 +51,9 @@ public class OptionsTests
     [Fact]
     public void AResolutionNotKeptIsRevertedWhenTheCountdownEnds()
     {
-        var run = new GameRun().Run(OpenOptions).Run("OptionWindow.SwitchToGraphics", "frames 2",
+        var run = new GameRun().Run(OpenOptions);
+        Options.SetInt(OptionsManager.StrResolutionIndex, 7);   // stored on a display with more resolutions
+        run.Run("OptionWindow.SwitchToGraphics", "frames 2",
             "OptionWindow.ResolutionChanged 1", "frames 1", "click Graphics/Apply", "frames 2");
         Assert.Equal((1600, 900), (Screen.width, Screen.height));
 
@@ -59,7 +61,7 @@ public class OptionsTests
 
         Assert.Equal(OptionWindow.State.Graphics, GameRun.Find<OptionWindow>().currentState);
         Assert.Equal((1920, 1080), (Screen.width, Screen.height));
-        Assert.Equal(2, Options.GetInt(OptionsManager.StrResolutionIndex));
+        Assert.Equal(2, Options.GetInt(OptionsManager.StrResolutionIndex));   // the last one this display has
     }
 
     [Fact]

@@ -309,7 +309,7 @@ public class OptionWindow : MonoBehaviour
 
         // Keeps a stored index within the current display's resolution list, which can differ from
         // the display the index was saved on.
-        targetResolution = Mathf.Clamp(options.GetInt("ResolutionIndex"), 0, resolutions.Length);
+        targetResolution = Mathf.Clamp(options.GetInt("ResolutionIndex"), 0, resolutions.Length - 1);
         prevResolution = targetResolution;
 
         resolutionDropdown.ClearOptions();
