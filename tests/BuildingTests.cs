@@ -101,6 +101,14 @@ public class BuildingTests
         p.Run("frames 300");
         Assert.Equal(1, p.Count("Smelter"));
         Assert.Equal(4, p.Count("Stone"));
+
+        // A player whose subscription is dropped, as a guest's is when it leaves, finishes its queue.
+        var player = (Player)Wiring.Get<WorldManager>(Overlord.main.controller, "manager").GetWorldObject(sub.objectID);
+        p.Craft("PetBox");
+        player.ClearSubscription();
+        run.Until(() => player.inventory.ItemCount(FlatPlayer.Item("PetBox").inventoryItem) == 3, 900);
+        Assert.Equal(3, player.inventory.ItemCount(FlatPlayer.Item("PetBox").inventoryItem));
+        Assert.False(run.Logged("Exception in type Player"));
     }
 
     [Fact]

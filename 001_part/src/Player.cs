@@ -275,7 +275,7 @@ public class Player : FreeObject, IInventoryHolder, IUpdateRequester
 				
 				buildInventorys.Clear();
 			}
-			else
+			else if (subscription != null)
 			{
 				ItemQueuePair pair = new ItemQueuePair();
 				pair.itemType = buildQueue[0].item.item.type;
