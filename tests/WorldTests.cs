@@ -111,8 +111,9 @@ public class WorldTests : System.IDisposable
         Assert.DoesNotContain("(1, -1)", save.nodeSectors.Keys);   // 3 sectors away: culled
         Assert.Contains("(0, -1)", save.nodeSectors.Keys);         // 2 away: kept
         Assert.Contains("(0, 0)", save.nodeSectors.Keys);
-        Assert.Empty(Manager.GetSectorFreeObjects(new Vector2i(1, -1)));
-        Assert.DoesNotContain(ClientObjects.Values, s => WorldManager.SectorIndex(s.pos) == new Vector2i(1, -1));
+        // What the culled sector held is gone; only a wild pet may have wandered in across its border since.
+        Assert.All(Manager.GetSectorFreeObjects(new Vector2i(1, -1)), o => Assert.IsType<BasicPet>(o));
+        Assert.DoesNotContain(ClientObjects.Values, s => WorldManager.SectorIndex(s.pos) == new Vector2i(1, -1) && !(Manager.GetWorldObject(s.objectID) is BasicPet));
 
         // The client's terrain meshes follow the player: its sector and the four beside it are
         // loaded, those left more than two sectors behind are unloaded.
